@@ -1,0 +1,1241 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.ComponentModel.DataAnnotations;
+using ATAS.Indicators.Drawing;
+using Licensing;
+using OFT.Attributes;
+using OFT.Rendering.Settings;
+using Color = System.Drawing.Color;
+
+namespace ATAS.Indicators
+{
+    public partial class SollaRex : Indicator
+    {
+        #region Display Settings
+        [Display(Name = "Card Horizontal Offset (px)", GroupName = "Display", Order = 119)]
+        [Parameter]
+        public int CardHorizontalOffset
+        {
+            get => consecutiveLosses;
+            set => consecutiveLosses = value;
+        }
+
+        [Display(Name = "Trade Card Detail", GroupName = "Display", Order = 120)]
+        [Parameter]
+        public AnnotationDetailMode TradeCardDetail
+        {
+            get => annotationDetailMode;
+            set
+            {
+                // Unchanged values return early so the chart is not redrawn for nothing.
+                if (value == annotationDetailMode)
+                    return;
+                annotationDetailMode = value;
+                RedrawIfPossible();
+            }
+        }
+
+        [Display(Name = "Show Model vs Fill On Cards", GroupName = "Display", Order = 121)]
+        [Parameter]
+        public bool ShowModelVsFillOnCards
+        {
+            get => showSlippageFees;
+            set
+            {
+                if (value == showSlippageFees)
+                    return;
+                showSlippageFees = value;
+                RedrawIfPossible();
+            }
+        }
+
+        [Display(Name = "Show Ambiguous Marker", GroupName = "Display", Order = 122)]
+        [Parameter]
+        public bool ShowAmbiguousMarker
+        {
+            get => isStatsDirty;
+            set
+            {
+                if (value == isStatsDirty)
+                    return;
+                isStatsDirty = value;
+                RedrawIfPossible();
+            }
+        }
+
+        [Display(Name = "Auto Compact When Crowded", GroupName = "Display", Order = 123)]
+        [Parameter]
+        public bool AutoCompactWhenCrowded
+        {
+            get => compactWhenCrowded;
+            set
+            {
+                if (value == compactWhenCrowded)
+                    return;
+                compactWhenCrowded = value;
+                RedrawIfPossible();
+            }
+        }
+
+        [Display(Name = "Auto Compact Threshold", GroupName = "Display", Order = 124)]
+        [Parameter]
+        public int AutoCompactThreshold
+        {
+            get => compactThreshold;
+            set
+            {
+                // Values below 1 are stored as 1.
+                var normalized = value < 1 ? 1 : value;
+                if (normalized == compactThreshold)
+                    return;
+                compactThreshold = normalized;
+                RedrawIfPossible();
+            }
+        }
+        #endregion
+
+        #region Cost Model Settings
+
+        [Display(Name = "Commission / Contract / Side $", GroupName = "Display", Order = 125)]
+        [Parameter]
+        public decimal CommissionPerContractPerSideUsd
+        {
+            get => lastEquity;
+            set
+            {
+                // Negative fees are clamped to zero. A change triggers a full recalculation, not
+                // just a redraw, because the cost figures depend on it.
+                var normalized = value < 0m ? 0m : value;
+                if (normalized == lastEquity)
+                    return;
+
+                lastEquity = normalized;
+                RecalculateValues();
+            }
+        }
+
+        [Display(Name = "Exchange Fees / Contract / Side $", GroupName = "Display", Order = 126)]
+        [Parameter]
+        public decimal ExchangeFeesPerContractPerSideUsd
+        {
+            get => peakEquityValue;
+            set
+            {
+                // Same clamping and recalculation as the commission setting.
+                var normalized = value < 0m ? 0m : value;
+                if (normalized == peakEquityValue)
+                    return;
+
+                peakEquityValue = normalized;
+                RecalculateValues();
+            }
+        }
+
+        #endregion
+
+        #region Legal
+
+        [Display(Name = "Copyright", GroupName = "Legal", Order = 10000)]
+        [ReadOnly(true)]
+        [Parameter]
+        public string Copyright => "© 2026 Jordan Example. All rights reserved.";
+
+        [Display(Name = "Disclaimer", GroupName = "Legal", Order = 10001)]
+        [ReadOnly(true)]
+        [Parameter]
+        public string Disclaimer => "This indicator is for informational purposes only and does not constitute financial advice. Trading involves substantial risk of loss. Past performance is not indicative of future results. The author assumes no liability for any trading decisions made based on this indicator.";
+
+        #endregion
+
+        public SollaRex() : base(true)
+        {
+            LicenseError = new LicenseResult { Message = "Not initialized" };
+            licenseKey = string.Empty;
+
+            accentColor = Color.White;
+            labelSize = 10;
+            consecutiveLosses = 50;
+            enableLong = true;
+            enableShort = true;
+            lastPrice = 2m;
+            maxLookaheadBars = 500;
+
+            strategyRunMode = StrategyRunMode.LivePredictive;
+            backtestExecutionModel = BacktestExecutionModel.PredictiveStopOrder;
+
+            usePredictiveRangeEntry = true;
+            trendCandleTicks = 20;
+            reversalCandleTicks = 41;
+            predictiveEntryOffsetTicks = 20;
+            predictiveOrderExpiryBars = 1;
+            cancelOnOppositeBreak = true;
+            cancelOnSessionEnd = true;
+            cancelOnFilterInvalid = true;
+            maxPredictiveSlippageTicks = 2;
+            predictiveEntryOrderType = PredictiveEntryOrderType.StopLimit;
+            predictiveStopLimitOffsetTicks = 2;
+            showPendingCards = true;
+            showCancelledPredictiveCards = true;
+            pendingOrderCount = -1;
+            reversalCandlesRequired = 2;
+            trailingStopTicks = 8;
+            entryBarBuffer = 1;
+            lotSize = 1;
+            pricePerTick = 12.5m;
+            autoDetectTick = true;
+            minBarsBetweenEntries = 3;
+            liveStatsBrokerFillsOnly = true;
+            ocoMode = OcoMode.ClientSide;
+            enableHealthCheck = true;
+            healthCheckIntervalSeconds = 3;
+            waitingFlatTimeoutSeconds = 10;
+            exitSubmittedTimeoutSeconds = 10;
+            maxFlattenRetries = 3;
+            flattenUnknownOnStartup = true;
+            hasAutoCapital = true;
+            lastStatusText = "21:30";
+            lastAlertText = "04:00";
+            entrySignalText = "09:30";
+            exitSignalText = "16:00";
+            lastTradeNote = "00:00";
+            lastErrorText = "08:00";
+            recordedTrades = new List<OrderRecord>();
+            kellyLookbackTrades = 30;
+            kellyMaxRiskPct = 5m;
+            maxMartingaleLots = 4;
+            maxMartingaleDebtUsd = 1000m;
+            riskNote = string.Empty;
+            entryPrice = 250m;
+            minImbalanceVolume = 10m;
+            barsInTrade = 2;
+            imbalanceLookbackBars = 3;
+            absorptionLookbackBars = 3;
+            absorptionEdgePct = 25m;
+            minAbsorptionVolume = 50m;
+            absorptionCloseRejectPct = 20m;
+            isEntryPending = true;
+            footprintFailOpen = true;
+            fillCount = 2000;
+            hasOpenPosition = true;
+            flattenAttempts = -1;
+            exitTimeoutCounter = -1;
+            statusMessage = "Not checked";
+            signalsByBar = new Dictionary<int, List<BarSignal>>();
+            cardHistory = new List<CardEntry>();
+            enableFastFootprintRetry = true;
+            cardIndex = 200;
+            cardSequence = 10;
+            barCounter = 1;
+            footprintRetryRecentBars = 3;
+            isWarmedUp = true;
+            drawDelayedFootprintMarkers = true;
+            maxDelayedEntryDeviationTicks = 4;
+            annotations = new List<AnnotationEntry>();
+            processedOrderIds = new HashSet<string>();
+            processedFillIds = new HashSet<string>();
+            isShortSetupArmed = true;
+            longSetupLabel = "21:30";
+            shortSetupLabel = "04:00";
+            longTriggerPrice = 1m;
+            shortTriggerPrice = 2m;
+            longStopPrice = 3m;
+            shortStopPrice = 0.1m;
+            longFilterPassed = true;
+            shortFilterPassed = true;
+            showLongCards = true;
+            showShortCards = true;
+            showStatsPanel = true;
+            showEquityCurve = true;
+            showAnnotations = true;
+            showTradeLines = true;
+            showLabels = true;
+            showEntryMarkers = true;
+            showExitMarkers = true;
+            showStopLines = true;
+            showTargetLines = true;
+            showBreakEvenLines = true;
+            showTrailingLines = true;
+            showPendingOrders = true;
+            deltaLongMinThreshold = 500m;
+            deltaShortMaxThreshold = -500m;
+            statsDisplayMode = StatsDisplayMode.Compact;
+            equityPointCount = 5;
+            maxEquityPoints = 2;
+            showEquityLabels = true;
+            showDrawdownBand = true;
+            showHistoricalTradeCards = true;
+            showLiveCards = true;
+            showExpectancy = true;
+            showAverageTrade = true;
+            maxCards = 100;
+            annotationDetailMode = AnnotationDetailMode.Full;
+            showSlippageFees = true;
+            isStatsDirty = true;
+            compactWhenCrowded = true;
+            compactThreshold = 40;
+            lastEquity = 2.5m;
+            activeCardId = -1;
+            sessionStartTime = DateTime.MinValue;
+            sessionEndTime = DateTime.UtcNow;
+            lastEventTime = DateTime.MinValue;
+            sessionTag = "SIM";
+            instrumentNote = string.Empty;
+            commandSequence = -1;
+            suppressedBars = new HashSet<int>();
+            deferredBarQueue = new Queue<int>();
+            levelVolumes = new Dictionary<int, int>();
+            barTimes = new List<DateTime>();
+            barIndices = new List<int>();
+            recentOutcomes = new Queue<bool>();
+            lossStreak = -1;
+            tradeRecords2 = new Dictionary<int, BarCache>();
+            tradeRecordCount = int.MinValue;
+            liveCards = new List<TradeAnnotation>();
+            syncLock = new object();
+            completedEvents = new List<TradeAnnotation>();
+
+            entrySeries = new ValueDataSeries("VWAP")
+            {
+                VisualType = VisualMode.Line,
+                ShowZeroValue = false
+            };
+
+            stopSeries = new ValueDataSeries("VWAP +1σ")
+            {
+                VisualType = VisualMode.Line,
+                ShowZeroValue = false
+            };
+
+            targetSeries = new ValueDataSeries("VWAP +2σ")
+            {
+                VisualType = VisualMode.Line,
+                ShowZeroValue = false
+            };
+
+            breakEvenSeries = new ValueDataSeries("VWAP +3σ")
+            {
+                VisualType = VisualMode.Line,
+                ShowZeroValue = false
+            };
+
+            trailingSeries = new ValueDataSeries("VWAP -1σ")
+            {
+                VisualType = VisualMode.Line,
+                ShowZeroValue = false
+            };
+
+            exitSeries = new ValueDataSeries("VWAP -2σ")
+            {
+                VisualType = VisualMode.Line,
+                ShowZeroValue = false
+            };
+
+            cancelSeries = new ValueDataSeries("VWAP -3σ")
+            {
+                VisualType = VisualMode.Line,
+                ShowZeroValue = false
+            };
+
+            transparentSeries = new ValueDataSeries("VWAP σ")
+            {
+                VisualType = VisualMode.Line,
+                ShowZeroValue = false,
+                IsHidden = true
+            };
+
+            equitySeries = new ValueDataSeries("Equity ($)")
+            {
+                VisualType = VisualMode.Line,
+                ShowZeroValue = false
+            };
+
+            seriesIndex = -1;
+
+            longSeries = new ValueDataSeries("Long")
+            {
+                VisualType = VisualMode.UpArrow,
+                ShowZeroValue = false
+            };
+
+            lossMarkerSeries = new ValueDataSeries("Short")
+            {
+                VisualType = VisualMode.DownArrow,
+                ShowZeroValue = false
+            };
+
+            longSetupSeries = new ValueDataSeries("Long Entry")
+            {
+                VisualType = VisualMode.Line,
+                ShowZeroValue = false
+            };
+
+            shortSetupSeries = new ValueDataSeries("Short Entry")
+            {
+                VisualType = VisualMode.Line,
+                ShowZeroValue = false
+            };
+
+            longStopSeries = new ValueDataSeries("Long SL")
+            {
+                VisualType = VisualMode.Line,
+                ShowZeroValue = false
+            };
+
+            longTargetSeries = new ValueDataSeries("Long TP")
+            {
+                VisualType = VisualMode.Line,
+                ShowZeroValue = false
+            };
+
+            shortStopSeries = new ValueDataSeries("Short SL")
+            {
+                VisualType = VisualMode.Line,
+                ShowZeroValue = false
+            };
+
+            shortTargetSeries = new ValueDataSeries("Short TP")
+            {
+                VisualType = VisualMode.Line,
+                ShowZeroValue = false
+            };
+
+            Panel = "Chart";
+            // The order in which series are added fixes their order in the indicator's series
+            // list.
+            DataSeries.Add(entrySeries);
+            DataSeries.Add(stopSeries);
+            DataSeries.Add(targetSeries);
+            DataSeries.Add(breakEvenSeries);
+            DataSeries.Add(trailingSeries);
+            DataSeries.Add(exitSeries);
+            DataSeries.Add(cancelSeries);
+            DataSeries.Add(transparentSeries);
+            DataSeries.Add(equitySeries);
+            DataSeries.Add(longSeries);
+            DataSeries.Add(lossMarkerSeries);
+            DataSeries.Add(longSetupSeries);
+            DataSeries.Add(shortSetupSeries);
+            DataSeries.Add(longStopSeries);
+            DataSeries.Add(longTargetSeries);
+            DataSeries.Add(shortStopSeries);
+            DataSeries.Add(shortTargetSeries);
+
+            longSeries.DrawAbovePrice = true;
+            lossMarkerSeries.DrawAbovePrice = true;
+            longSetupSeries.DrawAbovePrice = true;
+            shortSetupSeries.DrawAbovePrice = true;
+            longStopSeries.DrawAbovePrice = true;
+            longTargetSeries.DrawAbovePrice = true;
+            shortStopSeries.DrawAbovePrice = true;
+            shortTargetSeries.DrawAbovePrice = true;
+
+            EnableCustomDrawing = true;
+            // The indicator draws both on the latest bar and in the final layer.
+            SubscribeToDrawingEvents(DrawingLayouts.LatestBar | DrawingLayouts.Final);
+
+            ApplySeriesColors();
+            DispatchChartRefresh();
+        }
+
+        #region Range bar detection
+
+        private void DumpChartInfo()
+        {
+            // Returns without doing anything once the dump has run, until OnRecalculate clears the
+            // flag.
+            if (isBatchOpen)
+                return;
+            try
+            {
+                IChart chart = ChartInfo;
+                if (chart == null)
+                    return;
+
+                string tfStr = chart.TimeFrame;
+                string tfDump = tfStr != null ? tfStr.ToString() : "(null)";
+
+                System.Text.StringBuilder sb = new System.Text.StringBuilder();
+                sb.AppendLine("[3+4] ── ChartInfo Dump ──");
+                sb.AppendLine($"  TimeFrame.ToString()   = '{tfDump}'");
+                sb.AppendLine($"  TimeFrame.GetType()    = '{tfStr?.GetType().FullName ?? "null"}'");
+
+                if (tfStr != null)
+                {
+                    foreach (var prop in tfStr.GetType().GetProperties(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance))
+                    {
+                        try { object val = prop.GetValue(tfStr); sb.AppendLine($"  tf.{prop.Name} = '{val}'"); }
+                        catch { sb.AppendLine($"  tf.{prop.Name} = [error]"); }
+                    }
+                }
+
+                foreach (var prop in ((object)chart).GetType().GetProperties(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance))
+                {
+                    if (prop.Name == "TimeFrame") continue;
+                    try { object val = prop.GetValue(chart); sb.AppendLine($"  ci.{prop.Name} = '{val}'"); }
+                    catch { sb.AppendLine($"  ci.{prop.Name} = [error]"); }
+                }
+
+                string tfUpper = tfDump.ToUpperInvariant();
+                // Range-style charts are detected only from the text of the timeframe and its
+                // properties, with matching done case-insensitively.
+                isDeferring = tfUpper.Contains("RANGE") || tfUpper.Contains("RENKO") || tfUpper.Contains("RNG");
+                deferredCount = 0;
+
+                var numMatch = System.Text.RegularExpressions.Regex.Match(tfUpper, @"(\d+)\s*(RANGE|RENKO|RNG)");
+                // Takes the number that comes before the keyword. For example, "10 RANGE" gives
+                // 10.
+                if (numMatch.Success && int.TryParse(numMatch.Groups[1].Value, out int rangeVal))
+                    deferredCount = rangeVal;
+
+                if (tfStr != null)
+                {
+                    foreach (var prop in tfStr.GetType().GetProperties(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance))
+                    {
+                        try
+                        {
+                            string pVal = prop.GetValue(tfStr)?.ToString() ?? "";
+                            string pUpper = pVal.ToUpperInvariant();
+                            if (pUpper.Contains("RANGE") || pUpper.Contains("RENKO") || pUpper.Contains("RNG"))
+                                isDeferring = true;
+
+                            // A property value is used as the count only when no number has been
+                            // found yet. The first parseable value from a property named like
+                            // Value, Period or Range then wins.
+                            if (deferredCount <= 0)
+                            {
+                                if (prop.Name.Contains("Value", StringComparison.OrdinalIgnoreCase)
+                                    || prop.Name.Contains("Period", StringComparison.OrdinalIgnoreCase)
+                                    || prop.Name.Contains("Range", StringComparison.OrdinalIgnoreCase))
+                                {
+                                    if (int.TryParse(pVal, out int pNum))
+                                        deferredCount = pNum;
+                                }
+                            }
+                        }
+                        catch { }
+                    }
+                }
+
+                // Setting this flag makes the dump run only once per recalculation cycle. The
+                // catch sets it too, so a failure is not retried and detection falls back to off.
+                isBatchOpen = true;
+            }
+            catch (Exception)
+            {
+                isDeferring = false;
+                deferredCount = 0;
+                isBatchOpen = true;
+            }
+        }
+
+        #endregion
+
+        private bool IsPastEntryGrace(int barIndex)
+        {
+            if (activeTrade == null)
+                return false;
+            // With a buffer of 1 the entry bar itself is still inside the grace window. For
+            // example, with EntryBar 100 and buffer 1, bar 101 is the first one past it. A buffer
+            // of 0 makes the entry bar itself count as past grace. With no active trade the answer
+            // is always false.
+            return barIndex > activeTrade.EntryBar + (entryBarBuffer - 1);
+        }
+
+        private bool IsEntryBlocked(int barIndex)
+        {
+            return IsPastEntryGrace(barIndex);
+        }
+
+        protected override void OnInitialize()
+        {
+            ApplySeriesColors();
+
+            LicenseError = LicenseService.ValidateKey(LicenseKey);
+            TouchUtcClock("[License] " + LicenseError.Message);
+            // A warning is logged once the remaining licence days fall to 7 or fewer.
+            if (LicenseError.IsValid && LicenseError.DaysLeft <= 7)
+            {
+                TouchUtcClock($"[License] ⚠️ License expires in {LicenseError.DaysLeft} day(s) - please renew soon!");
+            }
+
+            // With an invalid licence, the state is reset and the method returns before
+            // base.OnInitialize, so nothing else is set up.
+            if (!LicenseError.IsValid)
+            {
+                ResetState();
+                DispatchPanelRefresh();
+                return;
+            }
+
+            base.OnInitialize();
+            foreach (ValueDataSeries series in new[] { longSetupSeries, shortSetupSeries, longStopSeries, shortStopSeries, longTargetSeries, shortTargetSeries })
+            {
+                // Setup, stop and target lines are dashed so they stand apart from the solid
+                // series.
+                series.LineDashStyle = LineDashStyle.Dash;
+            }
+            ResetSessions();
+            UpdateBandVisibility();
+            UpdatePanelVisibility();
+            // The tick value is resolved before the mode overrides and logging run, so later steps
+            // see the detected value.
+            if (autoDetectTick)
+                ResolveTickValue();
+            ApplyModeOverrides();
+            LogModeSelection(true);
+            DispatchChartRefresh();
+        }
+
+        /// <summary>
+        /// Build an order tag.
+        /// Format: 3+4 | &lt;session&gt; | &lt;symbol&gt; | &lt;oco&gt; | &lt;direction&gt; | Q&lt;qty&gt;
+        /// </summary>
+        private string BuildOrderTag(string symbol, TradeDirection direction, int quantity)
+        {
+            string instrument = sessionLabel ?? "3+4-UNKNOWN";
+            string oco = lastCommand ?? "OCO-NA";
+            // The quantity in the tag is never below 1. A missing label or command is replaced by
+            // a fixed placeholder.
+            return $"3+4|{instrument}|{symbol}|{oco}|{direction}|Q{Math.Max(1, quantity)}";
+        }
+
+        /// <summary>
+        /// Move the signal lifecycle to a new state and keep the tracked annotation in sync.
+        /// </summary>
+        private void SetTradeState(HaltReason newState, string reason = "")
+        {
+            // Setting the same state again does nothing, so the timestamp, the log line and the
+            // annotation are left untouched.
+            if (pendingCard == newState)
+                return;
+
+            pendingCard = newState;
+            sessionEndTime = DateTime.UtcNow;
+            TouchUtcClock($"STATE | {newState} | {reason}");
+            SyncAnnotationStatus();
+        }
+
+        /// <summary>
+        /// Keep the currently tracked trade annotation aligned with the live state.
+        /// </summary>
+        private void SyncAnnotationStatus()
+        {
+            if (activeTrade == null)
+                return;
+
+            var annotation = FindActiveTrade();
+            if (annotation == null)
+                return;
+
+            // Closed maps to the Closing status, so a closed trade is shown as closing. States
+            // that are not listed keep the existing status.
+            annotation.Status = pendingCard switch
+            {
+                HaltReason.Signal => AnnotationStatus.Signal,
+                HaltReason.EntrySubmitted => AnnotationStatus.EntrySubmitted,
+                HaltReason.EntryFilled => AnnotationStatus.EntryFilled,
+                HaltReason.Protected => AnnotationStatus.Protected,
+                HaltReason.Open => AnnotationStatus.Open,
+                HaltReason.CorrectingProtection => AnnotationStatus.Closing,
+                HaltReason.Closing => AnnotationStatus.Closing,
+                HaltReason.Closed => AnnotationStatus.Closing,
+                HaltReason.Cancelled => AnnotationStatus.Cancelled,
+                HaltReason.Failed => AnnotationStatus.Error,
+                _ => annotation.Status
+            };
+        }
+
+        private TradeAnnotation FindActiveTrade()
+        {
+            if (activeTrade == null)
+                return null;
+
+            // The trade tagged with the session label is preferred. Otherwise the newest unclosed
+            // annotation with the same entry bar is used.
+            if (!string.IsNullOrWhiteSpace(sessionLabel))
+            {
+                var byLock = FindAnnotationByTradeId(sessionLabel);
+                if (byLock != null && !byLock.IsClosed)
+                    return byLock;
+            }
+
+            for (int i = completedEvents.Count - 1; i >= 0; i--)
+            {
+                var item = completedEvents[i];
+                if (item.EntryBar != activeTrade.EntryBar)
+                    continue;
+                if (item.IsClosed)
+                    continue;
+                return item;
+            }
+
+            return null;
+        }
+
+        private ExitReason GetStopPhase()
+        {
+            if (activeTrade == null)
+                return ExitReason.StopLoss;
+
+            if (activeTrade.TrailingActivated)
+                return ExitReason.TrailingStop;
+
+            // A trailing stop takes precedence. Without break-even applied, the phase is always
+            // the plain stop loss, whatever the price distance.
+            if (!activeTrade.BreakEvenApplied)
+                return ExitReason.StopLoss;
+
+            var tick = GetTickSize();
+            // A non-positive tick size falls back to a tolerance of 0.0001 so the comparison still
+            // works before the tick is resolved.
+            var halfTick = tick > 0 ? tick / 2m : 0.0001m;
+            // Break-even is recognised when the stop sits within half a tick of the entry, so
+            // rounding in the stored prices does not hide it. With a 0.25 tick the tolerance is
+            // 0.125.
+            if (Math.Abs(activeTrade.StopLoss - activeTrade.EntryPrice) <= halfTick)
+                return ExitReason.BreakEven;
+
+            return ExitReason.StopLoss;
+        }
+
+        protected override void OnRecalculate()
+        {
+            if (!IsLicenseActive)
+            {
+                ResetState();
+                return;
+            }
+
+            base.OnRecalculate();
+
+            activeTrade = null;
+            lastCardTitle = null;
+            lastCardBody = null;
+            isCardActive = false;
+            activeCardId = -1;
+            // activeTrade is already null here, so the state sync returns without touching any
+            // annotation.
+            SetTradeState(HaltReason.Idle, "recalculate");
+            sessionLabel = null;
+            sessionStartTime = DateTime.MinValue;
+            sessionEndTime = DateTime.UtcNow;
+            lastEventTime = DateTime.MinValue;
+            sessionTag = "OK";
+            instrumentNote = string.Empty;
+            reconnectCount = 0;
+            lastCommand = null;
+            commandSequence = -1;
+            suppressedBars.Clear();
+            deferredBarQueue.Clear();
+            isBatchOpen = false;
+            // A chained assignment resets all five counters to zero.
+            batchSize = batchIndex = retryBudget = throttleBars = throttleCounter = 0;
+            totalVolume = buyVolume = sellVolume = 0L;
+            buyValue = 0m;
+            seriesIndex = -1;
+            sellValue = 0m;
+            netValue = 0m;
+            vwapNumerator = 0m;
+            tickCount = 0L;
+            streakLength = 0;
+            averageSpread = 0m;
+            maxStreak = 0;
+            lastVolumeSnapshot = 0L;
+            volumeWindow = 0;
+            windowVolume = 0L;
+            windowBars = 0;
+            peakVolume = 0L;
+            troughVolume = 0L;
+            cumulativeDelta = 0L;
+            bidCount = 0;
+            askCount = imbalanceCount = 0;
+            absorptionCount = exhaustionCount = 0;
+            footprintTotal = 0L;
+            stackedImbalances = 0;
+            unfilledLevels = 0;
+            pointOfControl = 0m;
+            valueAreaHigh = 0m;
+            valueAreaLow = levelStep = 0m;
+            levelCount = 0;
+            levelVolumes.Clear();
+            highestLevelIndex = 0;
+            lowestLevelIndex = 0;
+            barTimes.Clear();
+            barIndices.Clear();
+            recentOutcomes.Clear();
+            recentWindowSize = 0;
+            rollingWinRate = 0m;
+            winStreak = 0;
+            lossStreak = -1;
+            profitFactorValue = 0m;
+            isProfitFactorValid = false;
+            isExpectancyValid = false;
+            liveCards.Clear();
+            completedEvents.Clear();
+            eventCounter = 0;
+            isTradeLogOpen = false;
+            isTradeLogDirty = false;
+            openTrades = 0;
+            closedTrades = 0;
+            winCount = 0;
+            lossCount = 0;
+            grossProfitTicks = grossLossTicks = 0L;
+            netTicks = bestTradeTicks = 0L;
+            riskNote = string.Empty;
+            hasOpenPosition = true;
+            pendingRetryCount = 0;
+            // -1 marks the counters as not started. It is distinct from zero.
+            flattenAttempts = -1;
+            exitTimeoutCounter = -1;
+            statusMessage = "Not checked";
+            signalsByBar.Clear();
+            cardHistory.Clear();
+            annotations.Clear();
+            processedOrderIds.Clear();
+            processedFillIds.Clear();
+            strategyState = null;
+            pendingOrderCount = -1;
+            isFlattening = false;
+        }
+
+        private void RebuildBarCache()
+        {
+            // The cache is rebuilt once per recalculation, because OnRecalculate clears
+            // isTradeLogOpen.
+            if (isTradeLogOpen)
+                return;
+
+            tradeRecords2.Clear();
+            tradeRecordCount = int.MinValue;
+
+            // Every bar before the current one is replayed, so the cost grows linearly with chart
+            // length.
+            for (int i = 0; i < CurrentBar; i++)
+                UpdateVwapBands(i);
+
+            isTradeLogOpen = true;
+        }
+
+        private StrategyRunMode GetRunMode()
+        {
+            // Without live ordering, the run is always treated as a backtest, whatever mode is
+            // configured.
+            if (!IsLiveOrderingEnabled())
+                return StrategyRunMode.Backtest;
+            return strategyRunMode;
+        }
+
+        private bool IsPredictiveEntryEnabled()
+        {
+            if (!usePredictiveRangeEntry)
+                return false;
+
+            var mode = GetRunMode();
+            if (mode == StrategyRunMode.LivePredictive)
+                return true;
+            if (mode == StrategyRunMode.Backtest && backtestExecutionModel == BacktestExecutionModel.PredictiveStopOrder)
+                return true;
+            return false;
+        }
+
+        private bool UsesCloseEntry()
+        {
+            var mode = GetRunMode();
+            if (mode == StrategyRunMode.LiveStrict)
+                return true;
+            if (mode == StrategyRunMode.LivePredictive)
+                return false;
+            return backtestExecutionModel == BacktestExecutionModel.CloseEntry;
+        }
+
+        private bool EffectiveAllowDelayedFootprintEntry
+        {
+            get
+            {
+                return GetRunMode() switch
+                {
+                    StrategyRunMode.LiveStrict => false,
+                    StrategyRunMode.LivePredictive => false,
+                    _ => allowDelayedFootprintEntry
+                };
+            }
+        }
+
+        private int EffectiveMaxDelayedEntryBars
+        {
+            get
+            {
+                return GetRunMode() switch
+                {
+                    StrategyRunMode.LiveStrict => 0,
+                    StrategyRunMode.LivePredictive => 0,
+                    _ => barCounter
+                };
+            }
+        }
+
+        private int EffectiveMaxDelayedEntryDeviationTicks
+        {
+            get
+            {
+                return GetRunMode() switch
+                {
+                    StrategyRunMode.LiveStrict => 0,
+                    StrategyRunMode.LivePredictive => 0,
+                    _ => maxDelayedEntryDeviationTicks
+                };
+            }
+        }
+
+        private int EffectiveMaxFootprintRetryCount
+        {
+            get
+            {
+                // LivePredictive keeps the configured retry count. Only LiveStrict forces it to
+                // zero.
+                if (GetRunMode() == StrategyRunMode.LiveStrict)
+                    return 0;
+                return cardSequence;
+            }
+        }
+
+        private bool EffectiveEnableFastFootprintRetry
+        {
+            get
+            {
+                return GetRunMode() switch
+                {
+                    StrategyRunMode.LiveStrict => false,
+                    StrategyRunMode.LivePredictive => false,
+                    _ => enableFastFootprintRetry
+                };
+            }
+        }
+
+        /// <summary>
+        /// A delayed market entry needs both delayed footprint entry and close-based entry. Neither
+        /// is possible in the live modes.
+        /// </summary>
+        private bool AllowsDelayedFootprintMarketEntry => EffectiveAllowDelayedFootprintEntry
+                                                         && UsesCloseEntry();
+
+        /// <summary>
+        /// This changes the stored settings themselves rather than effective copies. A LiveStrict
+        /// run leaves delayed entry, delay bars, deviation and retry count at zero after the mode
+        /// changes.
+        /// </summary>
+        private void ApplyModeOverrides()
+        {
+            if (strategyRunMode == StrategyRunMode.LiveStrict)
+            {
+                allowDelayedFootprintEntry = false;
+                barCounter = 0;
+                maxDelayedEntryDeviationTicks = 0;
+                cardSequence = 0;
+            }
+            else if (strategyRunMode == StrategyRunMode.LivePredictive)
+            {
+                allowDelayedFootprintEntry = false;
+            }
+        }
+
+        private void LogModeSelection(bool force = false)
+        {
+            // The mode is logged only once, unless the call is forced. OnInitialize forces it so
+            // every start logs the mode.
+            if (isFlattening && !force)
+                return;
+
+            isFlattening = true;
+            var mode = GetRunMode();
+            var backtestModel = mode == StrategyRunMode.Backtest
+                ? backtestExecutionModel.ToString()
+                : "n/a";
+            WriteLogLine(
+                $"Mode selected: {mode} | BacktestModel={backtestModel} | FootprintMode={predictiveFootprintMode}");
+        }
+
+        private static string BuildPredictiveTag(int signalBar, TradeDirection direction)
+        {
+            return $"PRED-C4-{signalBar}-{direction}";
+        }
+
+        private decimal GetAtrTarget(TradeDirection direction, decimal price)
+        {
+            var tick = GetTickSize();
+            // Converts the configured tick offset into price. For example, 20 ticks at a 0.25 tick
+            // size is 5.0, added for longs and subtracted for shorts.
+            var offset = (decimal)predictiveEntryOffsetTicks * tick;
+            if (direction != TradeDirection.Long)
+                return price - offset;
+
+            return price + offset;
+        }
+
+        private decimal GetReflectedPrice(TradeDirection direction, decimal price, decimal reference)
+        {
+            if (direction != TradeDirection.Long)
+                return price - (reference - price) * lastPrice;
+
+            // Projects the move from reference to price forward by the lastPrice multiple. For
+            // example, price 100, reference 98 and multiple 2 give 104 for a long.
+            return price + (price - reference) * lastPrice;
+        }
+
+        private decimal GetAtrStop(TradeDirection direction, decimal price)
+        {
+            var tick = GetTickSize();
+            // The stop-limit offset wins when it is positive. Otherwise the slippage allowance is
+            // used, and a negative value is clamped to zero ticks.
+            var bufferTicks = predictiveStopLimitOffsetTicks > 0 ? predictiveStopLimitOffsetTicks : maxPredictiveSlippageTicks;
+            var bufferPrice = (decimal)Math.Max(0, bufferTicks) * tick;
+            if (direction != TradeDirection.Long)
+                return price - bufferPrice;
+
+            return price + bufferPrice;
+        }
+
+        private bool IsThreeBearsThenBull(
+            IndicatorCandle c1,
+            IndicatorCandle c2,
+            IndicatorCandle c3,
+            IndicatorCandle c4)
+        {
+            return c1.Close < c1.Open &&
+                   c2.Close < c2.Open &&
+                   c3.Close < c3.Open &&
+                   c4.Close > c4.Open;
+        }
+
+        private bool IsThreeBullsThenBear(
+            IndicatorCandle c1,
+            IndicatorCandle c2,
+            IndicatorCandle c3,
+            IndicatorCandle c4)
+        {
+            return c1.Close > c1.Open &&
+                   c2.Close > c2.Open &&
+                   c3.Close > c3.Open &&
+                   c4.Close < c4.Open;
+        }
+
+        private bool IsBullishEngulfing(IndicatorCandle c4, IndicatorCandle c5)
+        {
+            return c5.Close > c5.Open &&
+                   c5.Close > c4.Open;
+        }
+
+        private bool IsBearishEngulfing(IndicatorCandle c4, IndicatorCandle c5)
+        {
+            return c5.Close < c5.Open &&
+                   c5.Close < c4.Open;
+        }
+
+        private bool IsFiveBarReversal(int barIndex)
+        {
+            // The pattern needs four earlier bars, so bars 0 to 3 can never qualify.
+            if (barIndex < 4)
+                return false;
+            var c1 = GetCandle(barIndex - 4);
+            var c2 = GetCandle(barIndex - 3);
+            var c3 = GetCandle(barIndex - 2);
+            var c4 = GetCandle(barIndex - 1);
+            var c5 = GetCandle(barIndex);
+            bool isLong = c1.Close < c1.Open && c2.Close < c2.Open && c3.Close < c3.Open &&
+                          c4.Close > c4.Open && c5.Close > c5.Open && c5.Close > c1.Open;
+            bool isShort = c1.Close > c1.Open && c2.Close > c2.Open && c3.Close > c3.Open &&
+                           c4.Close < c4.Open && c5.Close < c5.Open && c5.Close < c1.Open;
+            // The non-short-circuit OR is harmless here because both operands are plain booleans.
+            return isLong | isShort;
+        }
+
+        private bool IsOutsideCooldown(int barIndex)
+        {
+            // A value of -1 means no previous entry, so no cooldown applies. For example, with the
+            // last entry at bar 100 and a minimum of 3, bars 101 to 103 are blocked and bar 104 is
+            // allowed.
+            if (pendingOrderCount >= 0 &&
+                barIndex - pendingOrderCount <= minBarsBetweenEntries)
+                return false;
+            // Live ordering measures the cooldown from the command bar, while simulation measures
+            // it from the active card bar. Only one of the two is consulted.
+            if (IsLiveOrderingEnabled())
+            {
+                if (commandSequence >= 0 &&
+                    barIndex - commandSequence <= minBarsBetweenEntries)
+                    return false;
+            }
+            else if (activeCardId >= 0 &&
+                     barIndex - activeCardId <= minBarsBetweenEntries)
+                return false;
+
+            return true;
+        }
+
+        private bool PassesVolumeDeltaFilter(
+            int barIndex,
+            IndicatorCandle c1,
+            IndicatorCandle c2,
+            IndicatorCandle c3,
+            IndicatorCandle c4,
+            out bool longBarsPass,
+            out bool shortBarsPass)
+        {
+            longBarsPass = true;
+            shortBarsPass = true;
+            if (predictiveVolumeDeltaScope != PredictiveVolumeDeltaScope.DisabledInPredictive)
+            {
+                var volSum = c1.Volume + c2.Volume + c3.Volume + c4.Volume;
+                var deltaSum = c1.Delta + c2.Delta + c3.Delta + c4.Delta;
+                // Adds the still-forming next bar only when it exists, so the sums can change
+                // while that bar is building.
+                if (predictiveVolumeDeltaScope == PredictiveVolumeDeltaScope.C1ToC4PlusPartialC5 && IsBarValid(barIndex + 1))
+                {
+                    var partial = GetCandle(barIndex + 1);
+                    volSum += partial.Volume;
+                    deltaSum += partial.Delta;
+                }
+                // The volume must strictly exceed the minimum. A minimum of 0 or less disables
+                // this check. Failing volume rejects both directions at once.
+                if (enableVolumeFilter && minTotalVolume > 0 && volSum <= minTotalVolume)
+                    return false;
+                if (enableDeltaLongFilter && deltaSum < deltaLongMinThreshold)
+                    longBarsPass = false;
+                if (enableDeltaShortFilter && deltaSum > deltaShortMaxThreshold)
+                    shortBarsPass = false;
+            }
+            // Returns before the profile and footprint filters when delta has already ruled out
+            // both sides, which skips their cost and their logging.
+            if (longBarsPass == false && shortBarsPass == false)
+                return false;
+            ApplyProfileFilter(barIndex, ref longBarsPass, ref shortBarsPass);
+            ApplyFootprintMode(barIndex, c1, c2, c3, c4, ref longBarsPass, ref shortBarsPass);
+            return longBarsPass || shortBarsPass;
+        }
+
+        private void ApplyFootprintMode(
+            int barIndex,
+            IndicatorCandle c1,
+            IndicatorCandle c2,
+            IndicatorCandle c3,
+            IndicatorCandle c4,
+            ref bool longBarsPass,
+            ref bool shortBarsPass)
+        {
+            if (footprintFilterMode == FootprintFilterMode.Off)
+                return;
+
+            switch (predictiveFootprintMode)
+            {
+                case PredictiveFootprintMode.DisableFootprintForPredictiveEntry:
+                    // Logs on every call in this mode, so the log grows once per evaluated bar.
+                    WriteLogLine($"Footprint mode used: {PredictiveFootprintMode.DisableFootprintForPredictiveEntry} (skipped)");
+                    return;
+                case PredictiveFootprintMode.UseC1ToC4Only:
+                case PredictiveFootprintMode.UseC1ToC4AndValidateAfterFill:
+                    ApplyImbalanceFilter(barIndex, c1, c2, c3, c4, ref longBarsPass, ref shortBarsPass);
+                    WriteLogLine($"Footprint mode used: {predictiveFootprintMode} | C4bar={barIndex}");
+                    return;
+                case PredictiveFootprintMode.RequireRealtimeReadyOnly:
+                    // Without live ordering, historical bars use the C1 to C4 imbalance check
+                    // instead of realtime readiness.
+                    if (!IsLiveOrderingEnabled())
+                    {
+                        ApplyImbalanceFilter(barIndex, c1, c2, c3, c4, ref longBarsPass, ref shortBarsPass);
+                        return;
+                    }
+                    var realtimeLong = CheckFootprintFilter(barIndex, TradeDirection.Long, c4);
+                    var realtimeShort = CheckFootprintFilter(barIndex, TradeDirection.Short, c4);
+                    // In realtime, footprint data that is not ready blocks the side exactly as a
+                    // failed check does.
+                    if (realtimeLong.Status == FootprintCheckStatus.DataNotReady)
+                        longBarsPass = false;
+                    else if (realtimeLong.Status == FootprintCheckStatus.Fail)
+                        longBarsPass = false;
+                    if (realtimeShort.Status == FootprintCheckStatus.DataNotReady)
+                        shortBarsPass = false;
+                    else if (realtimeShort.Status == FootprintCheckStatus.Fail)
+                        shortBarsPass = false;
+                    WriteLogLine($"Footprint mode used: RequireRealtimeReadyOnly | L={realtimeLong.Status} S={realtimeShort.Status}");
+                    return;
+                default:
+                    return;
+            }
+        }
+
+        private void ApplyImbalanceFilter(
+            int barIndex,
+            IndicatorCandle c1,
+            IndicatorCandle c2,
+            IndicatorCandle c3,
+            IndicatorCandle c4,
+            ref bool longBarsPass,
+            ref bool shortBarsPass)
+        {
+            // The guard is repeated because this method is also reached directly, not only through
+            // ApplyFootprintMode.
+            if (footprintFilterMode == FootprintFilterMode.Off)
+                return;
+            var c1Bar = barIndex - 3;
+            var c2Bar = barIndex - 2;
+            var c3Bar = barIndex - 1;
+            // Only the outer bars are range-checked. The C2 and C3 indexes lie between them, so
+            // they are valid whenever both ends are.
+            if (!IsBarValid(c1Bar) || !IsBarValid(barIndex))
+                return;
+            // When none of the four bars has footprint levels, footprintFailOpen decides the
+            // outcome. If it is true, both sides keep their earlier result. If it is false, both
+            // sides are rejected.
+            if (GetFootprintLevels(c1Bar).Count == 0 && GetFootprintLevels(c2Bar).Count == 0 &&
+                GetFootprintLevels(c3Bar).Count == 0 && GetFootprintLevels(barIndex).Count == 0)
+            {
+                if (!footprintFailOpen)
+                {
+                    longBarsPass = false;
+                    shortBarsPass = false;
+                }
+                return;
+            }
+            // The detail text is overwritten by each search, so only the bearish imbalance detail
+            // survives.
+            string detail;
+            bool longAbs = TryFindLowAbsorption(c1Bar, c2Bar, c3Bar, barIndex, barIndex, out detail);
+            bool shortAbs = TryFindHighAbsorption(c1Bar, c2Bar, c3Bar, barIndex, barIndex, out detail);
+            int runLength;
+            bool longImb = TryFindBullishImbalance(c1Bar, c2Bar, c3Bar, barIndex, barIndex, out detail, out runLength);
+            bool shortImb = TryFindBearishImbalance(c1Bar, c2Bar, c3Bar, barIndex, barIndex, out detail, out runLength);
+            // The sign of C4's delta alone satisfies the OR mode, even without any imbalance or
+            // absorption.
+            bool hasBullStack = c4.Delta > 0;
+            bool hasBearStack = c4.Delta < 0;
+            bool requireLongImbalance = true;
+            bool requireShortImbalance = true;
+            // Any mode not listed leaves both requirements true, so the footprint check does not
+            // restrict that mode.
+            switch (footprintFilterMode)
+            {
+                case FootprintFilterMode.ImbalanceOnly:
+                    requireLongImbalance = longImb;
+                    requireShortImbalance = shortImb;
+                    break;
+                case FootprintFilterMode.AbsorptionOnly:
+                    requireLongImbalance = longAbs;
+                    requireShortImbalance = shortAbs;
+                    break;
+                case FootprintFilterMode.ImbalanceOrAbsorption:
+                    requireLongImbalance = longImb || longAbs || hasBullStack;
+                    requireShortImbalance = shortImb || shortAbs || hasBearStack;
+                    break;
+                case FootprintFilterMode.ImbalanceAndAbsorption:
+                    requireLongImbalance = longImb && longAbs;
+                    requireShortImbalance = shortImb && shortAbs;
+                    break;
+            }
+            if (!requireLongImbalance)
+                longBarsPass = false;
+            if (!requireShortImbalance)
+                shortBarsPass = false;
+        }
+    }
+}

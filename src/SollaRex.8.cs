@@ -1,0 +1,223 @@
+using System;
+using System.Drawing;
+
+namespace ATAS.Indicators
+{
+    public partial class SollaRex : Indicator
+    {
+        private sealed partial class CardEntry
+        {
+            private readonly int acw;
+            private readonly Color acy;
+            private readonly bool acz;
+
+            /// <summary>
+            /// Bar is init-only, so the backing field is set once when the card is created.
+            /// </summary>
+            public int Bar { get => acw; init => acw = value; }
+        }
+
+        private sealed class BarCache
+        {
+            public int SegmentId { get; set; }
+
+            public decimal TypicalPrice { get; set; }
+
+            public decimal Volume { get; set; }
+        }
+
+        private sealed class BarSignal
+        {
+            public decimal Price { get; init; }
+
+            public decimal Bid { get; init; }
+
+            public decimal Ask { get; init; }
+
+            /// <summary>
+            /// Volume is recomputed from Bid and Ask on every read and is never stored. For
+            /// example, Bid 120 and Ask 80 give 200.
+            /// </summary>
+            public decimal Volume => Bid + Ask;
+        }
+
+        private sealed partial class ActiveTrade
+        {
+            public int EntryFilledQty { get => zc; set => zc = value; }
+
+            public int ExitFilledQty { get => zd; set => zd = value; }
+
+            public int ActualFilledLots { get => ze; set => ze = value; }
+
+            public decimal StopLoss { get => zf; set => zf = value; }
+
+            /// <summary>
+            /// TakeProfit and Lots are init-only and stay fixed once the trade object is built.
+            /// StopLoss, by contrast, can still be reassigned while the trade is open.
+            /// </summary>
+            public decimal TakeProfit { get => zg; init => zg = value; }
+
+            public int Lots { get => zh; init => zh = value; }
+
+            public bool BreakEvenApplied { get => zi; set => zi = value; }
+
+            public decimal TrailingStopPrice { get => zj; set => zj = value; }
+
+            public bool TrailingActivated { get => zk; set => zk = value; }
+
+            public int ReversalCount { get => zl; set => zl = value; }
+
+            public int LastProcessedBar { get => zm; set => zm = value; }
+
+            public bool SameBarExit { get => zn; set => zn = value; }
+
+            public bool ExitStatsRecorded { get => zo; set => zo = value; }
+
+            public bool ExitOrderSubmitted { get => zp; set => zp = value; }
+
+            // ─── ABC-T1: intraexcursion performance ───
+            public int MfeTicks { get => zq; set => zq = value; }   // Maximum Favorable Excursion (peak profit, best unrealized open)
+            public int MaeTicks { get => zr; set => zr = value; }   // Maximum Adverse Excursion (worst drawdown)
+            public int GivebackTicks { get => zs; set => zs = value; }  // MFE - realized profit (unrealized pullback lost)
+        }
+
+        private sealed class OrderRecord
+        {
+            public TimeSpan Start { get; set; }
+            public TimeSpan End { get; set; }
+            /// <summary>
+            /// A new window starts enabled unless it is explicitly turned off.
+            /// </summary>
+            public bool Enabled { get; set; } = true;
+        }
+
+        // ─── Trade Annotation ───
+
+        private sealed class TradeAnnotation
+        {
+            /// <summary>
+            /// These string fields default to empty rather than null.
+            /// </summary>
+            public string TradeId { get; set; } = "";
+            public int TradeNo { get; set; }
+            public AnnotationSource Source { get; set; }
+            public AnnotationStatus Status { get; set; }
+
+            /// <summary>
+            /// Required members must appear in every object initializer or the code will not
+            /// compile. Being required does not make them read-only afterwards.
+            /// </summary>
+            public required int EntryBar { get; set; }
+            public DateTime EntryTime { get; set; }
+            public DateTime? ExitTime { get; set; }
+
+            public required TradeDirection Direction { get; init; }
+
+            public required decimal EntryPrice { get; set; }
+            /// <summary>
+            /// StopLoss, Lots and StopLossTicks are init-only. TakeProfit, TakeProfitTicks,
+            /// EntryPrice and EntryBar remain settable after construction, so the record can
+            /// diverge from its initial values.
+            /// </summary>
+            public required decimal StopLoss { get; init; }
+            public required decimal TakeProfit { get; set; }
+            public required int Lots { get; init; }
+
+            public required int StopLossTicks { get; init; }
+            public required int TakeProfitTicks { get; set; }
+
+            /// <summary>
+            /// These are init-only entry-time totals. Their nullable after-counterparts stay null
+            /// until someone assigns them.
+            /// </summary>
+            public required long SumWinTicksAtEntry { get; init; }
+            public required long SumLossTicksAtEntry { get; init; }
+
+            /// <summary>
+            /// The exit fields are nullable, and null here is distinct from a zero result.
+            /// </summary>
+            public int? ExitBar { get; set; }
+            public ExitReason? ExitType { get; set; }
+            public int? ProfitLossTicksPerLot { get; set; }
+            public int? ProfitLossTicksTotal { get; set; }
+            public decimal? DollarProfit { get; set; }
+
+            // ─── ABC-T1: intraexcursion performance ───
+            public int MfeTicks { get; set; }   // Maximum Favorable Excursion (peak profit, best unrealized open)
+            public int MaeTicks { get; set; }   // Maximum Adverse Excursion (worst drawdown)
+            public int GivebackTicks { get; set; }  // MFE - realized profit (unrealized pullback lost)
+            public decimal MfeCapturePct { get; set; }
+
+            public long? SumWinTicksAfter { get; set; }
+            public long? SumLossTicksAfter { get; set; }
+            public decimal? WinRateAfter { get; set; }
+
+            public bool IsClosed { get; set; }
+            public bool IsAmbiguousFill { get; set; }
+            public string ErrorText { get; set; } = "";
+
+            // ─── ABC-T3: live execution audit ───
+            public StrategyRunMode RunModeUsed { get; set; }
+            public string CardLabel { get; set; } = "";
+
+            // ─── ABD-T1: predictive audit fields ───
+            public decimal? PredictedEntryPrice { get; set; }
+            public decimal? ActualFillPrice { get; set; }
+            public decimal? C4ReferencePrice { get; set; }
+            public int? SlippageTicks { get; set; }
+            public string EntryOrderType { get; set; } = "";
+            public int? ExpiryBar { get; set; }
+            public PredictiveCancelReason CancelReason { get; set; }
+            public string CancelReasonText { get; set; } = "";
+            public DateTime? FillTimeUtc { get; set; }
+            public bool IsPredictivePending { get; set; }
+            /// <summary>
+            /// This is nullable, so null is a third state separate from true and false.
+            /// </summary>
+            public bool? PostFillC5FootprintOk { get; set; }
+
+            // ─── AE-T1: PnL / Slippage / Commission audit ───
+            public decimal? ModelPnLUsd { get; set; }
+            public decimal? FillPnLUsd { get; set; }
+            public decimal? SlippageUsd { get; set; }
+            public decimal? CommissionUsd { get; set; }
+        }
+
+        private sealed class PredictivePending
+        {
+            public string Id { get; set; } = "";
+            public TradeDirection Direction { get; set; }
+            public int SetupBarIndex { get; set; }                // C4 bar index
+            public int ExpectedTriggerBarIndex { get; set; }      // C5 bar index
+            public int ExpiryBar { get; set; }                    // TTL expiry bar index
+            public int ExpiryBars { get; set; }                   // TTL bars count
+            public decimal C4High { get; set; }
+            public decimal C4Low { get; set; }
+            public decimal C4Close { get; set; }
+            public decimal PredictedEntryPrice { get; set; }
+            public decimal StopLossPrice { get; set; }
+            public decimal TakeProfitPrice { get; set; }
+            public decimal ArrowOffset { get; set; }
+            public int PlannedLots { get; set; }
+            /// <summary>
+            /// The order id is nullable and stays null until something assigns it.
+            /// </summary>
+            public string? EntryOrderId { get; set; }
+            public TradeAnnotation? Annotation { get; set; }
+            public string TradeId { get; set; } = "";
+            public bool LiveOrderSubmitted { get; set; }           // Live: order submitted to broker
+            /// <summary>
+            /// A new pending entry starts in Pending status.
+            /// </summary>
+            public PredictivePendingStatus Status { get; set; } = PredictivePendingStatus.Pending;
+            public PredictiveCancelReason CancelReason { get; set; }
+            public string CancelReasonText { get; set; } = "";
+            public bool? PostFillC5FootprintOk { get; set; }
+            // aliases for backward compat
+            public int SetupBar { get => SetupBarIndex; set => SetupBarIndex = value; }
+            public decimal PredictedEntry { get => PredictedEntryPrice; set => PredictedEntryPrice = value; }
+            public decimal StopLoss { get => StopLossPrice; set => StopLossPrice = value; }
+            public decimal TakeProfit { get => TakeProfitPrice; set => TakeProfitPrice = value; }
+        }
+    }
+}
