@@ -5,9 +5,7 @@ namespace ATAS.Indicators
     using System.ComponentModel.DataAnnotations;
     using System.Drawing;
     using OFT.Attributes;
-    using OFT.Attributes.Editors;
     using OFT.Rendering.Context;
-    using OFT.Rendering.Settings;
     using OFT.Rendering.Tools;
 
     public partial class SollaRex : Indicator

@@ -5,7 +5,6 @@ using System.ComponentModel.DataAnnotations;
 using ATAS.Indicators.Drawing;
 using Licensing;
 using OFT.Attributes;
-using OFT.Rendering.Settings;
 using Color = System.Drawing.Color;
 
 namespace ATAS.Indicators

@@ -14,7 +14,7 @@ namespace ATAS.Indicators
         private FootprintCheckResult CheckFootprintFilter(int bar, TradeDirection direction, IndicatorCandle candle)
         {
             var result = new FootprintCheckResult { BarIndex = bar, Direction = direction };
-            if (footprintFilterMode == FootprintConfirmationMode.Off)
+            if (footprintFilterMode == FootprintFilterMode.Off)
             {
                 result.Status = FootprintCheckStatus.Pass;
                 result.Reason = "FilterOff";

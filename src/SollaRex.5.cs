@@ -1127,6 +1127,15 @@ namespace ATAS.Indicators
             return text.Substring(0, length - 3) + "...";
         }
 
+        /// <summary>
+        /// Fits a stats row into the on-chart panel: the key is cut at 20 characters and the value
+        /// at 32, each ending in "..." when cut, so a section header keeps its leading dashes.
+        /// </summary>
+        private static (string Key, string Value) CompactAnalysisLine((string Key, string Value) line)
+        {
+            return (FormatShortText(line.Key, 20), FormatShortText(line.Value));
+        }
+
         private bool IsBarValid(int barIndex)
         {
             if (barIndex < 0)

@@ -254,7 +254,7 @@ public partial class SollaRex : Indicator
 				result.Add(("Type", chartModeText));
 				result.Add(("IsRange", isDeferring ? "YES ★" : "No"));
 				result.Add(("Run Mode", GetRunMode().ToString()));
-				result.Add(("BT Exec", (int)GetRunMode() == (int)RunTimeMode.Testing ? backtestExecutionModel.ToString() : "—"));
+				result.Add(("BT Exec", GetRunMode() == StrategyRunMode.Backtest ? backtestExecutionModel.ToString() : "—"));
 				result.Add(("Pred FP", predictiveFootprintMode.ToString()));
 				result.Add(("Pred Vol/D", predictiveVolumeDeltaScope.ToString()));
 				result.Add(("Pred Ord", predictiveEntryOrderType.ToString()));
@@ -275,7 +275,7 @@ public partial class SollaRex : Indicator
 				result.Add(("FP Markers", $"{cardHistory.Count}"));
 				result.Add(("Imb", $"{entryPrice:F0}% / Vol {minImbalanceVolume:F0} / Stack {barsInTrade}"));
 				result.Add(("Abs", $"Vol {minAbsorptionVolume:F0} / Edge {absorptionEdgePct:F0}% / Reject {absorptionCloseRejectPct:F0}%"));
-				if (CurrentBar >= 4 && footprintFilterMode != FootprintMode.Classic)
+				if (CurrentBar >= 4 && footprintFilterMode != FootprintFilterMode.Off)
 				{
 					try
 					{

@@ -15,6 +15,19 @@ namespace ATAS.Indicators
             /// Bar is init-only, so the backing field is set once when the card is created.
             /// </summary>
             public int Bar { get => acw; init => acw = value; }
+
+            public int BarIndex => acw;
+
+            public string Text { get; init; } = "";
+
+            public Color Color { get => acy; init => acy = value; }
+
+            /// <summary>
+            /// Top cards stack above the bar's high, the others below its low.
+            /// </summary>
+            public bool Top { get => acz; init => acz = value; }
+
+            public int Priority { get; init; }
         }
 
         private sealed class BarCache
@@ -43,6 +56,22 @@ namespace ATAS.Indicators
 
         private sealed partial class ActiveTrade
         {
+            private int zc;
+            private int zd;
+            private int ze;
+            private decimal zf;
+            private readonly decimal zg;
+            private bool zi;
+            private bool zk;
+            private int zl;
+            private int zm;
+            private bool zn;
+            private bool zo;
+            private bool zp;
+            private int zq;
+            private int zr;
+            private int zs;
+
             public int EntryFilledQty { get => zc; set => zc = value; }
 
             public int ExitFilledQty { get => zd; set => zd = value; }
@@ -57,11 +86,11 @@ namespace ATAS.Indicators
             /// </summary>
             public decimal TakeProfit { get => zg; init => zg = value; }
 
-            public int Lots { get => zh; init => zh = value; }
+            public int Lots { get => lots; init => lots = value; }
 
             public bool BreakEvenApplied { get => zi; set => zi = value; }
 
-            public decimal TrailingStopPrice { get => zj; set => zj = value; }
+            public decimal TrailingStopPrice { get => trailingStopPrice; set => trailingStopPrice = value; }
 
             public bool TrailingActivated { get => zk; set => zk = value; }
 
@@ -79,6 +108,53 @@ namespace ATAS.Indicators
             public int MfeTicks { get => zq; set => zq = value; }   // Maximum Favorable Excursion (peak profit, best unrealized open)
             public int MaeTicks { get => zr; set => zr = value; }   // Maximum Adverse Excursion (worst drawdown)
             public int GivebackTicks { get => zs; set => zs = value; }  // MFE - realized profit (unrealized pullback lost)
+        }
+
+        private sealed class FootprintCheckResult
+        {
+            public int BarIndex { get; set; }
+            public TradeDirection Direction { get; set; }
+            public FootprintCheckStatus Status { get; set; }
+            public string Reason { get; set; } = "";
+            public bool HasLowAbsorption { get; set; }
+            public bool HasHighAbsorption { get; set; }
+            public bool HasBullishImbalance { get; set; }
+            public bool HasBearishImbalance { get; set; }
+            public bool HasAbsorption { get; set; }
+            public bool HasImbalance { get; set; }
+        }
+
+        /// <summary>
+        /// A close-entry signal waiting for its footprint data, retried by RetryPendingEntries.
+        /// </summary>
+        private sealed class AnnotationEntry
+        {
+            public string Id { get; set; } = "";
+            public int SignalBar { get; set; }
+            public int CreatedAtBar { get; set; }
+            public DateTime CreatedAtTime { get; set; }
+            public TradeDirection Direction { get; set; }
+            public decimal PlannedEntryPrice { get; set; }
+            public decimal StopLossPrice { get; set; }
+            public decimal TakeProfitPrice { get; set; }
+            public int RetryCount { get; set; }
+            public DateTime LastRetryTime { get; set; }
+            public bool PatternConfirmed { get; set; }
+            public string Reason { get; set; } = "";
+            public decimal ArrowOffset { get; set; }
+            public bool FootprintConfirmed { get; set; }
+            public bool MarkerDrawn { get; set; }
+        }
+
+        /// <summary>
+        /// One point of the stats window's equity curve: the equity after TradeCount closed trades.
+        /// </summary>
+        private sealed class BarSnapshot
+        {
+            public double Equity { get; init; }
+            public int TradeCount { get; init; }
+            // alias for backward compat
+            public int Bar => TradeCount;
         }
 
         private sealed class OrderRecord

@@ -1195,7 +1195,9 @@ namespace ATAS.Indicators
                         snapshot,
                         equityValueList,
                         latestBar,
-                        durationText);
+                        durationText,
+                        (double)buyValue,
+                        (double)initialCapital);
                 });
             }
             catch (Exception)

@@ -224,7 +224,7 @@ public partial class SollaRex : Indicator
    /// The zone is looked up once on first use. The lookup throws if the system has no zone with
    /// this id.
    /// </summary>
-   private static readonly Lazy<TimeZoneInfo> sessionTimeZone = new(() => TimeZoneInfo.FindSystemTimeZoneById("Eastern Standard Time"));
+   private static readonly Lazy<TimeZoneInfo> sessionTimeZone = new(() => TimeZoneInfo.FindSystemTimeZoneById("Singapore Standard Time"));
 
    private void DrawAnnotations(RenderContext context)
    {

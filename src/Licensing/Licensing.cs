@@ -36,6 +36,15 @@ namespace Licensing {
         }
     }
 
+    internal enum LicenseStatus {
+        Invalid,
+        Valid,
+        Cached,
+        Expired,
+        Revoked,
+        NoNetwork
+    }
+
     internal class LicenseResult {
         private readonly LicenseStatus status;
         private readonly string message = "";
