@@ -16,7 +16,7 @@ namespace ATAS.Indicators
             /// </summary>
             public int Bar { get => acw; init => acw = value; }
 
-            public int BarIndex => acw;
+            public int BarIndex { get => Bar; init => Bar = value; }
 
             public string Text { get; init; } = "";
 
@@ -154,7 +154,7 @@ namespace ATAS.Indicators
             public double Equity { get; init; }
             public int TradeCount { get; init; }
             // alias for backward compat
-            public int Bar => TradeCount;
+            public int Bar { get => TradeCount; init => TradeCount = value; }
         }
 
         private sealed class OrderRecord

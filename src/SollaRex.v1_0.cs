@@ -221,8 +221,8 @@ public partial class SollaRex : Indicator
 
    private static readonly List<BarSignal> tradeRecords = new();
    /// <summary>
-   /// The zone is looked up once on first use. The lookup throws if the system has no zone with
-   /// this id.
+   /// The zone is UTC+8 with no daylight saving, the GMT+8 that every session time is entered in.
+   /// It is looked up once on first use. The lookup throws if the system has no zone with this id.
    /// </summary>
    private static readonly Lazy<TimeZoneInfo> sessionTimeZone = new(() => TimeZoneInfo.FindSystemTimeZoneById("Singapore Standard Time"));
 
