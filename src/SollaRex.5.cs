@@ -922,14 +922,16 @@ namespace ATAS.Indicators
             bool candleEnabled = exitMode == ExitMode.CandleCount
                                     || exitMode == ExitMode.CandleAndTrail;
 
-            if (trailingEnabled)
-            {
-                UpdateTrailingStop(bar);
-            }
-
+            // The reversal count goes first: UpdateTrailingStop marks the bar processed, and
+            // UpdateReversalCount skips a bar already marked.
             if (candleEnabled)
             {
                 UpdateReversalCount(bar);
+            }
+
+            if (trailingEnabled)
+            {
+                UpdateTrailingStop(bar);
             }
 
             if (activeTrade == null)
