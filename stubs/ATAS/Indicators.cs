@@ -110,10 +110,7 @@ namespace ATAS.Indicators
 
         public ValueDataSeries(string name)
         {
-            Name = name;
         }
-
-        public string Name { get; }
 
         public VisualMode VisualType { get; set; }
 
