@@ -714,7 +714,7 @@ namespace ATAS.Indicators
         {
             get => this.maxEquityPoints;
             // The width is clamped to 1..5. For example, 0 becomes 1 and 8 becomes 5.
-            set { int v = value < 1 ? 1 : value > 5 ? 5 : value; if (v != this.maxEquityPoints) { this.maxEquityPoints = v; this.RecalculateValues(); } }
+            set { int v = value < 1 ? 1 : value > 5 ? 5 : value; if (v != this.maxEquityPoints) { this.maxEquityPoints = v; ApplySeriesColors(); this.RecalculateValues(); } }
         }
 
         [Display(Name = "Show Trade Lines", GroupName = "Display", Order = 112)]

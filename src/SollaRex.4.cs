@@ -356,9 +356,9 @@ namespace ATAS.Indicators
         private void CheckPendingSessionAndExpiry(int bar, PredictivePending p)
         {
             var c5 = GetCandle(bar);
-            // The second condition means a pending whose expiry lies on its own setup bar (zero
-            // expiry bars) is not expired on that bar.
-            bool expiredInWindow = bar >= p.ExpiryBar && bar > p.SetupBar;
+            // A pending is still tried on its expiry bar and expires only past it. The second
+            // condition means a pending is never expired on its own setup bar.
+            bool expiredInWindow = bar > p.ExpiryBar && bar > p.SetupBar;
             if (cancelOnSessionEnd && !IsInTradingSession(c5.Time))
             {
                 CancelPredictivePending(PredictiveCancelReason.SessionEnd, "session end");
@@ -371,7 +371,7 @@ namespace ATAS.Indicators
             }
             if (expiredInWindow)
             {
-                CancelPredictivePending(PredictiveCancelReason.Expired, $"bar>={p.ExpiryBar}");
+                CancelPredictivePending(PredictiveCancelReason.Expired, $"bar>{p.ExpiryBar}");
                 return;
             }
         }

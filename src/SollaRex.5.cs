@@ -16,8 +16,8 @@ namespace ATAS.Indicators
             if (activeTrade == null)
                 return;
 
-            // Guards against counting the same bar twice; LastProcessedBar is read here but not
-            // updated.
+            // Guards against counting the same bar twice; the caller marks LastProcessedBar once
+            // both updates have run.
             if (activeTrade.LastProcessedBar >= bar)
                 return;
 
@@ -937,6 +937,9 @@ namespace ATAS.Indicators
             if (activeTrade == null)
                 return;
 
+            // Marks the bar after both updates, so a bar recalculated on each tick counts once.
+            activeTrade.LastProcessedBar = bar;
+
             if (candleEnabled
                 && activeTrade.ReversalCount >= reversalCandlesRequired)
             {
@@ -1419,10 +1422,9 @@ namespace ATAS.Indicators
                 }
             }
 
-            // This sorts by descending price, so FirstOrDefault returns the highest level, not the
-            // lowest. nearLow then compares that level with candle.Low.
+            // The level with the most bid volume; nearLow then compares its price with candle.Low.
             var lowestLevel = levels
-                .OrderByDescending(x => x.Price)
+                .OrderByDescending(x => x.Bid)
                 .FirstOrDefault();
 
             // Half a tick of tolerance absorbs decimal rounding between footprint prices and the

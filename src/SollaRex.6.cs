@@ -1059,12 +1059,12 @@ namespace ATAS.Indicators
                 return !isRiskLocked ? winStreak : 0;
             }
 
-            // A full window with a non-positive edge falls back to the configured lot, but
-            // winStreak is set to 0 rather than to that size.
+            // A full window with a non-positive edge falls back to the configured lot, and
+            // winStreak is set to that size.
             if (recentOutcomes.Count >= kellyLookbackTrades && rollingWinRate <= 0m)
             {
-                winStreak = 0;
-                return !isRiskLocked ? Math.Max(1, lotSize) : 0;
+                winStreak = Math.Max(1, lotSize);
+                return !isRiskLocked ? winStreak : 0;
             }
 
             decimal riskPerContract = (decimal)stopTicks * pricePerTick;

@@ -136,11 +136,11 @@ namespace ATAS.Indicators
             TrailingStop,
             CandleExit,
             TimeExit,
-            Forced,
             LimitReached = TakeProfit,
             Trailing = TrailingStop,
             CEStop = CandleExit,
-            TimeOut = TimeExit
+            TimeOut = TimeExit,
+            Forced = TimeExit
         }
 
         /// <summary>

@@ -1103,12 +1103,12 @@ namespace ATAS.Indicators
             ApplySeriesStyle(equitySeries, accent, 2);
             ApplySeriesStyle(longSeries, Color.FromArgb(255, 0, 230, 118), 3);
             ApplySeriesStyle(lossMarkerSeries, Color.FromArgb(255, 255, 23, 68), 3);
-            ApplySeriesStyle(longSetupSeries, Color.FromArgb(255, 64, 196, 255), 2);
-            ApplySeriesStyle(shortSetupSeries, Color.FromArgb(255, 64, 196, 255), 2);
-            ApplySeriesStyle(longStopSeries, Color.FromArgb(255, 255, 82, 82), 2);
-            ApplySeriesStyle(longTargetSeries, Color.FromArgb(255, 105, 240, 174), 2);
-            ApplySeriesStyle(shortStopSeries, Color.FromArgb(255, 255, 82, 82), 2);
-            ApplySeriesStyle(shortTargetSeries, Color.FromArgb(255, 105, 240, 174), 2);
+            ApplySeriesStyle(longSetupSeries, Color.FromArgb(255, 64, 196, 255), maxEquityPoints);
+            ApplySeriesStyle(shortSetupSeries, Color.FromArgb(255, 64, 196, 255), maxEquityPoints);
+            ApplySeriesStyle(longStopSeries, Color.FromArgb(255, 255, 82, 82), maxEquityPoints);
+            ApplySeriesStyle(longTargetSeries, Color.FromArgb(255, 105, 240, 174), maxEquityPoints);
+            ApplySeriesStyle(shortStopSeries, Color.FromArgb(255, 255, 82, 82), maxEquityPoints);
+            ApplySeriesStyle(shortTargetSeries, Color.FromArgb(255, 105, 240, 174), maxEquityPoints);
         }
 
         #endregion

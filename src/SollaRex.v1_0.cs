@@ -283,8 +283,8 @@ public partial class SollaRex : Indicator
             var cardWidth = draw == AnnotationDetailMode.ResultOnly ? 128 : 230;
             var cardHeight = draw switch
             {
-               AnnotationDetailMode.ResultOnly => FullRowStride * 3 + 14,
-               AnnotationDetailMode.Compact => LabelSize + 12,
+               AnnotationDetailMode.ResultOnly => LabelSize + 12,
+               AnnotationDetailMode.Compact => FullRowStride * 3 + 14,
                _ => FullRowStride * 8 + 18
             };
             int cardY;
