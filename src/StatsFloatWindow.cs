@@ -70,7 +70,7 @@ namespace ATAS.Indicators
             // DragMove throws unless the left button is down, hence the check.
             header.MouseLeftButtonDown += (_, e) => { if (e.LeftButton == MouseButtonState.Pressed) DragMove(); };
 
-            var hdrPanel = new DockPanel { LastChildFill = true, Margin = new Thickness(8, 0, 6, 0) };
+            var hdrPanel = new DockPanel { LastChildFill = false, Margin = new Thickness(8, 0, 6, 0) };
             this.headerTitle = new TextBlock
             {
                 Text = title,
@@ -113,7 +113,7 @@ namespace ATAS.Indicators
             grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
             grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(18) });
 
-            var eqHdr = new DockPanel();
+            var eqHdr = new DockPanel { LastChildFill = false };
             var eqLabel = new TextBlock { Text = "Equity", Foreground = clrMuted, FontSize = 10, FontFamily = new FontFamily("Inter,Segoe UI"), VerticalAlignment = VerticalAlignment.Center };
             DockPanel.SetDock(eqLabel, Dock.Left);
             eqHdr.Children.Add(eqLabel);
@@ -128,7 +128,7 @@ namespace ATAS.Indicators
             Grid.SetRow(this.chartCanvas, 1);
             grid.Children.Add(this.chartCanvas);
 
-            var footer = new DockPanel();
+            var footer = new DockPanel { LastChildFill = false };
             this.eqStart = new TextBlock { Foreground = clrMuted, FontSize = 9, FontFamily = new FontFamily("Consolas"), VerticalAlignment = VerticalAlignment.Center };
             DockPanel.SetDock(this.eqStart, Dock.Left);
             footer.Children.Add(this.eqStart);
