@@ -76,7 +76,7 @@ public partial class SollaRex : Indicator
    private void FillMissingValues(ValueDataSeries equityCurve, ValueDataSeries winRate, ValueDataSeries expectancyR, int startBar, decimal startingEquity, decimal startingWinRate, decimal startingExpectancyR)
    {
       // A non-positive point count still fills one bar.
-      var lookback = equityPointCount <= 0 ? 1 : equityPointCount;
+      var lookback = lineLength <= 0 ? 1 : lineLength;
       var why = startBar + lookback - 1;
 
       for (var i = startBar; i <= why; i++)
@@ -262,9 +262,9 @@ public partial class SollaRex : Indicator
 
       // The cards are ordered left to right before Take, so a cap keeps the leftmost ones. A cap
       // of 0 or less means no cap.
-      var visibleCards = maxCards <= 0
+      var visibleCards = maxVisibleTradeCards <= 0
             ? orderedVisibleCards.ToList()
-            : orderedVisibleCards.Take(maxCards).ToList();
+            : orderedVisibleCards.Take(maxVisibleTradeCards).ToList();
       // Crowding overrides the chosen detail mode with Compact once the number of shown cards
       // reaches the threshold.
       var draw = compactWhenCrowded && visibleCards.Count >= compactThreshold
@@ -349,7 +349,7 @@ public partial class SollaRex : Indicator
                      ? ExitKindCode(annotation.ExitType)
                      : annotation.Status.ToString().ToUpperInvariant();
             // The AMB tag only shows while the statistics are flagged dirty.
-            var ambiguousTag = annotation.IsAmbiguousFill && isStatsDirty ? " AMB" : "";
+            var ambiguousTag = annotation.IsAmbiguousFill && showAmbiguousMarker ? " AMB" : "";
             var orderTypeTag = string.IsNullOrEmpty(annotation.EntryOrderType) ? "" : $" {annotation.EntryOrderType}";
             context.DrawString($@"{tag}{runModeTag} {(isLong ? "LONG" : "SHORT")} x{annotation.Lots}{orderTypeTag}  {statusText}{ambiguousTag}", bodyFont, accent, x, yy);
             yy += FullRowStride;
@@ -410,7 +410,7 @@ public partial class SollaRex : Indicator
                   }
                }
 
-               if (draw == AnnotationDetailMode.Full && showSlippageFees)
+               if (draw == AnnotationDetailMode.Full && showModelVsFillOnCards)
                {
                   if (annotation.FillPnLUsd.HasValue)
                   {
@@ -429,7 +429,7 @@ public partial class SollaRex : Indicator
 
    /// <summary>
    /// Each flag hides one category. A card must pass every check, so a closed live card needs both
-   /// showLiveCards and showAverageTrade.
+   /// showLiveTradeCards and showClosedTradeCards.
    /// </summary>
    private bool IsCardVisible(TradeAnnotation annotation)
    {
@@ -443,7 +443,7 @@ public partial class SollaRex : Indicator
             return false;
       }
 
-      if (annotation.Source == AnnotationSource.Live && showLiveCards == false)
+      if (annotation.Source == AnnotationSource.Live && showLiveTradeCards == false)
       {
             return false;
       }
@@ -453,14 +453,14 @@ public partial class SollaRex : Indicator
             return false;
       }
 
-      // Closed cards are governed by showAverageTrade and open ones by showExpectancy, so turning
+      // Closed cards are governed by showClosedTradeCards and open ones by showOpenTradeCards, so turning
       // both off hides every card.
-      if (annotation.IsClosed && showAverageTrade == false)
+      if (annotation.IsClosed && showClosedTradeCards == false)
       {
             return false;
       }
 
-      if (annotation.IsClosed == false && showExpectancy == false)
+      if (annotation.IsClosed == false && showOpenTradeCards == false)
       {
             return false;
       }
@@ -504,7 +504,7 @@ public partial class SollaRex : Indicator
 
       var exitInfo = BuildPnlLabel(annotation, greenText, redText, pendingText, ambiguousText);
       var ticks = annotation.ProfitLossTicksPerLot ?? 0;
-      var amb = annotation.IsAmbiguousFill && isStatsDirty ? " AMB" : "";
+      var amb = annotation.IsAmbiguousFill && showAmbiguousMarker ? " AMB" : "";
       return ($@"#{annotation.TradeNo} {side} {ExitKindCode(annotation.ExitType)} {ticks:+0;-0}t{amb}", exitInfo.color);
    }
 

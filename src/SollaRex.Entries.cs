@@ -509,7 +509,7 @@ namespace ATAS.Indicators
         {
             if (!IsLicenseActive) return;
             if (GetRunMode() != StrategyRunMode.LivePredictive) return;
-            if (!drawDelayedFootprintMarkers || !isEntryPending) return;
+            if (!drawDelayedFootprintMarkers || !showFootprintMarkers) return;
             if (bar < 4) return;
             // The bar that is still forming is skipped, because its footprint is not final.
             if (bar >= CurrentBar) return;
@@ -572,10 +572,10 @@ namespace ATAS.Indicators
                 if (HasOpenPosition()) return;
                 decimal price = c7.Close;
                 decimal sl = c6.Low;
-                // The target is the stop distance times lastPrice, used as a multiplier. For
+                // The target is the stop distance times riskRewardRatio, used as a multiplier. For
                 // example, an entry of 100, a stop of 98 and a multiplier of 2 give a target of
                 // 104.
-                decimal tp = price + (price - sl) * lastPrice;
+                decimal tp = price + (price - sl) * riskRewardRatio;
                 decimal buf = (c7.High - c7.Low) * 0.4m;
                 TryQueueFootprintSignal(bar, TradeDirection.Buy, price, sl, tp, c7, buf);
                 return;
@@ -587,7 +587,7 @@ namespace ATAS.Indicators
                 if (HasOpenPosition()) return;
                 decimal price = c7.Close;
                 decimal sl = c6.High;
-                decimal tp = price - (sl - price) * lastPrice;
+                decimal tp = price - (sl - price) * riskRewardRatio;
                 decimal buf = (c7.High - c7.Low) * 0.4m;
                 TryQueueFootprintSignal(bar, TradeDirection.Sell, price, sl, tp, c7, buf);
             }
@@ -618,7 +618,7 @@ namespace ATAS.Indicators
                     hasOpenPosition = true;
                     statusMessage = "Not checked";
                 }
-                if (isEntryPending && IsBarValid(bar) && IsWithinRetention(bar))
+                if (showFootprintMarkers && IsBarValid(bar) && IsWithinRetention(bar))
                     DrawBarMarkers(bar);
                 if (bar == CurrentBar)
                     PruneOutOfRetentionMarkers();
@@ -848,7 +848,7 @@ namespace ATAS.Indicators
                 LastProcessedBar = bar,
                 SameBarExit = false
             };
-            if (showEquityLabels)
+            if (showTradeLines)
             {
                 if (direction == TradeDirection.Buy)
                 {

@@ -200,7 +200,7 @@ namespace ATAS.Indicators
         private decimal CommissionForLots(int lots)
         {
             // Scales with lots at two sides per lot, e.g. 3 lots with a rate sum of 2.5 gives 15.
-            return Math.Max(1, lots) * 2m * (lastEquity + peakEquityValue);
+            return Math.Max(1, lots) * 2m * (commissionPerContractPerSideUsd + exchangeFeesPerContractPerSideUsd);
         }
 
         /// <summary>
@@ -591,9 +591,9 @@ namespace ATAS.Indicators
         private void ResetSessions()
         {
             recordedTrades.Clear();
-            AddSession(hasAutoCapital, lastStatusText, lastAlertText);
-            AddSession(isReady, entrySignalText, exitSignalText);
-            AddSession(isSessionActive, lastTradeNote, lastErrorText);
+            AddSession(session1Enabled, session1Start, session1End);
+            AddSession(session2Enabled, session2Start, session2End);
+            AddSession(session3Enabled, session3Start, session3End);
         }
 
         private void AddSession(bool enabled, string start, string end)
@@ -709,64 +709,64 @@ namespace ATAS.Indicators
             var absDistance = Math.Abs(distance);
 
             ComputeBandMultipliers(out var band1, out var band2, out var band3);
-            var tolerance = shortStopPrice;
+            var tolerance = vwapZoneTolerance;
 
             // Each band tested is widened by tolerance. Exactly zero distance falls in the first
             // branch, and each zone has its own pair of long and short switches.
             if (distance >= 0m && absDistance <= band1 + tolerance)
             {
-                if (!longFilterPassed)
+                if (!vwapPlusInnerLong)
                     allowLong = false;
-                if (!shortFilterPassed)
+                if (!vwapPlusInnerShort)
                     allowShort = false;
             }
             else if (distance < 0m && absDistance <= band1 + tolerance)
             {
-                if (!showLongCards)
+                if (!vwapMinusInnerLong)
                     allowLong = false;
-                if (!showShortCards)
+                if (!vwapMinusInnerShort)
                     allowShort = false;
             }
             else if (distance > 0m && absDistance <= band2 + tolerance)
             {
-                if (!showStatsPanel)
+                if (!vwapPlus12Long)
                     allowLong = false;
-                if (!showEquityCurve)
+                if (!vwapPlus12Short)
                     allowShort = false;
             }
             else if (distance < 0m && absDistance <= band2 + tolerance)
             {
-                if (!showAnnotations)
+                if (!vwapMinus12Long)
                     allowLong = false;
-                if (!showTradeLines)
+                if (!vwapMinus12Short)
                     allowShort = false;
             }
             else if (distance > 0m && absDistance <= band3 + tolerance)
             {
-                if (!showLabels)
+                if (!vwapPlus23Long)
                     allowLong = false;
-                if (!showEntryMarkers)
+                if (!vwapPlus23Short)
                     allowShort = false;
             }
             else if (distance < 0m && absDistance <= band3 + tolerance)
             {
-                if (!showExitMarkers)
+                if (!vwapMinus23Long)
                     allowLong = false;
-                if (!showStopLines)
+                if (!vwapMinus23Short)
                     allowShort = false;
             }
             else if (distance > 0m)
             {
-                if (!showTargetLines)
+                if (!vwapPlusBeyondLong)
                     allowLong = false;
-                if (!showBreakEvenLines)
+                if (!vwapPlusBeyondShort)
                     allowShort = false;
             }
             else
             {
-                if (!showTrailingLines)
+                if (!vwapMinusBeyondLong)
                     allowLong = false;
-                if (!showPendingOrders)
+                if (!vwapMinusBeyondShort)
                     allowShort = false;
             }
         }
@@ -1299,8 +1299,8 @@ namespace ATAS.Indicators
         }
         /// <summary>
         /// Counts the longest run of adjacent footprint levels where the next level's ask outweighs
-        /// the current level's bid by the factor entryPrice / 100, e.g. entryPrice 300 means the
-        /// ask must exceed 3x the bid; returns true once that run reaches barsInTrade.
+        /// the current level's bid by the factor imbalanceRatioPct / 100, e.g. imbalanceRatioPct 300 means the
+        /// ask must exceed 3x the bid; returns true once that run reaches stackedImbalanceLevels.
         /// </summary>
         private bool CountAskImbalanceRun(int barIndex, out int maxConsecutiveLevels)
         {
@@ -1317,7 +1317,7 @@ namespace ATAS.Indicators
 
             // The ratio is a percentage, so 150 gives 1.5x and 300 gives 3x. Zero makes every
             // positive ask pass.
-            var multiplier = entryPrice / 100m;
+            var multiplier = imbalanceRatioPct / 100m;
             var consecutiveCount = 0;
 
             for (var i = 0; i < levels.Count - 1; i++)
@@ -1340,7 +1340,7 @@ namespace ATAS.Indicators
                 }
             }
 
-            return maxConsecutiveLevels >= barsInTrade;
+            return maxConsecutiveLevels >= stackedImbalanceLevels;
         }
 
         /// <summary>
@@ -1358,7 +1358,7 @@ namespace ATAS.Indicators
             if (levels.Count < 2)
                 return false;
 
-            var multiplier = entryPrice / 100m;
+            var multiplier = imbalanceRatioPct / 100m;
             var consecutiveCount = 0;
 
             for (var i = 0; i < levels.Count - 1; i++)
@@ -1379,7 +1379,7 @@ namespace ATAS.Indicators
                 }
             }
 
-            return maxConsecutiveLevels >= barsInTrade;
+            return maxConsecutiveLevels >= stackedImbalanceLevels;
         }
         /// <summary>
         /// A bar passes only when volume, bid dominance, close position and delta all hold at the
@@ -1443,9 +1443,9 @@ namespace ATAS.Indicators
             var closeAboveLow = (candle.Close - candle.Low) / barRange
                                 >= absorptionCloseRejectPct / 100m;
 
-            // When isSessionClosed is false this test always passes; otherwise it needs
+            // When useDeltaConfirmForAbsorption is false this test always passes; otherwise it needs
             // non-positive delta, bids at least 1.5x asks in the zone, or nearLow.
-            var isPositiveDelta = !isSessionClosed
+            var isPositiveDelta = !useDeltaConfirmForAbsorption
                 || candle.Delta <= 0m
                 || absorbedBid >= absorbedAsk * 1.5m
                 || nearLow;

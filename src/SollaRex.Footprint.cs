@@ -57,10 +57,10 @@ namespace ATAS.Indicators
             // The close must sit in the lower part of the range. Example: at a 30% reject, (close
             // − low) / range must be ≤ 0.7.
             bool closeAwayFromHigh = (candle.Close - candle.Low) / candleRange <= (1m - absorptionCloseRejectPct / 100m);
-            // Delta is only enforced while isSessionClosed is true. Otherwise a non-negative
+            // Delta is only enforced while useDeltaConfirmForAbsorption is true. Otherwise a non-negative
             // delta, an ask sum at least 1.5× the bid sum, or a max-ask level at the high confirms
             // it.
-            bool deltaConfirmed = !isSessionClosed || candle.Delta >= 0m || upperAskSum >= upperBidSum * 1.5m || maxAtHigh;
+            bool deltaConfirmed = !useDeltaConfirmForAbsorption || candle.Delta >= 0m || upperAskSum >= upperBidSum * 1.5m || maxAtHigh;
 
             return hasHighLimit && buyersAbsorbed && closeAwayFromHigh && deltaConfirmed;
         }
@@ -387,19 +387,19 @@ namespace ATAS.Indicators
 
         private bool IsWithinRetention(int barIdx)
         {
-            if (fillCount <= 0)
+            if (footprintMarkerLookbackBars <= 0)
                 return true;
 
-            // This keeps the last fillCount bars. A fillCount of zero or less keeps everything.
-            return barIdx >= CurrentBar - fillCount;
+            // This keeps the last footprintMarkerLookbackBars bars. A footprintMarkerLookbackBars of zero or less keeps everything.
+            return barIdx >= CurrentBar - footprintMarkerLookbackBars;
         }
 
         private void PruneOutOfRetentionMarkers()
         {
-            if (fillCount <= 0)
+            if (footprintMarkerLookbackBars <= 0)
                 return;
 
-            int cutoffBar = CurrentBar - fillCount;
+            int cutoffBar = CurrentBar - footprintMarkerLookbackBars;
             cardHistory.RemoveAll(card => card.Bar < cutoffBar);
         }
 
@@ -408,7 +408,7 @@ namespace ATAS.Indicators
             if (!IsLicenseActive)
                 return;
 
-            if (!isEntryPending)
+            if (!showFootprintMarkers)
                 return;
 
             if (!IsBarValid(barIdx))
@@ -611,7 +611,7 @@ namespace ATAS.Indicators
             {
                 // After warm-up, missing data is reported as not ready, so the signal can still be
                 // retried.
-                if (isWarmedUp)
+                if (treatEmptyClusterAsDataNotReady)
                 {
                     result.Status = FootprintCheckStatus.DataNotReady;
                     result.Reason = "NoClusterData";
@@ -660,7 +660,7 @@ namespace ATAS.Indicators
             if (!IsLicenseActive)
                 return;
 
-            if (!isEntryPending)
+            if (!showFootprintMarkers)
                 return;
 
             string key = BuildSignalKey(signalBar, direction);
@@ -935,10 +935,10 @@ namespace ATAS.Indicators
             {
                 var pending = annotations[i];
 
-                // The retry interval is throttled by cardIndex, in milliseconds. The first
+                // The retry interval is throttled by footprintRetryIntervalMs, in milliseconds. The first
                 // attempt, with LastRetryTime at MinValue, always runs.
                 if (pending.LastRetryTime != DateTime.MinValue &&
-                    (now - pending.LastRetryTime).TotalMilliseconds < cardIndex)
+                    (now - pending.LastRetryTime).TotalMilliseconds < footprintRetryIntervalMs)
                     continue;
 
                 pending.LastRetryTime = now;
@@ -1052,11 +1052,11 @@ namespace ATAS.Indicators
                 : 0m;
 
             // Without equity, a stop distance or a tick value, risk cannot be priced, so the
-            // configured lot is used. It is returned only while isRiskLocked is false.
+            // configured lot is used. It is returned only while kellyCanSkipTrade is false.
             if (accountValue <= 0m || stopTicks <= 0 || pricePerTick <= 0m)
             {
                 winStreak = Math.Max(1, lotSize);
-                return !isRiskLocked ? winStreak : 0;
+                return !kellyCanSkipTrade ? winStreak : 0;
             }
 
             // A full window with a non-positive edge falls back to the configured lot, and
@@ -1064,7 +1064,7 @@ namespace ATAS.Indicators
             if (recentOutcomes.Count >= kellyLookbackTrades && rollingWinRate <= 0m)
             {
                 winStreak = Math.Max(1, lotSize);
-                return !isRiskLocked ? winStreak : 0;
+                return !kellyCanSkipTrade ? winStreak : 0;
             }
 
             decimal riskPerContract = (decimal)stopTicks * pricePerTick;
@@ -1124,7 +1124,7 @@ namespace ATAS.Indicators
             // the window. Example: 6 wins in 10 trades gives 0.6.
             decimal empiricalWinProb = (decimal)recentWindowSize / recentOutcomes.Count;
             // A non-positive ratio is replaced by 1 so the division below can never be by zero.
-            decimal safeRewardRiskRatio = lastPrice <= 0m ? 1m : lastPrice;
+            decimal safeRewardRiskRatio = riskRewardRatio <= 0m ? 1m : riskRewardRatio;
             // Kelly fraction f = (b·p − (1 − p)) / b, where b is the reward/risk ratio and p is
             // the empirical win rate. Example: b = 2 and p = 0.5 give (1 − 0.5) / 2 = 0.25. A
             // losing edge gives f ≤ 0, and the sizer then falls back to the configured lot.
@@ -1149,7 +1149,7 @@ namespace ATAS.Indicators
 
         private void UpdateVwapBands(int barIdx)
         {
-            if (!enableVwapFilter && !isShortSetupArmed)
+            if (!enableVwapFilter && !showVwap)
             {
                 ResetVwapBands(barIdx);
                 return;
@@ -1158,10 +1158,10 @@ namespace ATAS.Indicators
             IndicatorCandle candle = GetCandle(barIdx);
             DateTime sessionTime = ConvertToSessionTime(candle.Time);
 
-            if (!TryParseSessionTime(longSetupLabel, out TimeSpan sessionStart))
+            if (!TryParseSessionTime(vwapSessionStart, out TimeSpan sessionStart))
                 sessionStart = new TimeSpan(21, 30, 0);
 
-            if (!TryParseSessionTime(shortSetupLabel, out TimeSpan sessionEnd))
+            if (!TryParseSessionTime(vwapSessionEnd, out TimeSpan sessionEnd))
                 sessionEnd = new TimeSpan(4, 0, 0);
 
             // A negative key means the bar lies outside the configured session, so no bands are
@@ -1277,7 +1277,7 @@ namespace ATAS.Indicators
 
         private void ComputeBandMultipliers(out decimal std1Value, out decimal std2Value, out decimal std3Value)
         {
-            decimal[] sorted = { longTriggerPrice, shortTriggerPrice, longStopPrice };
+            decimal[] sorted = { vwapStdLevel1, vwapStdLevel2, vwapStdLevel3 };
             // The three inputs are sorted into ascending multipliers, so the bands never cross in
             // whatever order they were configured.
             Array.Sort(sorted);
@@ -1291,7 +1291,7 @@ namespace ATAS.Indicators
 
         private void UpdateBandVisibility()
         {
-            bool showBands = isShortSetupArmed && equityCurveDisplay != EquityCurveDisplayMode.NewPanel;
+            bool showBands = showVwap && equityCurveDisplay != EquityCurveDisplayMode.NewPanel;
 
             entrySeries.IsHidden = !showBands;
             stopSeries.IsHidden = targetSeries.IsHidden = breakEvenSeries.IsHidden = !showBands;

@@ -16,8 +16,8 @@ namespace ATAS.Indicators
         [Parameter]
         public int CardHorizontalOffset
         {
-            get => consecutiveLosses;
-            set => consecutiveLosses = value;
+            get => cardHorizontalOffset;
+            set => cardHorizontalOffset = value;
         }
 
         [Display(Name = "Trade Card Detail", GroupName = "Display", Order = 120)]
@@ -39,12 +39,12 @@ namespace ATAS.Indicators
         [Parameter]
         public bool ShowModelVsFillOnCards
         {
-            get => showSlippageFees;
+            get => showModelVsFillOnCards;
             set
             {
-                if (value == showSlippageFees)
+                if (value == showModelVsFillOnCards)
                     return;
-                showSlippageFees = value;
+                showModelVsFillOnCards = value;
                 RedrawIfPossible();
             }
         }
@@ -53,12 +53,12 @@ namespace ATAS.Indicators
         [Parameter]
         public bool ShowAmbiguousMarker
         {
-            get => isStatsDirty;
+            get => showAmbiguousMarker;
             set
             {
-                if (value == isStatsDirty)
+                if (value == showAmbiguousMarker)
                     return;
-                isStatsDirty = value;
+                showAmbiguousMarker = value;
                 RedrawIfPossible();
             }
         }
@@ -100,16 +100,16 @@ namespace ATAS.Indicators
         [Parameter]
         public decimal CommissionPerContractPerSideUsd
         {
-            get => lastEquity;
+            get => commissionPerContractPerSideUsd;
             set
             {
                 // Negative fees are clamped to zero. A change triggers a full recalculation, not
                 // just a redraw, because the cost figures depend on it.
                 var normalized = value < 0m ? 0m : value;
-                if (normalized == lastEquity)
+                if (normalized == commissionPerContractPerSideUsd)
                     return;
 
-                lastEquity = normalized;
+                commissionPerContractPerSideUsd = normalized;
                 RecalculateValues();
             }
         }
@@ -118,15 +118,15 @@ namespace ATAS.Indicators
         [Parameter]
         public decimal ExchangeFeesPerContractPerSideUsd
         {
-            get => peakEquityValue;
+            get => exchangeFeesPerContractPerSideUsd;
             set
             {
                 // Same clamping and recalculation as the commission setting.
                 var normalized = value < 0m ? 0m : value;
-                if (normalized == peakEquityValue)
+                if (normalized == exchangeFeesPerContractPerSideUsd)
                     return;
 
-                peakEquityValue = normalized;
+                exchangeFeesPerContractPerSideUsd = normalized;
                 RecalculateValues();
             }
         }
@@ -152,12 +152,12 @@ namespace ATAS.Indicators
             LicenseError = new LicenseResult { Message = "Not initialized" };
             licenseKey = string.Empty;
 
-            accentColor = Color.White;
+            labelColor = Color.White;
             labelSize = 10;
-            consecutiveLosses = 50;
+            cardHorizontalOffset = 50;
             enableLong = true;
             enableShort = true;
-            lastPrice = 2m;
+            riskRewardRatio = 2m;
             maxLookaheadBars = 500;
 
             strategyRunMode = StrategyRunMode.LivePredictive;
@@ -192,30 +192,30 @@ namespace ATAS.Indicators
             exitSubmittedTimeoutSeconds = 10;
             maxFlattenRetries = 3;
             flattenUnknownOnStartup = true;
-            hasAutoCapital = true;
-            lastStatusText = "21:30";
-            lastAlertText = "04:00";
-            entrySignalText = "09:30";
-            exitSignalText = "16:00";
-            lastTradeNote = "00:00";
-            lastErrorText = "08:00";
+            session1Enabled = true;
+            session1Start = "21:30";
+            session1End = "04:00";
+            session2Start = "09:30";
+            session2End = "16:00";
+            session3Start = "00:00";
+            session3End = "08:00";
             recordedTrades = new List<OrderRecord>();
             kellyLookbackTrades = 30;
             kellyMaxRiskPct = 5m;
             maxMartingaleLots = 4;
             maxMartingaleDebtUsd = 1000m;
             riskNote = string.Empty;
-            entryPrice = 250m;
+            imbalanceRatioPct = 250m;
             minImbalanceVolume = 10m;
-            barsInTrade = 2;
+            stackedImbalanceLevels = 2;
             imbalanceLookbackBars = 3;
             absorptionLookbackBars = 3;
             absorptionEdgePct = 25m;
             minAbsorptionVolume = 50m;
             absorptionCloseRejectPct = 20m;
-            isEntryPending = true;
+            showFootprintMarkers = true;
             footprintFailOpen = true;
-            fillCount = 2000;
+            footprintMarkerLookbackBars = 2000;
             hasOpenPosition = true;
             flattenAttempts = -1;
             exitTimeoutCounter = -1;
@@ -223,57 +223,57 @@ namespace ATAS.Indicators
             signalsByBar = new Dictionary<int, List<BarSignal>>();
             cardHistory = new List<CardEntry>();
             enableFastFootprintRetry = true;
-            cardIndex = 200;
-            cardSequence = 10;
-            barCounter = 1;
+            footprintRetryIntervalMs = 200;
+            maxFootprintRetryCount = 10;
+            maxDelayedEntryBars = 1;
             footprintRetryRecentBars = 3;
-            isWarmedUp = true;
+            treatEmptyClusterAsDataNotReady = true;
             drawDelayedFootprintMarkers = true;
             maxDelayedEntryDeviationTicks = 4;
             annotations = new List<AnnotationEntry>();
             processedOrderIds = new HashSet<string>();
             processedFillIds = new HashSet<string>();
-            isShortSetupArmed = true;
-            longSetupLabel = "21:30";
-            shortSetupLabel = "04:00";
-            longTriggerPrice = 1m;
-            shortTriggerPrice = 2m;
-            longStopPrice = 3m;
-            shortStopPrice = 0.1m;
-            longFilterPassed = true;
-            shortFilterPassed = true;
-            showLongCards = true;
-            showShortCards = true;
-            showStatsPanel = true;
-            showEquityCurve = true;
-            showAnnotations = true;
-            showTradeLines = true;
-            showLabels = true;
-            showEntryMarkers = true;
-            showExitMarkers = true;
-            showStopLines = true;
-            showTargetLines = true;
-            showBreakEvenLines = true;
-            showTrailingLines = true;
-            showPendingOrders = true;
+            showVwap = true;
+            vwapSessionStart = "21:30";
+            vwapSessionEnd = "04:00";
+            vwapStdLevel1 = 1m;
+            vwapStdLevel2 = 2m;
+            vwapStdLevel3 = 3m;
+            vwapZoneTolerance = 0.1m;
+            vwapPlusInnerLong = true;
+            vwapPlusInnerShort = true;
+            vwapMinusInnerLong = true;
+            vwapMinusInnerShort = true;
+            vwapPlus12Long = true;
+            vwapPlus12Short = true;
+            vwapMinus12Long = true;
+            vwapMinus12Short = true;
+            vwapPlus23Long = true;
+            vwapPlus23Short = true;
+            vwapMinus23Long = true;
+            vwapMinus23Short = true;
+            vwapPlusBeyondLong = true;
+            vwapPlusBeyondShort = true;
+            vwapMinusBeyondLong = true;
+            vwapMinusBeyondShort = true;
             deltaLongMinThreshold = 500m;
             deltaShortMaxThreshold = -500m;
             statsDisplayMode = StatsDisplayMode.Compact;
-            equityPointCount = 5;
-            maxEquityPoints = 2;
-            showEquityLabels = true;
-            showDrawdownBand = true;
+            lineLength = 5;
+            tradeLineWidth = 2;
+            showTradeLines = true;
+            showTradeLabels = true;
             showHistoricalTradeCards = true;
-            showLiveCards = true;
-            showExpectancy = true;
-            showAverageTrade = true;
-            maxCards = 100;
+            showLiveTradeCards = true;
+            showOpenTradeCards = true;
+            showClosedTradeCards = true;
+            maxVisibleTradeCards = 100;
             annotationDetailMode = AnnotationDetailMode.Full;
-            showSlippageFees = true;
-            isStatsDirty = true;
+            showModelVsFillOnCards = true;
+            showAmbiguousMarker = true;
             compactWhenCrowded = true;
             compactThreshold = 40;
-            lastEquity = 2.5m;
+            commissionPerContractPerSideUsd = 2.5m;
             activeCardId = -1;
             sessionStartTime = DateTime.MinValue;
             sessionEndTime = DateTime.UtcNow;
@@ -869,7 +869,7 @@ namespace ATAS.Indicators
                 {
                     StrategyRunMode.LiveStrict => 0,
                     StrategyRunMode.LivePredictive => 0,
-                    _ => barCounter
+                    _ => maxDelayedEntryBars
                 };
             }
         }
@@ -895,7 +895,7 @@ namespace ATAS.Indicators
                 // zero.
                 if (GetRunMode() == StrategyRunMode.LiveStrict)
                     return 0;
-                return cardSequence;
+                return maxFootprintRetryCount;
             }
         }
 
@@ -929,9 +929,9 @@ namespace ATAS.Indicators
             if (strategyRunMode == StrategyRunMode.LiveStrict)
             {
                 allowDelayedFootprintEntry = false;
-                barCounter = 0;
+                maxDelayedEntryBars = 0;
                 maxDelayedEntryDeviationTicks = 0;
-                cardSequence = 0;
+                maxFootprintRetryCount = 0;
             }
             else if (strategyRunMode == StrategyRunMode.LivePredictive)
             {
@@ -975,11 +975,11 @@ namespace ATAS.Indicators
         private decimal GetReflectedPrice(TradeDirection direction, decimal price, decimal reference)
         {
             if (direction != TradeDirection.Long)
-                return price - (reference - price) * lastPrice;
+                return price - (reference - price) * riskRewardRatio;
 
-            // Projects the move from reference to price forward by the lastPrice multiple. For
+            // Projects the move from reference to price forward by the riskRewardRatio multiple. For
             // example, price 100, reference 98 and multiple 2 give 104 for a long.
-            return price + (price - reference) * lastPrice;
+            return price + (price - reference) * riskRewardRatio;
         }
 
         private decimal GetAtrStop(TradeDirection direction, decimal price)

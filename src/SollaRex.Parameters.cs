@@ -19,85 +19,85 @@ namespace ATAS.Indicators
         {
             // Toggling any session flag rebuilds the session windows, and only a real change does
             // so. Re-sending the same value costs nothing.
-            get => this.hasAutoCapital;
-            set { if (value != this.hasAutoCapital) { this.hasAutoCapital = value; this.ResetSessions(); } }
+            get => this.session1Enabled;
+            set { if (value != this.session1Enabled) { this.session1Enabled = value; this.ResetSessions(); } }
         }
 
         [Display(Name = "Session 1 Start (HH:mm)", GroupName = "Trading Sessions (GMT+8)", Order = 41)]
         [Parameter]
         public string Session1Start
         {
-            get => this.lastStatusText;
+            get => this.session1Start;
             // The equality check runs before the null fallback. Assigning null therefore stores
             // "21:30" and still triggers a reset. The text is kept as entered and is only read as
             // HH:mm wherever the sessions are rebuilt.
-            set { if (value != this.lastStatusText) { this.lastStatusText = value ?? "21:30"; this.ResetSessions(); } }
+            set { if (value != this.session1Start) { this.session1Start = value ?? "21:30"; this.ResetSessions(); } }
         }
 
         [Display(Name = "Session 1 End (HH:mm)", GroupName = "Trading Sessions (GMT+8)", Order = 42)]
         [Parameter]
         public string Session1End
         {
-            get => this.lastAlertText;
+            get => this.session1End;
             // Null falls back to "04:00". This end is earlier than the "21:30" default start, so
             // the default Session 1 window runs past midnight.
-            set { if (value != this.lastAlertText) { this.lastAlertText = value ?? "04:00"; this.ResetSessions(); } }
+            set { if (value != this.session1End) { this.session1End = value ?? "04:00"; this.ResetSessions(); } }
         }
 
         [Display(Name = "Enable Session 2", GroupName = "Trading Sessions (GMT+8)", Order = 43)]
         [Parameter]
         public bool Session2Enabled
         {
-            get => this.isReady;
+            get => this.session2Enabled;
             // Same rule as Session 1: the sessions are rebuilt only when the flag actually flips.
-            set { if (value != this.isReady) { this.isReady = value; this.ResetSessions(); } }
+            set { if (value != this.session2Enabled) { this.session2Enabled = value; this.ResetSessions(); } }
         }
 
         [Display(Name = "Session 2 Start (HH:mm)", GroupName = "Trading Sessions (GMT+8)", Order = 44)]
         [Parameter]
         public string Session2Start
         {
-            get => this.entrySignalText;
+            get => this.session2Start;
             // Null falls back to "09:30". Like the other session times, the string is stored as
             // typed, so a malformed time reaches ResetSessions unchanged.
-            set { if (value != this.entrySignalText) { this.entrySignalText = value ?? "09:30"; this.ResetSessions(); } }
+            set { if (value != this.session2Start) { this.session2Start = value ?? "09:30"; this.ResetSessions(); } }
         }
 
         [Display(Name = "Session 2 End (HH:mm)", GroupName = "Trading Sessions (GMT+8)", Order = 45)]
         [Parameter]
         public string Session2End
         {
-            get => this.exitSignalText;
+            get => this.session2End;
             // Null falls back to "16:00". Every session start or end change goes through
             // ResetSessions rather than a plain recalculation.
-            set { if (value != this.exitSignalText) { this.exitSignalText = value ?? "16:00"; this.ResetSessions(); } }
+            set { if (value != this.session2End) { this.session2End = value ?? "16:00"; this.ResetSessions(); } }
         }
 
         [Display(Name = "Enable Session 3", GroupName = "Trading Sessions (GMT+8)", Order = 46)]
         [Parameter]
         public bool Session3Enabled
         {
-            get => this.isSessionActive;
+            get => this.session3Enabled;
             // Enabling or disabling Session 3 rebuilds the session windows only on a real change.
-            set { if (value != this.isSessionActive) { this.isSessionActive = value; this.ResetSessions(); } }
+            set { if (value != this.session3Enabled) { this.session3Enabled = value; this.ResetSessions(); } }
         }
 
         [Display(Name = "Session 3 Start (HH:mm)", GroupName = "Trading Sessions (GMT+8)", Order = 47)]
         [Parameter]
         public string Session3Start
         {
-            get => this.lastTradeNote;
+            get => this.session3Start;
             // Null falls back to "00:00".
-            set { if (value != this.lastTradeNote) { this.lastTradeNote = value ?? "00:00"; this.ResetSessions(); } }
+            set { if (value != this.session3Start) { this.session3Start = value ?? "00:00"; this.ResetSessions(); } }
         }
 
         [Display(Name = "Session 3 End (HH:mm)", GroupName = "Trading Sessions (GMT+8)", Order = 48)]
         [Parameter]
         public string Session3End
         {
-            get => this.lastErrorText;
+            get => this.session3End;
             // Null falls back to "08:00", so the default Session 3 window is 00:00 to 08:00.
-            set { if (value != this.lastErrorText) { this.lastErrorText = value ?? "08:00"; this.ResetSessions(); } }
+            set { if (value != this.session3End) { this.session3End = value ?? "08:00"; this.ResetSessions(); } }
         }
 
         // ---- Position Sizing User Inputs ----
@@ -155,10 +155,10 @@ namespace ATAS.Indicators
         [Parameter]
         public bool KellyCanSkipTrade
         {
-            get => this.isRiskLocked;
+            get => this.kellyCanSkipTrade;
             // A real change to this flag recalculates all values, because it can change which
             // trades get taken.
-            set { if (value != this.isRiskLocked) { this.isRiskLocked = value; this.RecalculateValues(); } }
+            set { if (value != this.kellyCanSkipTrade) { this.kellyCanSkipTrade = value; this.RecalculateValues(); } }
         }
 
         // ---- VWAP Filter User Inputs ----
@@ -177,128 +177,128 @@ namespace ATAS.Indicators
         [Parameter]
         public bool ShowVwap
         {
-            get => this.isShortSetupArmed;
+            get => this.showVwap;
             // Band visibility is updated before the recalculation, so the recalculated values are
             // drawn with the new visibility.
-            set { if (value != this.isShortSetupArmed) { this.isShortSetupArmed = value; this.UpdateBandVisibility(); this.RecalculateValues(); } }
+            set { if (value != this.showVwap) { this.showVwap = value; this.UpdateBandVisibility(); this.RecalculateValues(); } }
         }
 
         [Display(Name = "Session Start (HH:mm GMT+8)", GroupName = "VWAP Filter", Order = 62)]
         [Parameter]
         public string VwapSessionStart
         {
-            get => this.longSetupLabel;
+            get => this.vwapSessionStart;
             // Null falls back to "21:30", the same default as the Session 1 start. This VWAP
             // session is kept separately from the trading sessions and triggers a recalculation
             // instead of ResetSessions.
-            set { if (value != this.longSetupLabel) { this.longSetupLabel = value ?? "21:30"; this.RecalculateValues(); } }
+            set { if (value != this.vwapSessionStart) { this.vwapSessionStart = value ?? "21:30"; this.RecalculateValues(); } }
         }
 
         [Display(Name = "Session End (HH:mm GMT+8)", GroupName = "VWAP Filter", Order = 63)]
         [Parameter]
         public string VwapSessionEnd
         {
-            get => this.shortSetupLabel;
+            get => this.vwapSessionEnd;
             // Null falls back to "04:00". A change recalculates values but does not rebuild the
             // trading sessions.
-            set { if (value != this.shortSetupLabel) { this.shortSetupLabel = value ?? "04:00"; this.RecalculateValues(); } }
+            set { if (value != this.vwapSessionEnd) { this.vwapSessionEnd = value ?? "04:00"; this.RecalculateValues(); } }
         }
 
         [Display(Name = "SD Level 1 (σ)", GroupName = "VWAP Filter", Order = 64)]
         [Parameter]
         public decimal VwapStdLevel1
         {
-            get => this.longTriggerPrice;
+            get => this.vwapStdLevel1;
             // A band multiplier of zero or less is stored as 0.01σ, so the band never collapses
             // onto the VWAP line. The three levels are clamped independently and are not forced
             // into ascending order.
-            set { decimal v = value <= 0 ? 0.01m : value; if (v != this.longTriggerPrice) { this.longTriggerPrice = v; this.RecalculateValues(); } }
+            set { decimal v = value <= 0 ? 0.01m : value; if (v != this.vwapStdLevel1) { this.vwapStdLevel1 = v; this.RecalculateValues(); } }
         }
 
         [Display(Name = "SD Level 2 (σ)", GroupName = "VWAP Filter", Order = 65)]
         [Parameter]
         public decimal VwapStdLevel2
         {
-            get => this.shortTriggerPrice;
+            get => this.vwapStdLevel2;
             // Same floor as level 1: an input of 0 or less becomes 0.01σ.
-            set { decimal v = value <= 0 ? 0.01m : value; if (v != this.shortTriggerPrice) { this.shortTriggerPrice = v; this.RecalculateValues(); } }
+            set { decimal v = value <= 0 ? 0.01m : value; if (v != this.vwapStdLevel2) { this.vwapStdLevel2 = v; this.RecalculateValues(); } }
         }
 
         [Display(Name = "SD Level 3 (σ)", GroupName = "VWAP Filter", Order = 66)]
         [Parameter]
         public decimal VwapStdLevel3
         {
-            get => this.longStopPrice;
+            get => this.vwapStdLevel3;
             // Same floor as levels 1 and 2: an input of 0 or less becomes 0.01σ.
-            set { decimal v = value <= 0 ? 0.01m : value; if (v != this.longStopPrice) { this.longStopPrice = v; this.RecalculateValues(); } }
+            set { decimal v = value <= 0 ? 0.01m : value; if (v != this.vwapStdLevel3) { this.vwapStdLevel3 = v; this.RecalculateValues(); } }
         }
 
         [Display(Name = "VWAP Zone Tolerance (σ, for Range Chart)", GroupName = "VWAP Filter", Order = 67)]
         [Parameter]
         public decimal VwapZoneTolerance
         {
-            get => this.shortStopPrice;
+            get => this.vwapZoneTolerance;
             // Negative tolerance is stored as 0. Zero adds no extra σ margin around the zone
             // edges.
-            set { decimal v = value < 0 ? 0 : value; if (v != this.shortStopPrice) { this.shortStopPrice = v; this.RecalculateValues(); } }
+            set { decimal v = value < 0 ? 0 : value; if (v != this.vwapZoneTolerance) { this.vwapZoneTolerance = v; this.RecalculateValues(); } }
         }
 
         // ---- VWAP Zones ----
 
         [Display(Name = "+Inner Long", GroupName = "VWAP Zones", Order = 70)]
-        [Parameter] public bool VwapPlusInnerLong { get => this.longFilterPassed; set { this.longFilterPassed = value; this.RecalculateValues(); } }
+        [Parameter] public bool VwapPlusInnerLong { get => this.vwapPlusInnerLong; set { this.vwapPlusInnerLong = value; this.RecalculateValues(); } }
 
         /// <summary>
         /// The zone toggles have no equality check, so every assignment recalculates, even one that
         /// repeats the current value.
         /// </summary>
         [Display(Name = "+Inner Short", GroupName = "VWAP Zones", Order = 71)]
-        [Parameter] public bool VwapPlusInnerShort { get => this.shortFilterPassed; set { this.shortFilterPassed = value; this.RecalculateValues(); } }
+        [Parameter] public bool VwapPlusInnerShort { get => this.vwapPlusInnerShort; set { this.vwapPlusInnerShort = value; this.RecalculateValues(); } }
 
         [Display(Name = "-Inner Long", GroupName = "VWAP Zones", Order = 72)]
-        [Parameter] public bool VwapMinusInnerLong { get => this.showLongCards; set { this.showLongCards = value; this.RecalculateValues(); } }
+        [Parameter] public bool VwapMinusInnerLong { get => this.vwapMinusInnerLong; set { this.vwapMinusInnerLong = value; this.RecalculateValues(); } }
 
         [Display(Name = "-Inner Short", GroupName = "VWAP Zones", Order = 73)]
-        [Parameter] public bool VwapMinusInnerShort { get => this.showShortCards; set { this.showShortCards = value; this.RecalculateValues(); } }
+        [Parameter] public bool VwapMinusInnerShort { get => this.vwapMinusInnerShort; set { this.vwapMinusInnerShort = value; this.RecalculateValues(); } }
 
         [Display(Name = "+1-2σ Long", GroupName = "VWAP Zones", Order = 74)]
-        [Parameter] public bool VwapPlus12Long { get => this.showStatsPanel; set { this.showStatsPanel = value; this.RecalculateValues(); } }
+        [Parameter] public bool VwapPlus12Long { get => this.vwapPlus12Long; set { this.vwapPlus12Long = value; this.RecalculateValues(); } }
 
         [Display(Name = "+1-2σ Short", GroupName = "VWAP Zones", Order = 75)]
-        [Parameter] public bool VwapPlus12Short { get => this.showEquityCurve; set { this.showEquityCurve = value; this.RecalculateValues(); } }
+        [Parameter] public bool VwapPlus12Short { get => this.vwapPlus12Short; set { this.vwapPlus12Short = value; this.RecalculateValues(); } }
 
         [Display(Name = "-1-2σ Long", GroupName = "VWAP Zones", Order = 76)]
-        [Parameter] public bool VwapMinus12Long { get => this.showAnnotations; set { this.showAnnotations = value; this.RecalculateValues(); } }
+        [Parameter] public bool VwapMinus12Long { get => this.vwapMinus12Long; set { this.vwapMinus12Long = value; this.RecalculateValues(); } }
 
         [Display(Name = "-1-2σ Short", GroupName = "VWAP Zones", Order = 77)]
-        [Parameter] public bool VwapMinus12Short { get => this.showTradeLines; set { this.showTradeLines = value; this.RecalculateValues(); } }
+        [Parameter] public bool VwapMinus12Short { get => this.vwapMinus12Short; set { this.vwapMinus12Short = value; this.RecalculateValues(); } }
 
         [Display(Name = "+2-3σ Long", GroupName = "VWAP Zones", Order = 78)]
-        [Parameter] public bool VwapPlus23Long { get => this.showLabels; set { this.showLabels = value; this.RecalculateValues(); } }
+        [Parameter] public bool VwapPlus23Long { get => this.vwapPlus23Long; set { this.vwapPlus23Long = value; this.RecalculateValues(); } }
 
         [Display(Name = "+2-3σ Short", GroupName = "VWAP Zones", Order = 79)]
-        [Parameter] public bool VwapPlus23Short { get => this.showEntryMarkers; set { this.showEntryMarkers = value; this.RecalculateValues(); } }
+        [Parameter] public bool VwapPlus23Short { get => this.vwapPlus23Short; set { this.vwapPlus23Short = value; this.RecalculateValues(); } }
 
         [Display(Name = "-2-3σ Long", GroupName = "VWAP Zones", Order = 80)]
-        [Parameter] public bool VwapMinus23Long { get => this.showExitMarkers; set { this.showExitMarkers = value; this.RecalculateValues(); } }
+        [Parameter] public bool VwapMinus23Long { get => this.vwapMinus23Long; set { this.vwapMinus23Long = value; this.RecalculateValues(); } }
 
         [Display(Name = "-2-3σ Short", GroupName = "VWAP Zones", Order = 81)]
-        [Parameter] public bool VwapMinus23Short { get => this.showStopLines; set { this.showStopLines = value; this.RecalculateValues(); } }
+        [Parameter] public bool VwapMinus23Short { get => this.vwapMinus23Short; set { this.vwapMinus23Short = value; this.RecalculateValues(); } }
 
         [Display(Name = "+Beyond Long", GroupName = "VWAP Zones", Order = 82)]
-        [Parameter] public bool VwapPlusBeyondLong { get => this.showTargetLines; set { this.showTargetLines = value; this.RecalculateValues(); } }
+        [Parameter] public bool VwapPlusBeyondLong { get => this.vwapPlusBeyondLong; set { this.vwapPlusBeyondLong = value; this.RecalculateValues(); } }
 
         [Display(Name = "+Beyond Short", GroupName = "VWAP Zones", Order = 83)]
-        [Parameter] public bool VwapPlusBeyondShort { get => this.showBreakEvenLines; set { this.showBreakEvenLines = value; this.RecalculateValues(); } }
+        [Parameter] public bool VwapPlusBeyondShort { get => this.vwapPlusBeyondShort; set { this.vwapPlusBeyondShort = value; this.RecalculateValues(); } }
 
         [Display(Name = "-Beyond Long", GroupName = "VWAP Zones", Order = 84)]
-        [Parameter] public bool VwapMinusBeyondLong { get => this.showTrailingLines; set { this.showTrailingLines = value; this.RecalculateValues(); } }
+        [Parameter] public bool VwapMinusBeyondLong { get => this.vwapMinusBeyondLong; set { this.vwapMinusBeyondLong = value; this.RecalculateValues(); } }
 
         /// <summary>
         /// Like the other fifteen zone toggles, this assignment always recalculates.
         /// </summary>
         [Display(Name = "-Beyond Short", GroupName = "VWAP Zones", Order = 85)]
-        [Parameter] public bool VwapMinusBeyondShort { get => this.showPendingOrders; set { this.showPendingOrders = value; this.RecalculateValues(); } }
+        [Parameter] public bool VwapMinusBeyondShort { get => this.vwapMinusBeyondShort; set { this.vwapMinusBeyondShort = value; this.RecalculateValues(); } }
 
         // ---- Footprint Volume & Delta Filters ----
 
@@ -375,10 +375,10 @@ namespace ATAS.Indicators
         [Parameter]
         public decimal ImbalanceRatioPct
         {
-            get => this.entryPrice;
+            get => this.imbalanceRatioPct;
             // The ratio is floored at 100%. For example, 80 is stored as 100, while 300 is kept as
             // 300.
-            set { decimal v = value < 100m ? 100m : value; if (v != this.entryPrice) { this.entryPrice = v; this.ResetAndRecalculate(); } }
+            set { decimal v = value < 100m ? 100m : value; if (v != this.imbalanceRatioPct) { this.imbalanceRatioPct = v; this.ResetAndRecalculate(); } }
         }
 
         [Display(Name = "Min Imbalance Volume", GroupName = "Footprint Filters", Order = 132)]
@@ -395,7 +395,7 @@ namespace ATAS.Indicators
         [Parameter]
         public int StackedImbalanceLevels
         {
-            get => this.barsInTrade;
+            get => this.stackedImbalanceLevels;
             set
             {
                 // The value is clamped to 1..20 to match the Range attribute. For example, 0
@@ -403,8 +403,8 @@ namespace ATAS.Indicators
                 int v = Math.Max(1, Math.Min(20, value));
                 // The clamped value is compared, so entering 25 while 20 is set returns early
                 // without a reset.
-                if (v == this.barsInTrade) return;
-                this.barsInTrade = v;
+                if (v == this.stackedImbalanceLevels) return;
+                this.stackedImbalanceLevels = v;
                 this.ResetAndRecalculate();
             }
         }
@@ -463,20 +463,20 @@ namespace ATAS.Indicators
         [Parameter]
         public bool UseDeltaConfirmForAbsorption
         {
-            get => this.isSessionClosed;
+            get => this.useDeltaConfirmForAbsorption;
             // Changing delta confirmation for absorption resets and recalculates the footprint
             // state.
-            set { if (value != this.isSessionClosed) { this.isSessionClosed = value; this.ResetAndRecalculate(); } }
+            set { if (value != this.useDeltaConfirmForAbsorption) { this.useDeltaConfirmForAbsorption = value; this.ResetAndRecalculate(); } }
         }
 
         [Display(Name = "Show Footprint Markers", GroupName = "Footprint Filters", Order = 140)]
         [Parameter]
         public bool ShowFootprintMarkers
         {
-            get => this.isEntryPending;
+            get => this.showFootprintMarkers;
             // Showing or hiding markers only clears the footprint cache and does not recalculate
             // trades.
-            set { if (value != this.isEntryPending) { this.isEntryPending = value; this.ResetFootprintCache(); } }
+            set { if (value != this.showFootprintMarkers) { this.showFootprintMarkers = value; this.ResetFootprintCache(); } }
         }
 
         [Display(Name = "Footprint Fail Open", GroupName = "Footprint Filters", Order = 141)]
@@ -496,14 +496,14 @@ namespace ATAS.Indicators
         [Parameter]
         public int FootprintMarkerLookbackBars
         {
-            get => this.fillCount;
+            get => this.footprintMarkerLookbackBars;
             set
             {
                 // Negative input is stored as 0. There is no upper clamp in code beyond the Range
                 // attribute, which the editor applies.
                 int v = Math.Max(0, value);
-                if (this.fillCount == v) return;
-                this.fillCount = v;
+                if (this.footprintMarkerLookbackBars == v) return;
+                this.footprintMarkerLookbackBars = v;
                 // Changing the marker lookback only clears the footprint cache.
                 this.ResetFootprintCache();
             }
@@ -529,14 +529,14 @@ namespace ATAS.Indicators
         [Parameter]
         public int FootprintRetryIntervalMs
         {
-            get => this.cardIndex;
+            get => this.footprintRetryIntervalMs;
             set
             {
                 // The interval is clamped to 50..5000 ms, matching the Range attribute. For
                 // example, 10 becomes 50 and 9000 becomes 5000.
                 int v = Math.Max(50, Math.Min(5000, value));
-                if (this.cardIndex == v) return;
-                this.cardIndex = v;
+                if (this.footprintRetryIntervalMs == v) return;
+                this.footprintRetryIntervalMs = v;
                 this.RedrawIfPossible();
             }
         }
@@ -546,14 +546,14 @@ namespace ATAS.Indicators
         [Parameter]
         public int MaxFootprintRetryCount
         {
-            get => this.cardSequence;
+            get => this.maxFootprintRetryCount;
             set
             {
                 // The retry count is clamped to 1..100, so at least one retry is always
                 // configured.
                 int v = Math.Max(1, Math.Min(100, value));
-                if (this.cardSequence == v) return;
-                this.cardSequence = v;
+                if (this.maxFootprintRetryCount == v) return;
+                this.maxFootprintRetryCount = v;
                 this.RedrawIfPossible();
             }
         }
@@ -563,13 +563,13 @@ namespace ATAS.Indicators
         [Parameter]
         public int MaxDelayedEntryBars
         {
-            get => this.barCounter;
+            get => this.maxDelayedEntryBars;
             set
             {
                 // The value is clamped to 0..10 bars. Zero allows no delayed bars.
                 int v = Math.Max(0, Math.Min(10, value));
-                if (this.barCounter == v) return;
-                this.barCounter = v;
+                if (this.maxDelayedEntryBars == v) return;
+                this.maxDelayedEntryBars = v;
                 this.RedrawIfPossible();
             }
         }
@@ -608,11 +608,11 @@ namespace ATAS.Indicators
         [Parameter]
         public bool TreatEmptyClusterAsDataNotReady
         {
-            get => this.isWarmedUp;
+            get => this.treatEmptyClusterAsDataNotReady;
             set
             {
-                if (this.isWarmedUp == value) return;
-                this.isWarmedUp = value;
+                if (this.treatEmptyClusterAsDataNotReady == value) return;
+                this.treatEmptyClusterAsDataNotReady = value;
                 // Changing this only redraws, without a reset or recalculation.
                 this.RedrawIfPossible();
             }
@@ -683,7 +683,7 @@ namespace ATAS.Indicators
 
         [Display(Name = "Label Color", GroupName = "Display", Order = 100)]
         [Parameter]
-        public Color LabelColor { get => this.accentColor; set => this.accentColor = value; }
+        public Color LabelColor { get => this.labelColor; set => this.labelColor = value; }
 
         [Display(Name = "Label Font Size", GroupName = "Display", Order = 101)]
         [Parameter]
@@ -703,36 +703,36 @@ namespace ATAS.Indicators
         [Parameter]
         public int LineLength
         {
-            get => this.equityPointCount;
+            get => this.lineLength;
             // The line length is at least 1 bar.
-            set { int v = value < 1 ? 1 : value; if (v != this.equityPointCount) { this.equityPointCount = v; this.RecalculateValues(); } }
+            set { int v = value < 1 ? 1 : value; if (v != this.lineLength) { this.lineLength = v; this.RecalculateValues(); } }
         }
 
         [Display(Name = "Trade Line Width", GroupName = "Display", Order = 110)]
         [Parameter]
         public int TradeLineWidth
         {
-            get => this.maxEquityPoints;
+            get => this.tradeLineWidth;
             // The width is clamped to 1..5. For example, 0 becomes 1 and 8 becomes 5.
-            set { int v = value < 1 ? 1 : value > 5 ? 5 : value; if (v != this.maxEquityPoints) { this.maxEquityPoints = v; ApplySeriesColors(); this.RecalculateValues(); } }
+            set { int v = value < 1 ? 1 : value > 5 ? 5 : value; if (v != this.tradeLineWidth) { this.tradeLineWidth = v; ApplySeriesColors(); this.RecalculateValues(); } }
         }
 
         [Display(Name = "Show Trade Lines", GroupName = "Display", Order = 112)]
         [Parameter]
         public bool ShowTradeLines
         {
-            get => this.showEquityLabels;
+            get => this.showTradeLines;
             // Panel visibility is updated before recalculating, in the same order as the equity
             // curve setting.
-            set { if (value != this.showEquityLabels) { this.showEquityLabels = value; this.UpdatePanelVisibility(); this.RecalculateValues(); } }
+            set { if (value != this.showTradeLines) { this.showTradeLines = value; this.UpdatePanelVisibility(); this.RecalculateValues(); } }
         }
 
         [Display(Name = "Show Trade Labels", GroupName = "Display", Order = 113)]
         [Parameter]
         public bool ShowTradeLabels
         {
-            get => this.showDrawdownBand;
-            set { if (value != this.showDrawdownBand) { this.showDrawdownBand = value; this.RedrawIfPossible(); } }
+            get => this.showTradeLabels;
+            set { if (value != this.showTradeLabels) { this.showTradeLabels = value; this.RedrawIfPossible(); } }
         }
 
         [Display(Name = "Show Historical Trade Cards", GroupName = "Display", Order = 114)]
@@ -747,33 +747,33 @@ namespace ATAS.Indicators
         [Parameter]
         public bool ShowLiveTradeCards
         {
-            get => this.showLiveCards;
-            set { if (value != this.showLiveCards) { this.showLiveCards = value; this.RedrawIfPossible(); } }
+            get => this.showLiveTradeCards;
+            set { if (value != this.showLiveTradeCards) { this.showLiveTradeCards = value; this.RedrawIfPossible(); } }
         }
 
         [Display(Name = "Show Open Trade Cards", GroupName = "Display", Order = 116)]
         [Parameter]
         public bool ShowOpenTradeCards
         {
-            get => this.showExpectancy;
-            set { if (value != this.showExpectancy) { this.showExpectancy = value; this.RedrawIfPossible(); } }
+            get => this.showOpenTradeCards;
+            set { if (value != this.showOpenTradeCards) { this.showOpenTradeCards = value; this.RedrawIfPossible(); } }
         }
 
         [Display(Name = "Show Closed Trade Cards", GroupName = "Display", Order = 117)]
         [Parameter]
         public bool ShowClosedTradeCards
         {
-            get => this.showAverageTrade;
-            set { if (value != this.showAverageTrade) { this.showAverageTrade = value; this.RedrawIfPossible(); } }
+            get => this.showClosedTradeCards;
+            set { if (value != this.showClosedTradeCards) { this.showClosedTradeCards = value; this.RedrawIfPossible(); } }
         }
 
         [Display(Name = "Max Visible Trade Cards", GroupName = "Display", Order = 118)]
         [Parameter]
         public int MaxVisibleTradeCards
         {
-            get => this.maxCards;
+            get => this.maxVisibleTradeCards;
             // Negative input is stored as 0. There is no upper bound.
-            set { int v = value < 0 ? 0 : value; if (v != this.maxCards) { this.maxCards = v; this.RedrawIfPossible(); } }
+            set { int v = value < 0 ? 0 : value; if (v != this.maxVisibleTradeCards) { this.maxVisibleTradeCards = v; this.RedrawIfPossible(); } }
         }
     }
 }

@@ -36,12 +36,12 @@ public partial class SollaRex : Indicator
 		equitySeries.IsHidden = (equityCurveDisplay == EquityCurveDisplayMode.Off);
 		longSeries.IsHidden = false;
 		lossMarkerSeries.IsHidden = false;
-		longSetupSeries.IsHidden = !showEquityLabels;
-		shortSetupSeries.IsHidden = !showEquityLabels;
-		longStopSeries.IsHidden = !showEquityLabels;
-		longTargetSeries.IsHidden = !showEquityLabels;
-		shortStopSeries.IsHidden = !showEquityLabels;
-		shortTargetSeries.IsHidden = !showEquityLabels;
+		longSetupSeries.IsHidden = !showTradeLines;
+		shortSetupSeries.IsHidden = !showTradeLines;
+		longStopSeries.IsHidden = !showTradeLines;
+		longTargetSeries.IsHidden = !showTradeLines;
+		shortStopSeries.IsHidden = !showTradeLines;
+		shortTargetSeries.IsHidden = !showTradeLines;
 		UpdateBandVisibility();
 	}
 
@@ -115,9 +115,9 @@ public partial class SollaRex : Indicator
 				font, LabelColor, x, y);
 
 			DrawStatsPanel(context, region);
-			if (isEntryPending)
+			if (showFootprintMarkers)
 				DrawFootprintMarkers(context);
-			if (showDrawdownBand)
+			if (showTradeLabels)
 				DrawAnnotations(context);
 			// The embedded curve is drawn only on the Final layout pass, so it is painted once per
 			// frame and on top of the other layers.
@@ -238,7 +238,7 @@ public partial class SollaRex : Indicator
 				result.Add(("FP Data", hasOpenPosition ? "OK" : "No/Err"));
 				result.Add(("FP Status", string.IsNullOrWhiteSpace(statusMessage) ? "—" : statusMessage));
 				result.Add(("FP Markers", $"{cardHistory.Count}"));
-				result.Add(("FP Marker LB", fillCount <= 0 ? "Full" : $"{fillCount}"));
+				result.Add(("FP Marker LB", footprintMarkerLookbackBars <= 0 ? "Full" : $"{footprintMarkerLookbackBars}"));
 				return result;
 			}
 
@@ -271,9 +271,9 @@ public partial class SollaRex : Indicator
 				result.Add(("FP Data", hasOpenPosition ? "OK" : "Unavailable"));
 				result.Add(("FP Status", string.IsNullOrWhiteSpace(statusMessage) ? "—" : FormatShortText(statusMessage, 32)));
 				result.Add(("FP FailOpen", footprintFailOpen ? "Yes" : "No"));
-				result.Add(("FP Marker LB", fillCount <= 0 ? "Full" : $"{fillCount}"));
+				result.Add(("FP Marker LB", footprintMarkerLookbackBars <= 0 ? "Full" : $"{footprintMarkerLookbackBars}"));
 				result.Add(("FP Markers", $"{cardHistory.Count}"));
-				result.Add(("Imb", $"{entryPrice:F0}% / Vol {minImbalanceVolume:F0} / Stack {barsInTrade}"));
+				result.Add(("Imb", $"{imbalanceRatioPct:F0}% / Vol {minImbalanceVolume:F0} / Stack {stackedImbalanceLevels}"));
 				result.Add(("Abs", $"Vol {minAbsorptionVolume:F0} / Edge {absorptionEdgePct:F0}% / Reject {absorptionCloseRejectPct:F0}%"));
 				if (CurrentBar >= 4 && footprintFilterMode != FootprintFilterMode.Off)
 				{
@@ -466,7 +466,7 @@ public partial class SollaRex : Indicator
 					                         $" ({kWn}/{kellyLookbackTrades})"));
 					result.Add(("Kelly f*", $"{rollingWinRate:F3}"));
 					result.Add(("Kelly Lots", $"{winStreak}"));
-					result.Add(("Kelly Skip", isRiskLocked ? "Allowed" : "Min 1 lot"));
+					result.Add(("Kelly Skip", kellyCanSkipTrade ? "Allowed" : "Min 1 lot"));
 				}
 				if (!string.IsNullOrWhiteSpace(riskNote))
 					result.Add(("Sizing Skip", riskNote));
@@ -535,7 +535,7 @@ public partial class SollaRex : Indicator
 	/// </summary>
 	private void DrawFootprintMarkers(RenderContext a)
 	{
-		if (!isEntryPending)
+		if (!showFootprintMarkers)
 			return;
 
 		IChartContainer priceChart = ChartInfo?.PriceChartContainer;

@@ -29,12 +29,12 @@ namespace ATAS.Indicators
 
         #region Fields
 
-        private Color accentColor;
+        private Color labelColor;
         private int labelSize;
-        private int consecutiveLosses;
+        private int cardHorizontalOffset;
         private bool enableLong;
         private bool enableShort;
-        private decimal lastPrice;
+        private decimal riskRewardRatio;
         private int maxLookaheadBars;
         private int minStopTicks;
         private int maxStopTicks;
@@ -84,36 +84,36 @@ namespace ATAS.Indicators
         private decimal dailyMaxLoss;
         private decimal initialCapital;
         private decimal marginPerContract;
-        private bool hasAutoCapital;
-        private string lastStatusText;
-        private string lastAlertText;
-        private bool isReady;
-        private string entrySignalText;
-        private string exitSignalText;
-        private bool isSessionActive;
-        private string lastTradeNote;
-        private string lastErrorText;
+        private bool session1Enabled;
+        private string session1Start;
+        private string session1End;
+        private bool session2Enabled;
+        private string session2Start;
+        private string session2End;
+        private bool session3Enabled;
+        private string session3Start;
+        private string session3End;
         private readonly List<OrderRecord> recordedTrades;
         private SizingMode sizingMode;
         private int kellyLookbackTrades;
         private decimal kellyMaxRiskPct;
         private int maxMartingaleLots;
         private decimal maxMartingaleDebtUsd;
-        private bool isRiskLocked;
+        private bool kellyCanSkipTrade;
         private string riskNote;
         private FootprintFilterMode footprintFilterMode;
-        private decimal entryPrice;
+        private decimal imbalanceRatioPct;
         private decimal minImbalanceVolume;
-        private int barsInTrade;
+        private int stackedImbalanceLevels;
         private int imbalanceLookbackBars;
         private int absorptionLookbackBars;
         private decimal absorptionEdgePct;
         private decimal minAbsorptionVolume;
         private decimal absorptionCloseRejectPct;
-        private bool isSessionClosed;
-        private bool isEntryPending;
+        private bool useDeltaConfirmForAbsorption;
+        private bool showFootprintMarkers;
         private bool footprintFailOpen;
-        private int fillCount;
+        private int footprintMarkerLookbackBars;
         private bool hasOpenPosition;
         private int pendingRetryCount;
         private int flattenAttempts;
@@ -122,11 +122,11 @@ namespace ATAS.Indicators
         private readonly Dictionary<int, List<BarSignal>> signalsByBar;
         private readonly List<CardEntry> cardHistory;
         private bool enableFastFootprintRetry;
-        private int cardIndex;
-        private int cardSequence;
-        private int barCounter;
+        private int footprintRetryIntervalMs;
+        private int maxFootprintRetryCount;
+        private int maxDelayedEntryBars;
         private int footprintRetryRecentBars;
-        private bool isWarmedUp;
+        private bool treatEmptyClusterAsDataNotReady;
         private bool drawDelayedFootprintMarkers;
         private bool allowDelayedFootprintEntry;
         private int maxDelayedEntryDeviationTicks;
@@ -134,29 +134,29 @@ namespace ATAS.Indicators
         private readonly HashSet<string> processedOrderIds;
         private readonly HashSet<string> processedFillIds;
         private bool enableVwapFilter;
-        private bool isShortSetupArmed;
-        private string longSetupLabel;
-        private string shortSetupLabel;
-        private decimal longTriggerPrice;
-        private decimal shortTriggerPrice;
-        private decimal longStopPrice;
-        private decimal shortStopPrice;
-        private bool longFilterPassed;
-        private bool shortFilterPassed;
-        private bool showLongCards;
-        private bool showShortCards;
-        private bool showStatsPanel;
-        private bool showEquityCurve;
-        private bool showAnnotations;
-        private bool showTradeLines;
-        private bool showLabels;
-        private bool showEntryMarkers;
-        private bool showExitMarkers;
-        private bool showStopLines;
-        private bool showTargetLines;
-        private bool showBreakEvenLines;
-        private bool showTrailingLines;
-        private bool showPendingOrders;
+        private bool showVwap;
+        private string vwapSessionStart;
+        private string vwapSessionEnd;
+        private decimal vwapStdLevel1;
+        private decimal vwapStdLevel2;
+        private decimal vwapStdLevel3;
+        private decimal vwapZoneTolerance;
+        private bool vwapPlusInnerLong;
+        private bool vwapPlusInnerShort;
+        private bool vwapMinusInnerLong;
+        private bool vwapMinusInnerShort;
+        private bool vwapPlus12Long;
+        private bool vwapPlus12Short;
+        private bool vwapMinus12Long;
+        private bool vwapMinus12Short;
+        private bool vwapPlus23Long;
+        private bool vwapPlus23Short;
+        private bool vwapMinus23Long;
+        private bool vwapMinus23Short;
+        private bool vwapPlusBeyondLong;
+        private bool vwapPlusBeyondShort;
+        private bool vwapMinusBeyondLong;
+        private bool vwapMinusBeyondShort;
         private bool enableVolumeFilter;
         private decimal minTotalVolume;
         private bool enableDeltaLongFilter;
@@ -165,22 +165,22 @@ namespace ATAS.Indicators
         private decimal deltaShortMaxThreshold;
         private StatsDisplayMode statsDisplayMode;
         private EquityCurveDisplayMode equityCurveDisplay;
-        private int equityPointCount;
-        private int maxEquityPoints;
-        private bool showEquityLabels;
-        private bool showDrawdownBand;
+        private int lineLength;
+        private int tradeLineWidth;
+        private bool showTradeLines;
+        private bool showTradeLabels;
         private bool showHistoricalTradeCards;
-        private bool showLiveCards;
-        private bool showExpectancy;
-        private bool showAverageTrade;
-        private int maxCards;
+        private bool showLiveTradeCards;
+        private bool showOpenTradeCards;
+        private bool showClosedTradeCards;
+        private int maxVisibleTradeCards;
         private AnnotationDetailMode annotationDetailMode;
-        private bool showSlippageFees;
-        private bool isStatsDirty;
+        private bool showModelVsFillOnCards;
+        private bool showAmbiguousMarker;
         private bool compactWhenCrowded;
         private int compactThreshold;
-        private decimal lastEquity;
-        private decimal peakEquityValue;
+        private decimal commissionPerContractPerSideUsd;
+        private decimal exchangeFeesPerContractPerSideUsd;
         private ActiveTrade activeTrade;
         private string lastCardTitle;
         private string lastCardBody;
@@ -307,15 +307,13 @@ namespace ATAS.Indicators
         [Display(Name = "Risk:Reward (TP multiplier)", GroupName = "Signal", Order = 12)]
         public decimal RiskRewardRatio
         {
-            // The Risk:Reward multiplier is stored in the lastPrice field; any code reading
-            // lastPrice gets this ratio, not a market price.
-            get => lastPrice;
+            get => riskRewardRatio;
             set
             {
                 // Zero or negative ratios become 1, so the target is never placed at or behind
                 // entry. Example: entering -2 stores 1.
                 var v = value <= 0m ? 1m : value;
-                if (v != lastPrice) { lastPrice = v; RecalculateValues(); }
+                if (v != riskRewardRatio) { riskRewardRatio = v; RecalculateValues(); }
             }
         }
 
@@ -1103,12 +1101,12 @@ namespace ATAS.Indicators
             ApplySeriesStyle(equitySeries, accent, 2);
             ApplySeriesStyle(longSeries, Color.FromArgb(255, 0, 230, 118), 3);
             ApplySeriesStyle(lossMarkerSeries, Color.FromArgb(255, 255, 23, 68), 3);
-            ApplySeriesStyle(longSetupSeries, Color.FromArgb(255, 64, 196, 255), maxEquityPoints);
-            ApplySeriesStyle(shortSetupSeries, Color.FromArgb(255, 64, 196, 255), maxEquityPoints);
-            ApplySeriesStyle(longStopSeries, Color.FromArgb(255, 255, 82, 82), maxEquityPoints);
-            ApplySeriesStyle(longTargetSeries, Color.FromArgb(255, 105, 240, 174), maxEquityPoints);
-            ApplySeriesStyle(shortStopSeries, Color.FromArgb(255, 255, 82, 82), maxEquityPoints);
-            ApplySeriesStyle(shortTargetSeries, Color.FromArgb(255, 105, 240, 174), maxEquityPoints);
+            ApplySeriesStyle(longSetupSeries, Color.FromArgb(255, 64, 196, 255), tradeLineWidth);
+            ApplySeriesStyle(shortSetupSeries, Color.FromArgb(255, 64, 196, 255), tradeLineWidth);
+            ApplySeriesStyle(longStopSeries, Color.FromArgb(255, 255, 82, 82), tradeLineWidth);
+            ApplySeriesStyle(longTargetSeries, Color.FromArgb(255, 105, 240, 174), tradeLineWidth);
+            ApplySeriesStyle(shortStopSeries, Color.FromArgb(255, 255, 82, 82), tradeLineWidth);
+            ApplySeriesStyle(shortTargetSeries, Color.FromArgb(255, 105, 240, 174), tradeLineWidth);
         }
 
         #endregion
