@@ -192,8 +192,8 @@ namespace ATAS.Indicators
                 Lots = candidate.PlannedLots,
                 StopLossTicks = slTicks,
                 TakeProfitTicks = tpTicks,
-                SumWinTicksAtEntry = buyVolume,
-                SumLossTicksAtEntry = sellVolume,
+                SumWinTicksAtEntry = sumWinTicks,
+                SumLossTicksAtEntry = sumLossTicks,
                 RunModeUsed = StrategyRunMode.LivePredictive,
                 CardLabel = "MODEL",
                 PredictedEntryPrice = candidate.PredictedEntryPrice,
@@ -364,7 +364,7 @@ namespace ATAS.Indicators
                 CancelPredictivePending(PredictiveCancelReason.SessionEnd, "session end");
                 return;
             }
-            if (isProfitFactorValid)
+            if (isHalted)
             {
                 CancelPredictivePending(PredictiveCancelReason.RiskLimit, "daily limit");
                 return;
@@ -662,7 +662,7 @@ namespace ATAS.Indicators
                 if (strategyState != null)
                     ManagePredictivePending(bar);
                 if (activeTrade != null) return;
-                if (isProfitFactorValid) return;
+                if (isHalted) return;
                 bool liveOrderSubmitted = strategyState != null && strategyState.LiveOrderSubmitted;
                 if (isCardActive && !liveOrderSubmitted) return;
 
@@ -678,9 +678,9 @@ namespace ATAS.Indicators
             }
             finally
             {
-                // The equity is drawn as capital plus buyValue on every bar, whether or not a
+                // The equity is drawn as capital plus simNetUsd on every bar, whether or not a
                 // trade is open.
-                equitySeries[bar] = initialCapital + buyValue;
+                equitySeries[bar] = initialCapital + simNetUsd;
                 if (bar > seriesIndex) seriesIndex = bar;
                 if (statsWindowMode == StatsWindowMode.Floating && statsWindow != null && bar >= CurrentBar - 1)
                     UpdateStatsWindow();
@@ -701,7 +701,7 @@ namespace ATAS.Indicators
                 list.Add(new BarSnapshot { Equity = equity, TradeCount = 0 });
                 if (completedTrades.Count == 0)
                 {
-                    double fe = (double)(initialCapital + buyValue);
+                    double fe = (double)(initialCapital + simNetUsd);
                     // A second point is added only when the equity differs from the starting
                     // capital by more than one cent.
                     if (Math.Abs(fe - equity) > 0.01) list.Add(new BarSnapshot { Equity = fe, TradeCount = 0 });
@@ -713,7 +713,7 @@ namespace ATAS.Indicators
                     tradeCounter++;
                     list.Add(new BarSnapshot { Equity = equity, TradeCount = tradeCounter });
                 }
-                double finalEquity = (double)(initialCapital + buyValue);
+                double finalEquity = (double)(initialCapital + simNetUsd);
                 // The last point is replaced by the running equity, so the curve ends on the same
                 // value the chart series shows. This value can differ from the sum of the listed
                 // trades.
@@ -793,7 +793,7 @@ namespace ATAS.Indicators
                 ExitAtPrice(bar, candle.Close, ExitReason.Forced);
                 // The halt stays on the daily loss limit if it is already active. Otherwise the
                 // halt is cleared.
-                SetTradeState(isProfitFactorValid ? HaltReason.DailyLossLimit : HaltReason.None, "virtual session end");
+                SetTradeState(isHalted ? HaltReason.DailyLossLimit : HaltReason.None, "virtual session end");
                 isCardActive = false;
                 RedrawIfPossible();
             }
@@ -821,7 +821,7 @@ namespace ATAS.Indicators
             if ((minStopTicks > 0 && slTicks < minStopTicks) || (maxStopTicks > 0 && slTicks > maxStopTicks)) return;
             // The streak is reset before sizing, so ResolvePositionSize sees a zero streak for
             // every new position.
-            winStreak = 0;
+            kellyContracts = 0;
             int lots = ResolvePositionSize(slTicks, tpTicks);
             if (lots <= 0)
             {
@@ -875,8 +875,8 @@ namespace ATAS.Indicators
                 Lots = lots,
                 StopLossTicks = slTicks,
                 TakeProfitTicks = tpTicks,
-                SumWinTicksAtEntry = buyVolume,
-                SumLossTicksAtEntry = sellVolume,
+                SumWinTicksAtEntry = sumWinTicks,
+                SumLossTicksAtEntry = sumLossTicks,
                 RunModeUsed = rm,
                 CardLabel = "MODEL",
                 PredictedEntryPrice = predictedEntryPrice ?? entry,

@@ -59,20 +59,20 @@ namespace ATAS.Indicators
             // for at least one lot.
             var realizedLots = Math.Max(1, activeTrade.Lots);
             var totalTicks = ticksPerLot * realizedLots;
-            footprintTotal += realizedLots;
+            totalLots += realizedLots;
 
-            if (realizedLots > stackedImbalances)
-                stackedImbalances = realizedLots;
+            if (realizedLots > peakLots)
+                peakLots = realizedLots;
 
             // Converts ticks to money, e.g. 2 ticks x 3 lots x 12.5 per tick = 75.
             var totalChange = totalTicks * pricePerTick;
 
-            buyValue += totalChange;
+            simNetUsd += totalChange;
 
             if (exitBar == activeTrade.EntryBar)
                 activeTrade.SameBarExit = true;
 
-            // TrackDrawdownRun reads exhaustionCount right after UpdateStreaks has changed it, so
+            // TrackDrawdownRun reads lossRun right after UpdateStreaks has changed it, so
             // these two calls must keep this order.
             TrackDailyLoss(totalChange);
             UpdateStreaks(reason);
@@ -118,24 +118,24 @@ namespace ATAS.Indicators
 
             var realizedLots = Math.Max(1, activeTrade.Lots);
             var totalTicks = ticksPerLot * realizedLots;
-            footprintTotal += realizedLots;
+            totalLots += realizedLots;
 
-            if (realizedLots > stackedImbalances)
-                stackedImbalances = realizedLots;
+            if (realizedLots > peakLots)
+                peakLots = realizedLots;
 
             var totalChange = totalTicks * pricePerTick;
 
-            buyValue += totalChange;
+            simNetUsd += totalChange;
 
             var realizedPnl = ComputeRealizedPnl(exitPrice);
             // Commission lots prefer actual filled lots and fall back to planned lots, with a
             // floor of one.
             var commission = CommissionForLots(Math.Max(1, activeTrade.ActualFilledLots > 0 ? activeTrade.ActualFilledLots : activeTrade.Lots));
 
-            sellValue += realizedPnl;
-            vwapNumerator += commission;
+            fillNetUsd += realizedPnl;
+            feesUsd += commission;
             // Accumulates the gap between fill-based P&L and model P&L for the same trade.
-            netValue += realizedPnl - totalChange;
+            slippageUsd += realizedPnl - totalChange;
 
             if (exitBar == activeTrade.EntryBar)
                 activeTrade.SameBarExit = true;
@@ -162,7 +162,7 @@ namespace ATAS.Indicators
 
             ExitAtPrice(exitBar, exitPrice, reason);
             TouchUtcClock($"VIRTUAL_EXIT | Reason={order} | Type={reason}");
-            SetTradeState(isProfitFactorValid ? HaltReason.DailyMaxLoss : HaltReason.None, order);
+            SetTradeState(isHalted ? HaltReason.DailyMaxLoss : HaltReason.None, order);
             isCardActive = false;
             sessionStartTime = DateTime.MinValue;
             RedrawIfPossible();
@@ -205,39 +205,39 @@ namespace ATAS.Indicators
 
         /// <summary>
         /// Take profit, candle and trailing exits count as wins, stop loss counts as a loss, and
-        /// anything else resets both runs. levelCount keeps the loss run that just ended, so a win
+        /// anything else resets both runs. endedLossRun keeps the loss run that just ended, so a win
         /// after three stops leaves 3.
         /// </summary>
         private void UpdateStreaks(ExitReason reason)
         {
             if (reason == ExitReason.TakeProfit || reason == ExitReason.CandleExit || reason == ExitReason.Trailing)
             {
-                levelCount = exhaustionCount;
-                absorptionCount++;
-                exhaustionCount = 0;
+                endedLossRun = lossRun;
+                winRun++;
+                lossRun = 0;
 
-                if (absorptionCount > askCount)
-                    askCount = absorptionCount;
+                if (winRun > maxWinStreak)
+                    maxWinStreak = winRun;
             }
             else if (reason == ExitReason.StopLoss)
             {
-                levelCount = 0;
-                exhaustionCount++;
-                absorptionCount = 0;
+                endedLossRun = 0;
+                lossRun++;
+                winRun = 0;
 
-                if (exhaustionCount > imbalanceCount)
-                    imbalanceCount = exhaustionCount;
+                if (lossRun > maxLossStreak)
+                    maxLossStreak = lossRun;
             }
             else
             {
-                levelCount = exhaustionCount;
-                absorptionCount = 0;
-                exhaustionCount = 0;
+                endedLossRun = lossRun;
+                winRun = 0;
+                lossRun = 0;
             }
         }
 
         /// <summary>
-        /// In martingale mode, money lost on stop losses accumulates in pointOfControl until any
+        /// In martingale mode, money lost on stop losses accumulates in martingaleDebt until any
         /// win resets it to zero; break-even and time exits leave it unchanged.
         /// </summary>
         private void UpdateMartingale(ExitReason reason, decimal totalChange)
@@ -258,12 +258,12 @@ namespace ATAS.Indicators
 
             if (isWin)
             {
-                pointOfControl = 0m;
+                martingaleDebt = 0m;
                 return;
             }
 
             if (isLoss && totalChange < 0m)
-                pointOfControl += -totalChange;
+                martingaleDebt += -totalChange;
         }
 
         private void TrackDrawdownRun(ExitReason reason, decimal totalChange)
@@ -271,36 +271,36 @@ namespace ATAS.Indicators
             if (reason == ExitReason.StopLoss && totalChange < 0m)
             {
                 // On the first stop loss of a run, the base is the equity before this trade, since
-                // buyValue already includes this loss, e.g. 10000 + (−300 − −300) = 10000.
-                if (exhaustionCount == 1)
+                // simNetUsd already includes this loss, e.g. 10000 + (−300 − −300) = 10000.
+                if (lossRun == 1)
                 {
-                    valueAreaLow = (initialCapital > 0m ? initialCapital : 0m) + (buyValue - totalChange);
-                    levelStep = 0m;
+                    drawdownBaseEquity = (initialCapital > 0m ? initialCapital : 0m) + (simNetUsd - totalChange);
+                    drawdownRunLoss = 0m;
                 }
 
-                levelStep += -totalChange;
+                drawdownRunLoss += -totalChange;
                 return;
             }
 
             // A run ends on the first exit after it that is not a stop loss. The deepest drawdown
             // percent is kept, e.g. 600 lost from a 10000 base gives 6.
-            if (exhaustionCount == 0 && levelStep > 0m)
+            if (lossRun == 0 && drawdownRunLoss > 0m)
             {
-                highestLevelIndex++;
+                drawdownRunCount++;
 
                 // The run length histogram is keyed by the streak that just ended, with a floor of
                 // one.
-                var runLength = Math.Max(1, levelCount);
-                levelVolumes[runLength] = levelVolumes.TryGetValue(runLength, out var count) ? count + 1 : 1;
+                var runLength = Math.Max(1, endedLossRun);
+                lossRunHistogram[runLength] = lossRunHistogram.TryGetValue(runLength, out var count) ? count + 1 : 1;
 
-                if (valueAreaLow > 0m)
+                if (drawdownBaseEquity > 0m)
                 {
-                    var drawdownPercent = 100m * levelStep / valueAreaLow;
-                    if (drawdownPercent > valueAreaHigh)
-                        valueAreaHigh = drawdownPercent;
+                    var drawdownPercent = 100m * drawdownRunLoss / drawdownBaseEquity;
+                    if (drawdownPercent > maxDrawdownPct)
+                        maxDrawdownPct = drawdownPercent;
                 }
 
-                valueAreaLow = levelStep = 0m;
+                drawdownBaseEquity = drawdownRunLoss = 0m;
             }
         }
 
@@ -314,14 +314,14 @@ namespace ATAS.Indicators
             if (initialCapital <= 0m)
                 return;
 
-            var equity = initialCapital + buyValue;
-            var target = initialCapital * (decimal)Math.Pow(2d, lowestLevelIndex + 1);
+            var equity = initialCapital + simNetUsd;
+            var target = initialCapital * (decimal)Math.Pow(2d, doublingCount + 1);
 
             if (equity >= target)
             {
-                lowestLevelIndex++;
-                barTimes.Add(ConvertToSessionTime(GetCandle(bar).Time));
-                barIndices.Add(bar);
+                doublingCount++;
+                doublingTimes.Add(ConvertToSessionTime(GetCandle(bar).Time));
+                doublingBars.Add(bar);
             }
         }
 
@@ -334,11 +334,11 @@ namespace ATAS.Indicators
             if (totalChange >= 0)
                 return;
 
-            profitFactorValue += -totalChange;
+            dailyLoss += -totalChange;
 
-            if (dailyMaxLoss > 0m && profitFactorValue >= dailyMaxLoss)
+            if (dailyMaxLoss > 0m && dailyLoss >= dailyMaxLoss)
             {
-                isProfitFactorValid = true;
+                isHalted = true;
                 ValidateLicense(
                     $"⚠\uFE0F Sim daily loss limit ${dailyMaxLoss:F0} reached.");
                 TouchUtcClock("SIM_HALTED | Daily Max Loss");
@@ -347,16 +347,16 @@ namespace ATAS.Indicators
 
         private void CheckDailyLossUnrealized(int bar)
         {
-            if (dailyMaxLoss <= 0m || isProfitFactorValid)
+            if (dailyMaxLoss <= 0m || isHalted)
                 return;
 
             // Adds the open trade's current loss, so the limit can trigger before the trade
             // closes.
-            var projected = profitFactorValue + UnrealizedLossUsd(bar);
+            var projected = dailyLoss + UnrealizedLossUsd(bar);
             if (projected < dailyMaxLoss)
                 return;
 
-            isProfitFactorValid = true;
+            isHalted = true;
             ValidateLicense(
                 $"⚠\uFE0F Sim daily loss limit ${dailyMaxLoss:F0} reached incl. unrealized.");
             TouchUtcClock(
@@ -393,28 +393,28 @@ namespace ATAS.Indicators
             {
                 if (isWin && ticksPerLot > 0)
                 {
-                    openTrades++;
-                    grossProfitTicks += ticksPerLot;
+                    longWins++;
+                    longWinTicks += ticksPerLot;
                 }
 
                 if (isLoss && ticksPerLot < 0)
                 {
-                    closedTrades++;
-                    grossLossTicks += ticksPerLot;
+                    longLosses++;
+                    longLossTicks += ticksPerLot;
                 }
             }
             else
             {
                 if (isWin && ticksPerLot > 0)
                 {
-                    winCount++;
-                    netTicks += ticksPerLot;
+                    shortWins++;
+                    shortWinTicks += ticksPerLot;
                 }
 
                 if (isLoss && ticksPerLot < 0)
                 {
-                    lossCount++;
-                    bestTradeTicks += ticksPerLot;
+                    shortLosses++;
+                    shortLossTicks += ticksPerLot;
                 }
             }
         }
@@ -423,70 +423,70 @@ namespace ATAS.Indicators
         {
             if (activeTrade == null) return;
 
-            tickCount += ticksPerLot;
-            streakLength++;
+            modelTicksSum += ticksPerLot;
+            modelTradeCount++;
 
             if (netChange.HasValue)
             {
-                averageSpread += netChange.Value;
-                maxStreak++;
+                fillPnlSum += netChange.Value;
+                fillTradeCount++;
             }
 
             // Same-bar exits go into their own bucket because their fill order within the bar is
             // uncertain.
             if (activeTrade.SameBarExit)
             {
-                windowVolume += ticksPerLot;
-                windowBars++;
+                ambiguousTicksSum += ticksPerLot;
+                ambiguousTradeCount++;
             }
             else
             {
-                lastVolumeSnapshot += ticksPerLot;
-                volumeWindow++;
+                exAmbiguousTicksSum += ticksPerLot;
+                exAmbiguousTradeCount++;
             }
 
             // Giveback is the peak favourable excursion not kept, e.g. an MFE of 8 with a 3-tick
             // exit gives 5; a losing exit gives back the whole MFE.
             activeTrade.GivebackTicks = Math.Max(0, activeTrade.MfeTicks - Math.Max(0, ticksPerLot));
-            peakVolume += activeTrade.MfeTicks;
-            troughVolume += activeTrade.MaeTicks;
-            cumulativeDelta += activeTrade.GivebackTicks;
-            bidCount++;
+            sumMfeTicks += activeTrade.MfeTicks;
+            sumMaeTicks += activeTrade.MaeTicks;
+            sumGivebackTicks += activeTrade.GivebackTicks;
+            excursionTradeCount++;
         }
 
         private void TallyTradeOutcome(ExitReason reason, int ticksPerLot, int totalTicks, decimal totalChange)
         {
-            batchSize++;
-            totalVolume += totalTicks;
+            tradeCount++;
+            netTicks += totalTicks;
 
             var isWin = reason == ExitReason.TakeProfit || reason == ExitReason.CandleExit || reason == ExitReason.Trailing;
             var isLoss = reason == ExitReason.StopLoss;
 
             if (isWin && ticksPerLot > 0)
-                buyVolume += ticksPerLot;
+                sumWinTicks += ticksPerLot;
 
             if (isLoss && ticksPerLot < 0)
-                sellVolume += ticksPerLot;
+                sumLossTicks += ticksPerLot;
 
             if (isWin)
             {
-                batchIndex++;
+                winCount++;
                 return;
             }
 
             if (isLoss)
             {
-                retryBudget++;
+                lossCount++;
                 return;
             }
 
             if (reason == ExitReason.BreakEven)
             {
-                throttleBars++;
+                breakEvenCount++;
                 return;
             }
 
-            throttleCounter++;
+            timeoutCount++;
         }
 
         /// <summary>
@@ -573,11 +573,11 @@ namespace ATAS.Indicators
                     ? 100m * Math.Max(0, ticksPerLot) / trade.MfeTicks
                     : 0m;
 
-                item.SumWinTicksAfter = buyVolume;
-                item.SumLossTicksAfter = sellVolume;
-                var completedCount = batchIndex + retryBudget;
+                item.SumWinTicksAfter = sumWinTicks;
+                item.SumLossTicksAfter = sumLossTicks;
+                var completedCount = winCount + lossCount;
                 item.WinRateAfter = completedCount > 0
-                    ? (decimal)batchIndex / completedCount
+                    ? (decimal)winCount / completedCount
                     : 0m;
 
                 return;
@@ -642,24 +642,24 @@ namespace ATAS.Indicators
         }
 
         /// <summary>
-        /// lossStreak holds the first bar of the current session day, and the daily loss state
+        /// dayStartBar holds the first bar of the current session day, and the daily loss state
         /// resets when a later bar falls on a new date.
         /// </summary>
         private void ResetDailyState(int bar)
         {
             if (bar == 0)
             {
-                lossStreak = 0;
+                dayStartBar = 0;
                 return;
             }
 
-            var dayStart = ConvertToSessionTime(GetCandle(lossStreak).Time);
+            var dayStart = ConvertToSessionTime(GetCandle(dayStartBar).Time);
             if (ConvertToSessionTime(GetCandle(bar).Time).Date > dayStart.Date)
             {
-                profitFactorValue = 0m;
-                isProfitFactorValid = false;
+                dailyLoss = 0m;
+                isHalted = false;
                 isExpectancyValid = false;
-                lossStreak = bar;
+                dayStartBar = bar;
             }
         }
 
@@ -793,7 +793,7 @@ namespace ATAS.Indicators
             ExitAtPrice(bar, exitPrice, exitReason);
 
             TouchUtcClock($"VIRTUAL_EXIT | Reason={reason} | Type={exitReason}");
-            SetTradeState(isProfitFactorValid ? HaltReason.DailyMaxLoss : HaltReason.None, reason);
+            SetTradeState(isHalted ? HaltReason.DailyMaxLoss : HaltReason.None, reason);
 
             isCardActive = false;
             sessionStartTime = DateTime.MinValue;
@@ -965,7 +965,7 @@ namespace ATAS.Indicators
                 {
                     // Every ambiguous bar is counted, even when the policy ignores it and the
                     // trade stays open.
-                    unfilledLevels++;
+                    ambiguousBarCount++;
 
                     if (sameBarFillPolicy == SameBarFillPolicy.IgnoreAmbiguous)
                         return;
@@ -1019,7 +1019,7 @@ namespace ATAS.Indicators
 
                 if (slHit && tpHit)
                 {
-                    unfilledLevels++;
+                    ambiguousBarCount++;
 
                     if (sameBarFillPolicy == SameBarFillPolicy.IgnoreAmbiguous)
                         return;

@@ -842,7 +842,7 @@ namespace ATAS.Indicators
                 return false;
             }
 
-            if (isProfitFactorValid)
+            if (isHalted)
             {
                 blockReason = "DailyLimit";
                 return false;
@@ -1048,51 +1048,51 @@ namespace ATAS.Indicators
         private int CalculateKellyContracts(int stopTicks)
         {
             decimal accountValue = initialCapital > 0m
-                ? initialCapital + buyValue
+                ? initialCapital + simNetUsd
                 : 0m;
 
             // Without equity, a stop distance or a tick value, risk cannot be priced, so the
             // configured lot is used. It is returned only while kellyCanSkipTrade is false.
             if (accountValue <= 0m || stopTicks <= 0 || pricePerTick <= 0m)
             {
-                winStreak = Math.Max(1, lotSize);
-                return !kellyCanSkipTrade ? winStreak : 0;
+                kellyContracts = Math.Max(1, lotSize);
+                return !kellyCanSkipTrade ? kellyContracts : 0;
             }
 
             // A full window with a non-positive edge falls back to the configured lot, and
-            // winStreak is set to that size.
-            if (recentOutcomes.Count >= kellyLookbackTrades && rollingWinRate <= 0m)
+            // kellyContracts is set to that size.
+            if (recentOutcomes.Count >= kellyLookbackTrades && kellyFraction <= 0m)
             {
-                winStreak = Math.Max(1, lotSize);
-                return !kellyCanSkipTrade ? winStreak : 0;
+                kellyContracts = Math.Max(1, lotSize);
+                return !kellyCanSkipTrade ? kellyContracts : 0;
             }
 
             decimal riskPerContract = (decimal)stopTicks * pricePerTick;
-            decimal fractionalRisk = accountValue * Math.Max(0m, rollingWinRate);
+            decimal fractionalRisk = accountValue * Math.Max(0m, kellyFraction);
             decimal capBudget = accountValue * (kellyMaxRiskPct / 100m);
             // The Kelly fraction of equity is bounded by the kellyMaxRiskPct budget. Example:
             // 10,000 equity, f = 0.25 and a 2% cap give min(2500, 200) = 200.
-            decimal riskBudget = rollingWinRate > 0m ? Math.Min(fractionalRisk, capBudget) : capBudget;
+            decimal riskBudget = kellyFraction > 0m ? Math.Min(fractionalRisk, capBudget) : capBudget;
             // The size is floored to whole contracts and is never below 1 once a positive risk per
             // contract exists. Example: a budget of 500 with 12.5 risk per contract gives 40; a
             // budget of 10 still gives 1.
             int sizedContracts = Math.Max(1, (int)Math.Floor(riskBudget / riskPerContract));
 
-            winStreak = sizedContracts;
+            kellyContracts = sizedContracts;
             return sizedContracts;
         }
 
         private int CalculateMartingaleContracts(int stopTicks, int configuredBase)
         {
             // With nothing to recover or no stop distance, the configured base is used unchanged.
-            if (pointOfControl <= 0m || stopTicks <= 0)
+            if (martingaleDebt <= 0m || stopTicks <= 0)
                 return configuredBase;
 
             // This check runs before any sizing. Once the accumulated amount passes the cap,
             // trading is halted and 0 contracts are returned, so no new entry is sized.
-            if (maxMartingaleDebtUsd > 0m && pointOfControl > maxMartingaleDebtUsd)
+            if (maxMartingaleDebtUsd > 0m && martingaleDebt > maxMartingaleDebtUsd)
             {
-                isProfitFactorValid = true;
+                isHalted = true;
                 SetTradeState(HaltReason.MartingaleDebtCap, "martingale debt cap");
                 TouchUtcClock("HALTED_ENTERED | Martingale debt cap");
                 ValidateLicense("⚠️ Martingale debt cap reached. Trading halted.");
@@ -1103,10 +1103,10 @@ namespace ATAS.Indicators
             if (riskPerContract <= 0m)
                 return configuredBase;
 
-            // The size is chosen to recover pointOfControl in one stop-sized move, rounded up,
+            // The size is chosen to recover martingaleDebt in one stop-sized move, rounded up,
             // never below the base, and capped at maxMartingaleLots. Example: 450 owed with 100
             // risk per contract gives ceil(4.5) = 5 contracts.
-            int reboundContracts = Math.Max(configuredBase, (int)Math.Ceiling(pointOfControl / riskPerContract));
+            int reboundContracts = Math.Max(configuredBase, (int)Math.Ceiling(martingaleDebt / riskPerContract));
             return Math.Min(reboundContracts, maxMartingaleLots);
         }
 
@@ -1116,19 +1116,19 @@ namespace ATAS.Indicators
             // sizing uses the capped budget instead of a guess from too few trades.
             if (recentOutcomes.Count < kellyLookbackTrades)
             {
-                rollingWinRate = 0m;
+                kellyFraction = 0m;
                 return;
             }
 
-            // recentWindowSize counts the wins in the queue, so this is wins divided by trades in
+            // recentWins counts the wins in the queue, so this is wins divided by trades in
             // the window. Example: 6 wins in 10 trades gives 0.6.
-            decimal empiricalWinProb = (decimal)recentWindowSize / recentOutcomes.Count;
+            decimal empiricalWinProb = (decimal)recentWins / recentOutcomes.Count;
             // A non-positive ratio is replaced by 1 so the division below can never be by zero.
             decimal safeRewardRiskRatio = riskRewardRatio <= 0m ? 1m : riskRewardRatio;
             // Kelly fraction f = (b·p − (1 − p)) / b, where b is the reward/risk ratio and p is
             // the empirical win rate. Example: b = 2 and p = 0.5 give (1 − 0.5) / 2 = 0.25. A
             // losing edge gives f ≤ 0, and the sizer then falls back to the configured lot.
-            rollingWinRate = (safeRewardRiskRatio * empiricalWinProb - (1m - empiricalWinProb)) / safeRewardRiskRatio;
+            kellyFraction = (safeRewardRiskRatio * empiricalWinProb - (1m - empiricalWinProb)) / safeRewardRiskRatio;
         }
 
         private void RecordTradeOutcome(bool isWin)
@@ -1137,12 +1137,12 @@ namespace ATAS.Indicators
             // If that outcome was a win, the win counter drops so it stays equal to the number of
             // true entries in the queue.
             if (recentOutcomes.Count >= kellyLookbackTrades && recentOutcomes.Dequeue())
-                recentWindowSize--;
+                recentWins--;
 
             recentOutcomes.Enqueue(isWin);
 
             if (isWin)
-                recentWindowSize++;
+                recentWins++;
 
             RecalculateKellyFraction();
         }

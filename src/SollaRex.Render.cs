@@ -104,14 +104,14 @@ public partial class SollaRex : Indicator
 				posTag = "  ○ Flat";
 			}
 
-			var dailyTag = isProfitFactorValid
+			var dailyTag = isHalted
 				? "  ⚠ DAILY LIMIT HIT"
 				: dailyMaxLoss > 0
-					? $"  DailyLoss:${profitFactorValue:F0}/${dailyMaxLoss:F0}"
+					? $"  DailyLoss:${dailyLoss:F0}/${dailyMaxLoss:F0}"
 					: "";
 
 			context.DrawString(
-				$"SollaRex{rangeTag}  Trades:{batchSize}  W:{batchIndex}  L:{retryBudget}  BE:{throttleBars}  SimNet$:{buyValue:F0}{posTag}{dailyTag}",
+				$"SollaRex{rangeTag}  Trades:{tradeCount}  W:{winCount}  L:{lossCount}  BE:{breakEvenCount}  SimNet$:{simNetUsd:F0}{posTag}{dailyTag}",
 				font, LabelColor, x, y);
 
 			DrawStatsPanel(context, region);
@@ -216,11 +216,11 @@ public partial class SollaRex : Indicator
 			var result = new List<(string Key, string Value)>();
 
 			decimal capital = initialCapital;
-			int effectiveTrades = batchIndex + retryBudget;
+			int effectiveTrades = winCount + lossCount;
 			// The win rate counts only wins and losses; break-even trades are left out of the
 			// denominator, and with no decided trades it reads 0.
 			decimal rangeWinRate = effectiveTrades > 0
-				? 100m * batchIndex / effectiveTrades
+				? 100m * winCount / effectiveTrades
 				: 0m;
 
 				// Compact mode returns a short fixed set of rows and skips every section below.
@@ -232,8 +232,8 @@ public partial class SollaRex : Indicator
 
 					result.Add(("State", pendingCard.ToString()));
 					result.Add(("Pos", fcState));
-					result.Add(("PnL", $"${buyValue:F0}"));
-					result.Add(("Trades", $"{batchSize} / WR {rangeWinRate:F1}%"));
+					result.Add(("PnL", $"${simNetUsd:F0}"));
+					result.Add(("Trades", $"{tradeCount} / WR {rangeWinRate:F1}%"));
 				result.Add(("FP", footprintFilterMode.ToString()));
 				result.Add(("FP Data", hasOpenPosition ? "OK" : "No/Err"));
 				result.Add(("FP Status", string.IsNullOrWhiteSpace(statusMessage) ? "—" : statusMessage));
@@ -355,9 +355,9 @@ public partial class SollaRex : Indicator
 				if (dailyMaxLoss > 0)
 				{
 					result.Add(("── Daily Risk ──", ""));
-					result.Add(("Daily Loss", $"${profitFactorValue:F0}"));
+					result.Add(("Daily Loss", $"${dailyLoss:F0}"));
 					result.Add(("Daily Limit", $"${dailyMaxLoss:F0}"));
-					result.Add(("Status",      isProfitFactorValid ? "⚠ HALTED" : "OK"));
+					result.Add(("Status",      isHalted ? "⚠ HALTED" : "OK"));
 				}
 
 				result.Add(("── Sessions ──", ""));
@@ -375,60 +375,60 @@ public partial class SollaRex : Indicator
 				}
 
 				result.Add(("── Stats ──", ""));
-				result.Add(("Trades",    $"{batchSize}"));
-				result.Add(("W / L / BE","" + batchIndex + " / " + retryBudget + " / " + throttleBars));
-				result.Add(("Timeout",   $"{throttleCounter}"));
+				result.Add(("Trades",    $"{tradeCount}"));
+				result.Add(("W / L / BE","" + winCount + " / " + lossCount + " / " + breakEvenCount));
+				result.Add(("Timeout",   $"{timeoutCount}"));
 				result.Add(("Ambiguous",
-					batchSize > 0
-						? $"{unfilledLevels} / {batchSize} = {100m * unfilledLevels / batchSize:F1}%"
-						: $"{unfilledLevels}"));
+					tradeCount > 0
+						? $"{ambiguousBarCount} / {tradeCount} = {100m * ambiguousBarCount / tradeCount:F1}%"
+						: $"{ambiguousBarCount}"));
 				result.Add(("Win Rate",  $"{rangeWinRate:F1}%"));
-				result.Add(("Net Ticks", $"{totalVolume}  (total×lots)"));
-				result.Add(("Sim Net $", $"{buyValue:F2}"));
-				result.Add(("Fill Net $", $"{sellValue:F2}"));
-				result.Add(("Slippage $", $"{netValue:F2}"));
-				result.Add(("Fees $",     $"{vwapNumerator:F2}"));
-				result.Add(("Net Fees $", $"{sellValue - vwapNumerator:F2}"));
+				result.Add(("Net Ticks", $"{netTicks}  (total×lots)"));
+				result.Add(("Sim Net $", $"{simNetUsd:F2}"));
+				result.Add(("Fill Net $", $"{fillNetUsd:F2}"));
+				result.Add(("Slippage $", $"{slippageUsd:F2}"));
+				result.Add(("Fees $",     $"{feesUsd:F2}"));
+				result.Add(("Net Fees $", $"{fillNetUsd - feesUsd:F2}"));
 
 				if (capital > 0)
 				{
-					var pctProfit = 100m * buyValue / capital;
+					var pctProfit = 100m * simNetUsd / capital;
 					result.Add(("Profit %", pctProfit >= 0
 						? $"+{pctProfit:F2}%"
 						: $"{pctProfit:F2}%"));
 				}
 
-				var (evVal, _, avgWinVal, avgLossVal, evN) = ComputeWinRateMetrics(batchIndex, retryBudget, buyVolume, sellVolume);
-				var (evLongVal,  wrLongVal,  avgWLong,  avgLLong,  evNLong)  = ComputeWinRateMetrics(openTrades, closedTrades, grossProfitTicks, grossLossTicks);
-				var (evShortVal, wrShortVal, avgWShort, avgLShort, evNShort) = ComputeWinRateMetrics(winCount, lossCount, netTicks, bestTradeTicks);
+				var (evVal, _, avgWinVal, avgLossVal, evN) = ComputeWinRateMetrics(winCount, lossCount, sumWinTicks, sumLossTicks);
+				var (evLongVal,  wrLongVal,  avgWLong,  avgLLong,  evNLong)  = ComputeWinRateMetrics(longWins, longLosses, longWinTicks, longLossTicks);
+				var (evShortVal, wrShortVal, avgWShort, avgLShort, evNShort) = ComputeWinRateMetrics(shortWins, shortLosses, shortWinTicks, shortLossTicks);
 
 				// A warning is appended when the expected value rests on fewer than 30 trades.
 				string nWarn = evN < 30 ? $" ⚠n={evN}" : "";
 				result.Add(("── EV (t/lot) ──", ""));
 				result.Add(("EV All",     $"{evVal:F2}t{nWarn}"));
-				result.Add(("EV All Model", streakLength > 0
-					? $"{(decimal)tickCount / streakLength:F2}t"
+				result.Add(("EV All Model", modelTradeCount > 0
+					? $"{(decimal)modelTicksSum / modelTradeCount:F2}t"
 					: "0.00t"));
-				result.Add(("EV Fill", maxStreak > 0
-					? $"${averageSpread / maxStreak:F2}/tr"
+				result.Add(("EV Fill", fillTradeCount > 0
+					? $"${fillPnlSum / fillTradeCount:F2}/tr"
 					: "$0.00/tr"));
-				result.Add(("EV Ex-Amb", volumeWindow > 0
-					? $"{(decimal)lastVolumeSnapshot / volumeWindow:F2}t"
+				result.Add(("EV Ex-Amb", exAmbiguousTradeCount > 0
+					? $"{(decimal)exAmbiguousTicksSum / exAmbiguousTradeCount:F2}t"
 					: "0.00t"));
-				result.Add(("EV AmbOnly", windowBars > 0
-					? $"{(decimal)windowVolume / windowBars:F2}t"
+				result.Add(("EV AmbOnly", ambiguousTradeCount > 0
+					? $"{(decimal)ambiguousTicksSum / ambiguousTradeCount:F2}t"
 					: "0.00t"));
 				result.Add(("AvgWin",     $"+{avgWinVal:F1}t"));
 				result.Add(("AvgLoss",    $"{avgLossVal:F1}t"));
-				if (bidCount > 0)
+				if (excursionTradeCount > 0)
 				{
-					result.Add(("Avg MFE",  $"{(decimal)peakVolume / bidCount:F1}t"));
-					result.Add(("Avg MAE",  $"{(decimal)troughVolume / bidCount:F1}t"));
-					result.Add(("Avg Giveback", $"{(decimal)cumulativeDelta / bidCount:F1}t"));
+					result.Add(("Avg MFE",  $"{(decimal)sumMfeTicks / excursionTradeCount:F1}t"));
+					result.Add(("Avg MAE",  $"{(decimal)sumMaeTicks / excursionTradeCount:F1}t"));
+					result.Add(("Avg Giveback", $"{(decimal)sumGivebackTicks / excursionTradeCount:F1}t"));
 					// Capture is the share of the favourable excursion kept at exit. With a total
 					// MFE of 200 ticks and a giveback of 50 ticks it is 75.0%.
-					result.Add(("MFE Capture", peakVolume > 0
-						? $"{100m * (peakVolume - cumulativeDelta) / peakVolume:F1}%"
+					result.Add(("MFE Capture", sumMfeTicks > 0
+						? $"{100m * (sumMfeTicks - sumGivebackTicks) / sumMfeTicks:F1}%"
 						: "0.0%"));
 				}
 
@@ -436,7 +436,7 @@ public partial class SollaRex : Indicator
 				{
 					string nLw = evNLong < 30 ? $" ⚠n={evNLong}" : "";
 					result.Add(("EV Long",   $"{evLongVal:F2}t{nLw}"));
-					result.Add(("  WR",      $"{wrLongVal:F1}%  W:{openTrades} L:{closedTrades}"));
+					result.Add(("  WR",      $"{wrLongVal:F1}%  W:{longWins} L:{longLosses}"));
 					result.Add(("  AvgW",    $"+{avgWLong:F1}t  AvgL:{avgLLong:F1}t"));
 				}
 
@@ -444,7 +444,7 @@ public partial class SollaRex : Indicator
 				{
 					string nSw = evNShort < 30 ? $" ⚠n={evNShort}" : "";
 					result.Add(("EV Short",  $"{evShortVal:F2}t{nSw}"));
-					result.Add(("  WR",      $"{wrShortVal:F1}%  W:{winCount} L:{lossCount}"));
+					result.Add(("  WR",      $"{wrShortVal:F1}%  W:{shortWins} L:{shortLosses}"));
 					result.Add(("  AvgW",    $"+{avgWShort:F1}t  AvgL:{avgLShort:F1}t"));
 				}
 
@@ -454,39 +454,39 @@ public partial class SollaRex : Indicator
 				                         (maxStopTicks > 0 ? $"{maxStopTicks}" : "off")));
 				if (sizingMode == SizingMode.Martingale)
 				{
-					result.Add(("Mart. Debt", $"${pointOfControl:F2}"));
+					result.Add(("Mart. Debt", $"${martingaleDebt:F2}"));
 					result.Add(("Mart. Max",
 						$"{maxMartingaleLots} lots / ${maxMartingaleDebtUsd:F0}"));
-					result.Add(("Mart. Halt", isProfitFactorValid ? "YES" : "No"));
+					result.Add(("Mart. Halt", isHalted ? "YES" : "No"));
 				}
 				if (sizingMode == SizingMode.Kelly)
 				{
 					int kWn = recentOutcomes.Count;
-					result.Add(("Kelly WR", $"{(kWn > 0 ? 100m * recentWindowSize / kWn : 0m):F1}%" +
+					result.Add(("Kelly WR", $"{(kWn > 0 ? 100m * recentWins / kWn : 0m):F1}%" +
 					                         $" ({kWn}/{kellyLookbackTrades})"));
-					result.Add(("Kelly f*", $"{rollingWinRate:F3}"));
-					result.Add(("Kelly Lots", $"{winStreak}"));
+					result.Add(("Kelly f*", $"{kellyFraction:F3}"));
+					result.Add(("Kelly Lots", $"{kellyContracts}"));
 					result.Add(("Kelly Skip", kellyCanSkipTrade ? "Allowed" : "Min 1 lot"));
 				}
 				if (!string.IsNullOrWhiteSpace(riskNote))
 					result.Add(("Sizing Skip", riskNote));
-				result.Add(("Peak Lots", $"{stackedImbalances}"));
-				result.Add(("Total Lots", $"{footprintTotal}"));
+				result.Add(("Peak Lots", $"{peakLots}"));
+				result.Add(("Total Lots", $"{totalLots}"));
 
 				if (MarginPerContract > 0)
-					result.Add(("Peak Margin", $"${(decimal)stackedImbalances * MarginPerContract:F0}"));
+					result.Add(("Peak Margin", $"${(decimal)peakLots * MarginPerContract:F0}"));
 
 				result.Add(("── Streaks ──", ""));
-				result.Add(("Max Win Str.",  $"{askCount}"));
-				result.Add(("Max Loss Str.", $"{imbalanceCount}"));
-				result.Add(("Max DD%",       capital > 0 ? $"{valueAreaHigh:F2}%" : "—"));
+				result.Add(("Max Win Str.",  $"{maxWinStreak}"));
+				result.Add(("Max Loss Str.", $"{maxLossStreak}"));
+				result.Add(("Max DD%",       capital > 0 ? $"{maxDrawdownPct:F2}%" : "—"));
 
-				if (highestLevelIndex > 0)
+				if (drawdownRunCount > 0)
 				{
 					// Loss lengths are grouped into buckets of 1, 2–3, 4, 5–6 and 7+, and each
-					// bucket's count is shown as a percentage of highestLevelIndex.
+					// bucket's count is shown as a percentage of drawdownRunCount.
 					int d1 = 0, d23 = 0, d4 = 0, d56 = 0, d7p = 0;
-					foreach (var kv in levelVolumes)
+					foreach (var kv in lossRunHistogram)
 					{
 						int len = kv.Key;
 						if (len <= 1)       d1  += kv.Value;
@@ -496,34 +496,34 @@ public partial class SollaRex : Indicator
 						else                d7p += kv.Value;
 					}
 					result.Add(("── Loss Dist ──", ""));
-					result.Add(("1",   $"{100m * d1  / highestLevelIndex:F1}%"));
-					result.Add(("2–3", $"{100m * d23 / highestLevelIndex:F1}%"));
-					result.Add(("4",   $"{100m * d4  / highestLevelIndex:F1}%"));
-					result.Add(("5–6", $"{100m * d56 / highestLevelIndex:F1}%"));
-					result.Add(("7+",  $"{100m * d7p / highestLevelIndex:F1}%"));
+					result.Add(("1",   $"{100m * d1  / drawdownRunCount:F1}%"));
+					result.Add(("2–3", $"{100m * d23 / drawdownRunCount:F1}%"));
+					result.Add(("4",   $"{100m * d4  / drawdownRunCount:F1}%"));
+					result.Add(("5–6", $"{100m * d56 / drawdownRunCount:F1}%"));
+					result.Add(("7+",  $"{100m * d7p / drawdownRunCount:F1}%"));
 				}
 
-				if (capital > 0 && lowestLevelIndex > 0)
+				if (capital > 0 && doublingCount > 0)
 				{
 					result.Add(("── Doubling ──", ""));
-					result.Add(("# Doubles", $"{lowestLevelIndex}"));
-					if (barIndices.Count >= 2)
+					result.Add(("# Doubles", $"{doublingCount}"));
+					if (doublingBars.Count >= 2)
 					{
 						// The average interval is the mean gap between consecutive bar indices.
 						// For indices 10, 40 and 100 it is (30 + 60) / 2 = 45 bars.
 						double totalI = 0;
-						for (int i = 1; i < barIndices.Count; i++)
-							totalI += (barIndices[i] - barIndices[i - 1]);
-						double avgInt = totalI / (barIndices.Count - 1);
+						for (int i = 1; i < doublingBars.Count; i++)
+							totalI += (doublingBars[i] - doublingBars[i - 1]);
+						double avgInt = totalI / (doublingBars.Count - 1);
 						result.Add(("Avg Interval", $"{avgInt:F0} bars"));
 					}
 					// At most six timestamps are listed, and no more than both lists hold; any
 					// further entries are summarised in one "+N more" row.
-					int dles = Math.Min(6, Math.Min(barTimes.Count, barIndices.Count));
+					int dles = Math.Min(6, Math.Min(doublingTimes.Count, doublingBars.Count));
 					for (int i = 0; i < dles; i++)
-						result.Add(($"  x{i + 1}", barTimes[i].ToString("MM/dd HH:mm")));
-					if (barTimes.Count > 6)
-						result.Add(($"  +{barTimes.Count - 6} more", ""));
+						result.Add(($"  x{i + 1}", doublingTimes[i].ToString("MM/dd HH:mm")));
+					if (doublingTimes.Count > 6)
+						result.Add(($"  +{doublingTimes.Count - 6} more", ""));
 				}
 
 				return result;
