@@ -455,7 +455,7 @@ namespace ATAS.Indicators
                 string tfDump = tfStr != null ? tfStr.ToString() : "(null)";
 
                 System.Text.StringBuilder sb = new System.Text.StringBuilder();
-                sb.AppendLine("[3+4] ── ChartInfo Dump ──");
+                sb.AppendLine("── ChartInfo Dump ──");
                 sb.AppendLine($"  TimeFrame.ToString()   = '{tfDump}'");
                 sb.AppendLine($"  TimeFrame.GetType()    = '{tfStr?.GetType().FullName ?? "null"}'");
 

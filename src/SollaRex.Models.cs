@@ -7,25 +7,25 @@ namespace ATAS.Indicators
     {
         private sealed partial class CardEntry
         {
-            private readonly int acw;
-            private readonly Color acy;
-            private readonly bool acz;
+            private readonly int bar;
+            private readonly Color color;
+            private readonly bool top;
 
             /// <summary>
             /// Bar is init-only, so the backing field is set once when the card is created.
             /// </summary>
-            public int Bar { get => acw; init => acw = value; }
+            public int Bar { get => bar; init => bar = value; }
 
             public int BarIndex { get => Bar; init => Bar = value; }
 
             public string Text { get; init; } = "";
 
-            public Color Color { get => acy; init => acy = value; }
+            public Color Color { get => color; init => color = value; }
 
             /// <summary>
             /// Top cards stack above the bar's high, the others below its low.
             /// </summary>
-            public bool Top { get => acz; init => acz = value; }
+            public bool Top { get => top; init => top = value; }
 
             public int Priority { get; init; }
         }
@@ -56,58 +56,58 @@ namespace ATAS.Indicators
 
         private sealed partial class ActiveTrade
         {
-            private int zc;
-            private int zd;
-            private int ze;
-            private decimal zf;
-            private readonly decimal zg;
-            private bool zi;
-            private bool zk;
-            private int zl;
-            private int zm;
-            private bool zn;
-            private bool zo;
-            private bool zp;
-            private int zq;
-            private int zr;
-            private int zs;
+            private int entryFilledQty;
+            private int exitFilledQty;
+            private int actualFilledLots;
+            private decimal stopLoss;
+            private readonly decimal takeProfit;
+            private bool breakEvenApplied;
+            private bool trailingActivated;
+            private int reversalCount;
+            private int lastProcessedBar;
+            private bool sameBarExit;
+            private bool exitStatsRecorded;
+            private bool exitOrderSubmitted;
+            private int mfeTicks;
+            private int maeTicks;
+            private int givebackTicks;
 
-            public int EntryFilledQty { get => zc; set => zc = value; }
+            public int EntryFilledQty { get => entryFilledQty; set => entryFilledQty = value; }
 
-            public int ExitFilledQty { get => zd; set => zd = value; }
+            public int ExitFilledQty { get => exitFilledQty; set => exitFilledQty = value; }
 
-            public int ActualFilledLots { get => ze; set => ze = value; }
+            public int ActualFilledLots { get => actualFilledLots; set => actualFilledLots = value; }
 
-            public decimal StopLoss { get => zf; set => zf = value; }
+            public decimal StopLoss { get => stopLoss; set => stopLoss = value; }
 
             /// <summary>
             /// TakeProfit and Lots are init-only and stay fixed once the trade object is built.
             /// StopLoss, by contrast, can still be reassigned while the trade is open.
             /// </summary>
-            public decimal TakeProfit { get => zg; init => zg = value; }
+            public decimal TakeProfit { get => takeProfit; init => takeProfit = value; }
 
             public int Lots { get => lots; init => lots = value; }
 
-            public bool BreakEvenApplied { get => zi; set => zi = value; }
+            public bool BreakEvenApplied { get => breakEvenApplied; set => breakEvenApplied = value; }
 
             public decimal TrailingStopPrice { get => trailingStopPrice; set => trailingStopPrice = value; }
 
-            public bool TrailingActivated { get => zk; set => zk = value; }
+            public bool TrailingActivated { get => trailingActivated; set => trailingActivated = value; }
 
-            public int ReversalCount { get => zl; set => zl = value; }
+            public int ReversalCount { get => reversalCount; set => reversalCount = value; }
 
-            public int LastProcessedBar { get => zm; set => zm = value; }
+            public int LastProcessedBar { get => lastProcessedBar; set => lastProcessedBar = value; }
 
-            public bool SameBarExit { get => zn; set => zn = value; }
+            public bool SameBarExit { get => sameBarExit; set => sameBarExit = value; }
 
-            public bool ExitStatsRecorded { get => zo; set => zo = value; }
+            public bool ExitStatsRecorded { get => exitStatsRecorded; set => exitStatsRecorded = value; }
 
-            public bool ExitOrderSubmitted { get => zp; set => zp = value; }
+            public bool ExitOrderSubmitted { get => exitOrderSubmitted; set => exitOrderSubmitted = value; }
 
-            // ─── ABC-T1: intraexcursion performance ───
-            public int MfeTicks { get => zq; set => zq = value; }   // Maximum Favorable Excursion (peak profit, best unrealized open)
-            public int MaeTicks { get => zr; set => zr = value; }   // Maximum Adverse Excursion (worst drawdown)
-            public int GivebackTicks { get => zs; set => zs = value; }  // MFE - realized profit (unrealized pullback lost)
+            // ─── Intraexcursion performance ───
+            public int MfeTicks { get => mfeTicks; set => mfeTicks = value; }   // Maximum Favorable Excursion (peak profit, best unrealized open)
+            public int MaeTicks { get => maeTicks; set => maeTicks = value; }   // Maximum Adverse Excursion (worst drawdown)
+            public int GivebackTicks { get => givebackTicks; set => givebackTicks = value; }  // MFE - realized profit (unrealized pullback lost)
         }
 
         private sealed class FootprintCheckResult
@@ -218,7 +218,7 @@ namespace ATAS.Indicators
             public int? ProfitLossTicksTotal { get; set; }
             public decimal? DollarProfit { get; set; }
 
-            // ─── ABC-T1: intraexcursion performance ───
+            // ─── Intraexcursion performance ───
             public int MfeTicks { get; set; }   // Maximum Favorable Excursion (peak profit, best unrealized open)
             public int MaeTicks { get; set; }   // Maximum Adverse Excursion (worst drawdown)
             public int GivebackTicks { get; set; }  // MFE - realized profit (unrealized pullback lost)
@@ -232,11 +232,11 @@ namespace ATAS.Indicators
             public bool IsAmbiguousFill { get; set; }
             public string ErrorText { get; set; } = "";
 
-            // ─── ABC-T3: live execution audit ───
+            // ─── Live execution audit ───
             public StrategyRunMode RunModeUsed { get; set; }
             public string CardLabel { get; set; } = "";
 
-            // ─── ABD-T1: predictive audit fields ───
+            // ─── Predictive audit fields ───
             public decimal? PredictedEntryPrice { get; set; }
             public decimal? ActualFillPrice { get; set; }
             public decimal? C4ReferencePrice { get; set; }
@@ -252,7 +252,7 @@ namespace ATAS.Indicators
             /// </summary>
             public bool? PostFillC5FootprintOk { get; set; }
 
-            // ─── AE-T1: PnL / Slippage / Commission audit ───
+            // ─── PnL / Slippage / Commission audit ───
             public decimal? ModelPnLUsd { get; set; }
             public decimal? FillPnLUsd { get; set; }
             public decimal? SlippageUsd { get; set; }

@@ -132,7 +132,7 @@ public partial class SollaRex : Indicator
 		// ===== INFO LABEL (top-right) =====
 
 		/// <summary>Draws the stats table (helper for OnRender).</summary>
-		private void DrawStatsPanel(RenderContext a, ChartRect? b)
+		private void DrawStatsPanel(RenderContext context, ChartRect? destination)
 		{
 			if (statsWindowMode == StatsWindowMode.Floating)
 				return;
@@ -144,7 +144,7 @@ public partial class SollaRex : Indicator
 			if (lines.Count == 0)
 				return;
 
-			var region = b ?? Container?.Region ?? ChartRect.Empty;
+			var region = destination ?? Container?.Region ?? ChartRect.Empty;
 			if (region.IsEmpty)
 				return;
 
@@ -169,8 +169,8 @@ public partial class SollaRex : Indicator
 			int maxKeyW = 0, maxValW = 0;
 			foreach (var (k, v) in displayLines)
 			{
-				var sk = a.MeasureString(k, font);
-				var sv = a.MeasureString(v, font);
+				var sk = context.MeasureString(k, font);
+				var sv = context.MeasureString(v, font);
 				if (sk.Width > maxKeyW) maxKeyW = sk.Width;
 				if (sv.Width > maxValW) maxValW = sv.Width;
 			}
@@ -191,8 +191,8 @@ public partial class SollaRex : Indicator
 			var boxBorder = Color.FromArgb(80,  120, 120, 120);
 			var sepColor  = Color.FromArgb(255, 80,  80,  80);
 
-			a.FillRectangle(boxBg, new ChartRect(bx, by, boxW, boxH));
-			a.DrawRectangle(new OFT.Rendering.Tools.RenderPen(boxBorder, 1f), new ChartRect(bx, by, boxW, boxH));
+			context.FillRectangle(boxBg, new ChartRect(bx, by, boxW, boxH));
+			context.DrawRectangle(new OFT.Rendering.Tools.RenderPen(boxBorder, 1f), new ChartRect(bx, by, boxW, boxH));
 
 			int cy = by + colGap;
 			foreach (var (key, val) in displayLines)
@@ -203,9 +203,9 @@ public partial class SollaRex : Indicator
 				var keyColor = isSep ? sepColor : LabelColor;
 				var valColor = isSep ? sepColor : Color.FromArgb(255, 200, 230, 255);
 
-				a.DrawString(key, font, keyColor, bx + innerPad, cy);
+				context.DrawString(key, font, keyColor, bx + innerPad, cy);
 				if (!isSep && val.Length > 0)
-					a.DrawString(val, font, valColor, bx + innerPad + maxKeyW + pad, cy);
+					context.DrawString(val, font, valColor, bx + innerPad + maxKeyW + pad, cy);
 				cy += lineHeight;
 			}
 		}
@@ -533,7 +533,7 @@ public partial class SollaRex : Indicator
 	/// <summary>
 	/// Draws the stacked marker labels of the visible bars, above or below each bar.
 	/// </summary>
-	private void DrawFootprintMarkers(RenderContext a)
+	private void DrawFootprintMarkers(RenderContext context)
 	{
 		if (!showFootprintMarkers)
 			return;
@@ -582,7 +582,7 @@ public partial class SollaRex : Indicator
 			// next, so labels do not swap places as the chart repaints.
 			foreach (var ta in group.OrderBy(t => t.Priority).ThenBy(t => t.Text))
 			{
-				var ts = a.MeasureString(ta.Text, arrowFont);
+				var ts = context.MeasureString(ta.Text, arrowFont);
 				int boxW = ts.Width + 6, boxH = ts.Height + 4;
 				// Top labels grow upward from yHigh and bottom labels grow downward from yLow;
 				// each stack offset advances by the box height plus a 2px gap.
@@ -590,9 +590,9 @@ public partial class SollaRex : Indicator
 				int boxX = cx - boxW / 2;
 				var boxRect = new ChartRect(boxX, boxY, boxW, boxH);
 
-				a.FillRectangle(bgColor, boxRect);
-				a.DrawRectangle(new OFT.Rendering.Tools.RenderPen(ta.Color, 1f), boxRect);
-				a.DrawString(ta.Text, arrowFont, ta.Color, boxX+3, boxY+2);
+				context.FillRectangle(bgColor, boxRect);
+				context.DrawRectangle(new OFT.Rendering.Tools.RenderPen(ta.Color, 1f), boxRect);
+				context.DrawString(ta.Text, arrowFont, ta.Color, boxX+3, boxY+2);
 
 				if (ta.Top) stackAbove += boxH + 2;
 				else        stackBelow += boxH + 2;
