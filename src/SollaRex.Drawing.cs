@@ -219,7 +219,7 @@ public partial class SollaRex : Indicator
       public decimal ActualExitAvgPrice { get => actualExitAvgPrice; set => actualExitAvgPrice = value; }
    }
 
-   private static readonly List<BarSignal> tradeRecords = new();
+   private static readonly List<BarSignal> emptyLevels = new();
    /// <summary>
    /// The zone is UTC+8 with no daylight saving, the GMT+8 that every session time is entered in.
    /// It is looked up once on first use. The lookup throws if the system has no zone with this id.
@@ -235,7 +235,7 @@ public partial class SollaRex : Indicator
       }
 
       var greenCardColor = longSeries.RenderColor;
-      var redCardColor = lossMarkerSeries.RenderColor;
+      var redCardColor = shortSeries.RenderColor;
       var stopColor = longStopSeries.RenderColor;
       var targetColor = longTargetSeries.RenderColor;
       var entryColor = longSetupSeries.RenderColor;

@@ -154,7 +154,7 @@ namespace ATAS.Indicators
             if (direction == TradeDirection.Buy)
                 longSeries[bar] = c4.Low - arrowOffset;
             else
-                lossMarkerSeries[bar] = c4.High + arrowOffset;
+                shortSeries[bar] = c4.High + arrowOffset;
             // This runs before the annotation is added, so that the signal bar is handled before
             // the card exists.
             ProcessSignalBar(bar, direction, false);
@@ -241,7 +241,7 @@ namespace ATAS.Indicators
             strategyState = null;
             isCardActive = false;
             SetTradeState(HaltReason.None, "virtual predictive cancelled");
-            sessionLabel = null;
+            activeTradeId = null;
             RedrawIfPossible();
         }
 
@@ -444,8 +444,8 @@ namespace ATAS.Indicators
                     : RoundToTicks(fillPrice - frozenTp, tick);
             }
             p.Status = PredictivePendingStatus.Filled;
-            activeCardId = bar;
-            pendingOrderCount = bar;
+            activeCardBar = bar;
+            lastEntryBar = bar;
             // The pending slot is freed before the position opens. A new setup is then held back
             // by activeTrade instead.
             strategyState = null;
@@ -612,10 +612,10 @@ namespace ATAS.Indicators
                 {
                     signalsByBar.Clear(); cardHistory.Clear(); annotations.Clear();
                     processedOrderIds.Clear(); processedFillIds.Clear();
-                    pendingRetryCount = 0;
-                    flattenAttempts = -1;
-                    exitTimeoutCounter = -1;
-                    hasOpenPosition = true;
+                    footprintErrorCount = 0;
+                    lastFootprintOkBar = -1;
+                    lastFootprintErrorBar = -1;
+                    footprintDataOk = true;
                     statusMessage = "Not checked";
                 }
                 if (showFootprintMarkers && IsBarValid(bar) && IsWithinRetention(bar))
@@ -628,7 +628,7 @@ namespace ATAS.Indicators
                 {
                     ProcessDelayedFootprintEntries(bar);
                 }
-                if (!isBatchOpen)
+                if (!chartInfoDumped)
                     DumpChartInfo();
                 RebuildBarCache();
                 LogModeSelection(false);
@@ -886,9 +886,9 @@ namespace ATAS.Indicators
             liveCards.Add(ann);
             SetTradeState(HaltReason.InPosition, "virtual entry");
             isCardActive = false;
-            activeCardId = bar;
-            pendingOrderCount = bar;
-            sessionLabel = ann.TradeId;
+            activeCardBar = bar;
+            lastEntryBar = bar;
+            activeTradeId = ann.TradeId;
             TouchUtcClock($"VIRTUAL_ENTRY | {direction} | entry={entry:F2} | sl={sl:F2} | tp={tp:F2} | lots={lots}");
             RedrawIfPossible();
         }

@@ -164,7 +164,7 @@ namespace ATAS.Indicators
             TouchUtcClock($"VIRTUAL_EXIT | Reason={order} | Type={reason}");
             SetTradeState(isHalted ? HaltReason.DailyMaxLoss : HaltReason.None, order);
             isCardActive = false;
-            sessionStartTime = DateTime.MinValue;
+            entryLockUntilUtc = DateTime.MinValue;
             RedrawIfPossible();
         }
 
@@ -700,11 +700,11 @@ namespace ATAS.Indicators
 
             // Distance from VWAP is measured in deviation units, and bars with no deviation skip
             // the filter.
-            var deviation = transparentSeries[bar];
+            var deviation = vwapStdDevSeries[bar];
             if (deviation <= 0m)
                 return;
 
-            var vwap = entrySeries[bar];
+            var vwap = vwapSeries[bar];
             var distance = (GetCandle(bar).Close - vwap) / deviation;
             var absDistance = Math.Abs(distance);
 
@@ -796,7 +796,7 @@ namespace ATAS.Indicators
             SetTradeState(isHalted ? HaltReason.DailyMaxLoss : HaltReason.None, reason);
 
             isCardActive = false;
-            sessionStartTime = DateTime.MinValue;
+            entryLockUntilUtc = DateTime.MinValue;
             RedrawIfPossible();
         }
 
@@ -1181,7 +1181,7 @@ namespace ATAS.Indicators
 
         private List<BarSignal> GetFallbackLevels()
         {
-            return tradeRecords;
+            return emptyLevels;
         }
 
         /// <summary>
@@ -1193,7 +1193,7 @@ namespace ATAS.Indicators
             if (!IsBarValid(barIndex))
             {
                 SetStatusMessage($"Skip bar {barIndex}");
-                // Bars outside 0..CurrentBar return the shared tradeRecords list uncached. Callers
+                // Bars outside 0..CurrentBar return the shared emptyLevels list uncached. Callers
                 // receive that list itself, not a copy.
                 return GetFallbackLevels();
             }
@@ -1260,8 +1260,8 @@ namespace ATAS.Indicators
                 {
                     // These two fields change only when a bar yields at least one level; an empty
                     // bar leaves their previous values.
-                    hasOpenPosition = true;
-                    flattenAttempts = barIndex;
+                    footprintDataOk = true;
+                    lastFootprintOkBar = barIndex;
                     SetStatusMessage($"OK {barIndex} lvls {levels.Count}");
                 }
                 else
@@ -1274,24 +1274,24 @@ namespace ATAS.Indicators
             }
             catch (ArgumentOutOfRangeException)
             {
-                pendingRetryCount++;
-                exitTimeoutCounter = barIndex;
+                footprintErrorCount++;
+                lastFootprintErrorBar = barIndex;
                 SetStatusMessage($"Err OOR {barIndex}");
                 signalsByBar[barIndex] = levels;
                 return levels;
             }
             catch (IndexOutOfRangeException)
             {
-                pendingRetryCount++;
-                exitTimeoutCounter = barIndex;
+                footprintErrorCount++;
+                lastFootprintErrorBar = barIndex;
                 SetStatusMessage($"Err IDX {barIndex}");
                 signalsByBar[barIndex] = levels;
                 return levels;
             }
             catch (Exception)
             {
-                pendingRetryCount++;
-                exitTimeoutCounter = barIndex;
+                footprintErrorCount++;
+                lastFootprintErrorBar = barIndex;
                 SetStatusMessage($"Err FP {barIndex}");
                 signalsByBar[barIndex] = levels;
                 return levels;

@@ -726,7 +726,7 @@ namespace ATAS.Indicators
                     if (direction == TradeDirection.Long)
                         longSeries[signalBar] = trigger.Low - offset;
                     else
-                        lossMarkerSeries[signalBar] = trigger.High + offset;
+                        shortSeries[signalBar] = trigger.High + offset;
                     return;
                 }
 
@@ -765,14 +765,14 @@ namespace ATAS.Indicators
             if (direction == TradeDirection.Long)
                 longSeries[signalBar] = candle.Low - offset;
             else
-                lossMarkerSeries[signalBar] = candle.High + offset;
+                shortSeries[signalBar] = candle.High + offset;
 
             // The arrow has already been drawn above. Inside the cooldown, no position opens even
             // though a marker shows.
             if (!IsOutsideCooldown(signalBar))
                 return;
 
-            activeCardId = signalBar;
+            activeCardBar = signalBar;
             OpenVirtualPosition(signalBar, direction, entryPrice, stopLoss, takeProfit, null);
             ProcessSignalBar(signalBar, direction, false);
         }
@@ -854,13 +854,13 @@ namespace ATAS.Indicators
                 return false;
             }
 
-            if (pendingCard != 0)
+            if (haltReason != 0)
             {
-                blockReason = $"Runtime={pendingCard}";
+                blockReason = $"Runtime={haltReason}";
                 return false;
             }
 
-            if (DateTime.UtcNow < sessionStartTime)
+            if (DateTime.UtcNow < entryLockUntilUtc)
             {
                 blockReason = "EntryLock";
                 return false;
@@ -908,9 +908,9 @@ namespace ATAS.Indicators
             if (pending.Direction == TradeDirection.Long)
                 longSeries[pending.SignalBar] = candle.Low - pending.ArrowOffset;
             else
-                lossMarkerSeries[pending.SignalBar] = candle.High + pending.ArrowOffset;
+                shortSeries[pending.SignalBar] = candle.High + pending.ArrowOffset;
 
-            activeCardId = pending.SignalBar;
+            activeCardBar = pending.SignalBar;
 
             OpenVirtualPosition(pending.SignalBar, pending.Direction, pending.PlannedEntryPrice,
                 pending.StopLossPrice, pending.TakeProfitPrice, null);
@@ -1175,10 +1175,10 @@ namespace ATAS.Indicators
 
             // When the session changes, the cached bars are dropped, so the VWAP restarts at each
             // session boundary.
-            if (segmentId != tradeRecordCount)
+            if (segmentId != vwapSegmentId)
             {
-                tradeRecords2.Clear();
-                tradeRecordCount = segmentId;
+                vwapPoints.Clear();
+                vwapSegmentId = segmentId;
             }
 
             PruneVolumeSegments(segmentId);
@@ -1190,7 +1190,7 @@ namespace ATAS.Indicators
             {
                 // The typical price is (H + L + C) / 3. Example: 105, 95 and 101 give 100.333….
                 decimal typicalPrice = (candle.High + candle.Low + candle.Close) / 3m;
-                tradeRecords2[barIdx] = new BarCache
+                vwapPoints[barIdx] = new BarCache
                 {
                     SegmentId = segmentId,
                     TypicalPrice = typicalPrice,
@@ -1198,7 +1198,7 @@ namespace ATAS.Indicators
                 };
             }
 
-            if (tradeRecords2.Count == 0)
+            if (vwapPoints.Count == 0)
             {
                 ResetVwapBands(barIdx);
                 return;
@@ -1206,7 +1206,7 @@ namespace ATAS.Indicators
 
             decimal totalWeight = decimal.Zero;
             decimal weightedSum = decimal.Zero;
-            foreach (var point in tradeRecords2.Values)
+            foreach (var point in vwapPoints.Values)
             {
                 if (point.SegmentId != segmentId)
                     continue;
@@ -1223,7 +1223,7 @@ namespace ATAS.Indicators
 
             decimal vwapBasis = weightedSum / totalWeight;
             decimal weightedVariance = decimal.Zero;
-            foreach (var point in tradeRecords2.Values)
+            foreach (var point in vwapPoints.Values)
             {
                 if (point.SegmentId != segmentId)
                     continue;
@@ -1242,37 +1242,37 @@ namespace ATAS.Indicators
 
             ComputeBandMultipliers(out decimal std1Value, out decimal std2Value, out decimal std3Value);
 
-            entrySeries[barIdx] = vwapBasis;
-            transparentSeries[barIdx] = vwapStdDevDecimal;
-            stopSeries[barIdx] = vwapBasis + std1Value * vwapStdDevDecimal;
-            targetSeries[barIdx] = vwapBasis + std2Value * vwapStdDevDecimal;
-            breakEvenSeries[barIdx] = vwapBasis + std3Value * vwapStdDevDecimal;
-            trailingSeries[barIdx] = vwapBasis - std1Value * vwapStdDevDecimal;
-            exitSeries[barIdx] = vwapBasis - std2Value * vwapStdDevDecimal;
-            cancelSeries[barIdx] = vwapBasis - std3Value * vwapStdDevDecimal;
+            vwapSeries[barIdx] = vwapBasis;
+            vwapStdDevSeries[barIdx] = vwapStdDevDecimal;
+            vwapUpper1Series[barIdx] = vwapBasis + std1Value * vwapStdDevDecimal;
+            vwapUpper2Series[barIdx] = vwapBasis + std2Value * vwapStdDevDecimal;
+            vwapUpper3Series[barIdx] = vwapBasis + std3Value * vwapStdDevDecimal;
+            vwapLower1Series[barIdx] = vwapBasis - std1Value * vwapStdDevDecimal;
+            vwapLower2Series[barIdx] = vwapBasis - std2Value * vwapStdDevDecimal;
+            vwapLower3Series[barIdx] = vwapBasis - std3Value * vwapStdDevDecimal;
         }
 
         private void PruneVolumeSegments(int segmentId)
         {
             // Pruning only starts once the cache reaches 5000 entries. Below that, entries from
             // other sessions stay but are skipped by their SegmentId.
-            if (tradeRecords2.Count < 5000)
+            if (vwapPoints.Count < 5000)
                 return;
 
-            foreach (int key in tradeRecords2.Where(kvp => kvp.Value.SegmentId != segmentId).Select(kvp => kvp.Key).ToList())
-                tradeRecords2.Remove(key);
+            foreach (int key in vwapPoints.Where(kvp => kvp.Value.SegmentId != segmentId).Select(kvp => kvp.Key).ToList())
+                vwapPoints.Remove(key);
         }
 
         private void ResetVwapBands(int barIdx)
         {
-            entrySeries[barIdx] = 0;
-            transparentSeries[barIdx] = 0;
-            stopSeries[barIdx] = 0;
-            targetSeries[barIdx] = 0;
-            breakEvenSeries[barIdx] = 0;
-            trailingSeries[barIdx] = 0;
-            exitSeries[barIdx] = 0;
-            cancelSeries[barIdx] = 0;
+            vwapSeries[barIdx] = 0;
+            vwapStdDevSeries[barIdx] = 0;
+            vwapUpper1Series[barIdx] = 0;
+            vwapUpper2Series[barIdx] = 0;
+            vwapUpper3Series[barIdx] = 0;
+            vwapLower1Series[barIdx] = 0;
+            vwapLower2Series[barIdx] = 0;
+            vwapLower3Series[barIdx] = 0;
         }
 
         private void ComputeBandMultipliers(out decimal std1Value, out decimal std2Value, out decimal std3Value)
@@ -1293,11 +1293,11 @@ namespace ATAS.Indicators
         {
             bool showBands = showVwap && equityCurveDisplay != EquityCurveDisplayMode.NewPanel;
 
-            entrySeries.IsHidden = !showBands;
-            stopSeries.IsHidden = targetSeries.IsHidden = breakEvenSeries.IsHidden = !showBands;
-            trailingSeries.IsHidden = exitSeries.IsHidden = cancelSeries.IsHidden = !showBands;
+            vwapSeries.IsHidden = !showBands;
+            vwapUpper1Series.IsHidden = vwapUpper2Series.IsHidden = vwapUpper3Series.IsHidden = !showBands;
+            vwapLower1Series.IsHidden = vwapLower2Series.IsHidden = vwapLower3Series.IsHidden = !showBands;
             // The standard-deviation series is stored for reference but is never drawn.
-            transparentSeries.IsHidden = true;
+            vwapStdDevSeries.IsHidden = true;
         }
     }
 }

@@ -176,7 +176,7 @@ namespace ATAS.Indicators
             predictiveStopLimitOffsetTicks = 2;
             showPendingCards = true;
             showCancelledPredictiveCards = true;
-            pendingOrderCount = -1;
+            lastEntryBar = -1;
             reversalCandlesRequired = 2;
             trailingStopTicks = 8;
             entryBarBuffer = 1;
@@ -216,9 +216,9 @@ namespace ATAS.Indicators
             showFootprintMarkers = true;
             footprintFailOpen = true;
             footprintMarkerLookbackBars = 2000;
-            hasOpenPosition = true;
-            flattenAttempts = -1;
-            exitTimeoutCounter = -1;
+            footprintDataOk = true;
+            lastFootprintOkBar = -1;
+            lastFootprintErrorBar = -1;
             statusMessage = "Not checked";
             signalsByBar = new Dictionary<int, List<BarSignal>>();
             cardHistory = new List<CardEntry>();
@@ -274,13 +274,13 @@ namespace ATAS.Indicators
             compactWhenCrowded = true;
             compactThreshold = 40;
             commissionPerContractPerSideUsd = 2.5m;
-            activeCardId = -1;
-            sessionStartTime = DateTime.MinValue;
-            sessionEndTime = DateTime.UtcNow;
-            lastEventTime = DateTime.MinValue;
-            sessionTag = "SIM";
-            instrumentNote = string.Empty;
-            commandSequence = -1;
+            activeCardBar = -1;
+            entryLockUntilUtc = DateTime.MinValue;
+            stateChangedUtc = DateTime.UtcNow;
+            lastHealthCheckTime = DateTime.MinValue;
+            healthStatus = "SIM";
+            healthAction = string.Empty;
+            lastCommandBar = -1;
             suppressedBars = new HashSet<int>();
             deferredBarQueue = new Queue<int>();
             lossRunHistogram = new Dictionary<int, int>();
@@ -288,55 +288,55 @@ namespace ATAS.Indicators
             doublingBars = new List<int>();
             recentOutcomes = new Queue<bool>();
             dayStartBar = -1;
-            tradeRecords2 = new Dictionary<int, BarCache>();
-            tradeRecordCount = int.MinValue;
+            vwapPoints = new Dictionary<int, BarCache>();
+            vwapSegmentId = int.MinValue;
             liveCards = new List<TradeAnnotation>();
             syncLock = new object();
             completedEvents = new List<TradeAnnotation>();
 
-            entrySeries = new ValueDataSeries("VWAP")
+            vwapSeries = new ValueDataSeries("VWAP")
             {
                 VisualType = VisualMode.Line,
                 ShowZeroValue = false
             };
 
-            stopSeries = new ValueDataSeries("VWAP +1σ")
+            vwapUpper1Series = new ValueDataSeries("VWAP +1σ")
             {
                 VisualType = VisualMode.Line,
                 ShowZeroValue = false
             };
 
-            targetSeries = new ValueDataSeries("VWAP +2σ")
+            vwapUpper2Series = new ValueDataSeries("VWAP +2σ")
             {
                 VisualType = VisualMode.Line,
                 ShowZeroValue = false
             };
 
-            breakEvenSeries = new ValueDataSeries("VWAP +3σ")
+            vwapUpper3Series = new ValueDataSeries("VWAP +3σ")
             {
                 VisualType = VisualMode.Line,
                 ShowZeroValue = false
             };
 
-            trailingSeries = new ValueDataSeries("VWAP -1σ")
+            vwapLower1Series = new ValueDataSeries("VWAP -1σ")
             {
                 VisualType = VisualMode.Line,
                 ShowZeroValue = false
             };
 
-            exitSeries = new ValueDataSeries("VWAP -2σ")
+            vwapLower2Series = new ValueDataSeries("VWAP -2σ")
             {
                 VisualType = VisualMode.Line,
                 ShowZeroValue = false
             };
 
-            cancelSeries = new ValueDataSeries("VWAP -3σ")
+            vwapLower3Series = new ValueDataSeries("VWAP -3σ")
             {
                 VisualType = VisualMode.Line,
                 ShowZeroValue = false
             };
 
-            transparentSeries = new ValueDataSeries("VWAP σ")
+            vwapStdDevSeries = new ValueDataSeries("VWAP σ")
             {
                 VisualType = VisualMode.Line,
                 ShowZeroValue = false,
@@ -357,7 +357,7 @@ namespace ATAS.Indicators
                 ShowZeroValue = false
             };
 
-            lossMarkerSeries = new ValueDataSeries("Short")
+            shortSeries = new ValueDataSeries("Short")
             {
                 VisualType = VisualMode.DownArrow,
                 ShowZeroValue = false
@@ -402,17 +402,17 @@ namespace ATAS.Indicators
             Panel = "Chart";
             // The order in which series are added fixes their order in the indicator's series
             // list.
-            DataSeries.Add(entrySeries);
-            DataSeries.Add(stopSeries);
-            DataSeries.Add(targetSeries);
-            DataSeries.Add(breakEvenSeries);
-            DataSeries.Add(trailingSeries);
-            DataSeries.Add(exitSeries);
-            DataSeries.Add(cancelSeries);
-            DataSeries.Add(transparentSeries);
+            DataSeries.Add(vwapSeries);
+            DataSeries.Add(vwapUpper1Series);
+            DataSeries.Add(vwapUpper2Series);
+            DataSeries.Add(vwapUpper3Series);
+            DataSeries.Add(vwapLower1Series);
+            DataSeries.Add(vwapLower2Series);
+            DataSeries.Add(vwapLower3Series);
+            DataSeries.Add(vwapStdDevSeries);
             DataSeries.Add(equitySeries);
             DataSeries.Add(longSeries);
-            DataSeries.Add(lossMarkerSeries);
+            DataSeries.Add(shortSeries);
             DataSeries.Add(longSetupSeries);
             DataSeries.Add(shortSetupSeries);
             DataSeries.Add(longStopSeries);
@@ -421,7 +421,7 @@ namespace ATAS.Indicators
             DataSeries.Add(shortTargetSeries);
 
             longSeries.DrawAbovePrice = true;
-            lossMarkerSeries.DrawAbovePrice = true;
+            shortSeries.DrawAbovePrice = true;
             longSetupSeries.DrawAbovePrice = true;
             shortSetupSeries.DrawAbovePrice = true;
             longStopSeries.DrawAbovePrice = true;
@@ -443,7 +443,7 @@ namespace ATAS.Indicators
         {
             // Returns without doing anything once the dump has run, until OnRecalculate clears the
             // flag.
-            if (isBatchOpen)
+            if (chartInfoDumped)
                 return;
             try
             {
@@ -478,14 +478,14 @@ namespace ATAS.Indicators
                 string tfUpper = tfDump.ToUpperInvariant();
                 // Range-style charts are detected only from the text of the timeframe and its
                 // properties, with matching done case-insensitively.
-                isDeferring = tfUpper.Contains("RANGE") || tfUpper.Contains("RENKO") || tfUpper.Contains("RNG");
-                deferredCount = 0;
+                isRangeChart = tfUpper.Contains("RANGE") || tfUpper.Contains("RENKO") || tfUpper.Contains("RNG");
+                rangeSize = 0;
 
                 var numMatch = System.Text.RegularExpressions.Regex.Match(tfUpper, @"(\d+)\s*(RANGE|RENKO|RNG)");
                 // Takes the number that comes before the keyword. For example, "10 RANGE" gives
                 // 10.
                 if (numMatch.Success && int.TryParse(numMatch.Groups[1].Value, out int rangeVal))
-                    deferredCount = rangeVal;
+                    rangeSize = rangeVal;
 
                 if (tfStr != null)
                 {
@@ -496,19 +496,19 @@ namespace ATAS.Indicators
                             string pVal = prop.GetValue(tfStr)?.ToString() ?? "";
                             string pUpper = pVal.ToUpperInvariant();
                             if (pUpper.Contains("RANGE") || pUpper.Contains("RENKO") || pUpper.Contains("RNG"))
-                                isDeferring = true;
+                                isRangeChart = true;
 
                             // A property value is used as the count only when no number has been
                             // found yet. The first parseable value from a property named like
                             // Value, Period or Range then wins.
-                            if (deferredCount <= 0)
+                            if (rangeSize <= 0)
                             {
                                 if (prop.Name.Contains("Value", StringComparison.OrdinalIgnoreCase)
                                     || prop.Name.Contains("Period", StringComparison.OrdinalIgnoreCase)
                                     || prop.Name.Contains("Range", StringComparison.OrdinalIgnoreCase))
                                 {
                                     if (int.TryParse(pVal, out int pNum))
-                                        deferredCount = pNum;
+                                        rangeSize = pNum;
                                 }
                             }
                         }
@@ -518,13 +518,13 @@ namespace ATAS.Indicators
 
                 // Setting this flag makes the dump run only once per recalculation cycle. The
                 // catch sets it too, so a failure is not retried and detection falls back to off.
-                isBatchOpen = true;
+                chartInfoDumped = true;
             }
             catch (Exception)
             {
-                isDeferring = false;
-                deferredCount = 0;
-                isBatchOpen = true;
+                isRangeChart = false;
+                rangeSize = 0;
+                chartInfoDumped = true;
             }
         }
 
@@ -592,7 +592,7 @@ namespace ATAS.Indicators
         /// </summary>
         private string BuildOrderTag(string symbol, TradeDirection direction, int quantity)
         {
-            string instrument = sessionLabel ?? "3+4-UNKNOWN";
+            string instrument = activeTradeId ?? "3+4-UNKNOWN";
             string oco = lastCommand ?? "OCO-NA";
             // The quantity in the tag is never below 1. A missing label or command is replaced by
             // a fixed placeholder.
@@ -606,11 +606,11 @@ namespace ATAS.Indicators
         {
             // Setting the same state again does nothing, so the timestamp, the log line and the
             // annotation are left untouched.
-            if (pendingCard == newState)
+            if (haltReason == newState)
                 return;
 
-            pendingCard = newState;
-            sessionEndTime = DateTime.UtcNow;
+            haltReason = newState;
+            stateChangedUtc = DateTime.UtcNow;
             TouchUtcClock($"STATE | {newState} | {reason}");
             SyncAnnotationStatus();
         }
@@ -629,7 +629,7 @@ namespace ATAS.Indicators
 
             // Closed maps to the Closing status, so a closed trade is shown as closing. States
             // that are not listed keep the existing status.
-            annotation.Status = pendingCard switch
+            annotation.Status = haltReason switch
             {
                 HaltReason.Signal => AnnotationStatus.Signal,
                 HaltReason.EntrySubmitted => AnnotationStatus.EntrySubmitted,
@@ -652,9 +652,9 @@ namespace ATAS.Indicators
 
             // The trade tagged with the session label is preferred. Otherwise the newest unclosed
             // annotation with the same entry bar is used.
-            if (!string.IsNullOrWhiteSpace(sessionLabel))
+            if (!string.IsNullOrWhiteSpace(activeTradeId))
             {
-                var byLock = FindAnnotationByTradeId(sessionLabel);
+                var byLock = FindAnnotationByTradeId(activeTradeId);
                 if (byLock != null && !byLock.IsClosed)
                     return byLock;
             }
@@ -712,22 +712,22 @@ namespace ATAS.Indicators
             lastCardTitle = null;
             lastCardBody = null;
             isCardActive = false;
-            activeCardId = -1;
+            activeCardBar = -1;
             // activeTrade is already null here, so the state sync returns without touching any
             // annotation.
             SetTradeState(HaltReason.Idle, "recalculate");
-            sessionLabel = null;
-            sessionStartTime = DateTime.MinValue;
-            sessionEndTime = DateTime.UtcNow;
-            lastEventTime = DateTime.MinValue;
-            sessionTag = "OK";
-            instrumentNote = string.Empty;
+            activeTradeId = null;
+            entryLockUntilUtc = DateTime.MinValue;
+            stateChangedUtc = DateTime.UtcNow;
+            lastHealthCheckTime = DateTime.MinValue;
+            healthStatus = "OK";
+            healthAction = string.Empty;
             reconnectCount = 0;
             lastCommand = null;
-            commandSequence = -1;
+            lastCommandBar = -1;
             suppressedBars.Clear();
             deferredBarQueue.Clear();
-            isBatchOpen = false;
+            chartInfoDumped = false;
             // A chained assignment resets all five counters to zero.
             tradeCount = winCount = lossCount = breakEvenCount = timeoutCount = 0;
             netTicks = sumWinTicks = sumLossTicks = 0L;
@@ -773,7 +773,7 @@ namespace ATAS.Indicators
             liveCards.Clear();
             completedEvents.Clear();
             eventCounter = 0;
-            isTradeLogOpen = false;
+            barCacheBuilt = false;
             isTradeLogDirty = false;
             longWins = 0;
             longLosses = 0;
@@ -782,11 +782,11 @@ namespace ATAS.Indicators
             longWinTicks = longLossTicks = 0L;
             shortWinTicks = shortLossTicks = 0L;
             riskNote = string.Empty;
-            hasOpenPosition = true;
-            pendingRetryCount = 0;
+            footprintDataOk = true;
+            footprintErrorCount = 0;
             // -1 marks the counters as not started. It is distinct from zero.
-            flattenAttempts = -1;
-            exitTimeoutCounter = -1;
+            lastFootprintOkBar = -1;
+            lastFootprintErrorBar = -1;
             statusMessage = "Not checked";
             signalsByBar.Clear();
             cardHistory.Clear();
@@ -794,26 +794,26 @@ namespace ATAS.Indicators
             processedOrderIds.Clear();
             processedFillIds.Clear();
             strategyState = null;
-            pendingOrderCount = -1;
-            isFlattening = false;
+            lastEntryBar = -1;
+            modeLogged = false;
         }
 
         private void RebuildBarCache()
         {
             // The cache is rebuilt once per recalculation, because OnRecalculate clears
-            // isTradeLogOpen.
-            if (isTradeLogOpen)
+            // barCacheBuilt.
+            if (barCacheBuilt)
                 return;
 
-            tradeRecords2.Clear();
-            tradeRecordCount = int.MinValue;
+            vwapPoints.Clear();
+            vwapSegmentId = int.MinValue;
 
             // Every bar before the current one is replayed, so the cost grows linearly with chart
             // length.
             for (int i = 0; i < CurrentBar; i++)
                 UpdateVwapBands(i);
 
-            isTradeLogOpen = true;
+            barCacheBuilt = true;
         }
 
         private StrategyRunMode GetRunMode()
@@ -943,10 +943,10 @@ namespace ATAS.Indicators
         {
             // The mode is logged only once, unless the call is forced. OnInitialize forces it so
             // every start logs the mode.
-            if (isFlattening && !force)
+            if (modeLogged && !force)
                 return;
 
-            isFlattening = true;
+            modeLogged = true;
             var mode = GetRunMode();
             var backtestModel = mode == StrategyRunMode.Backtest
                 ? backtestExecutionModel.ToString()
@@ -1054,19 +1054,19 @@ namespace ATAS.Indicators
             // A value of -1 means no previous entry, so no cooldown applies. For example, with the
             // last entry at bar 100 and a minimum of 3, bars 101 to 103 are blocked and bar 104 is
             // allowed.
-            if (pendingOrderCount >= 0 &&
-                barIndex - pendingOrderCount <= minBarsBetweenEntries)
+            if (lastEntryBar >= 0 &&
+                barIndex - lastEntryBar <= minBarsBetweenEntries)
                 return false;
             // Live ordering measures the cooldown from the command bar, while simulation measures
             // it from the active card bar. Only one of the two is consulted.
             if (IsLiveOrderingEnabled())
             {
-                if (commandSequence >= 0 &&
-                    barIndex - commandSequence <= minBarsBetweenEntries)
+                if (lastCommandBar >= 0 &&
+                    barIndex - lastCommandBar <= minBarsBetweenEntries)
                     return false;
             }
-            else if (activeCardId >= 0 &&
-                     barIndex - activeCardId <= minBarsBetweenEntries)
+            else if (activeCardBar >= 0 &&
+                     barIndex - activeCardBar <= minBarsBetweenEntries)
                 return false;
 
             return true;

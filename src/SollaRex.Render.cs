@@ -22,7 +22,7 @@ public partial class SollaRex : Indicator
 			Panel = IndicatorDataProvider.NewPanel;
 			DenyToChangePanel = true;
 			equitySeries.IsHidden = false;
-			foreach (var serie in new ValueDataSeries[] { longSeries, lossMarkerSeries, longSetupSeries, shortSetupSeries, longStopSeries, longTargetSeries, shortStopSeries, shortTargetSeries })
+			foreach (var serie in new ValueDataSeries[] { longSeries, shortSeries, longSetupSeries, shortSetupSeries, longStopSeries, longTargetSeries, shortStopSeries, shortTargetSeries })
 			{
 				serie.IsHidden = true;
 			}
@@ -35,7 +35,7 @@ public partial class SollaRex : Indicator
 		DenyToChangePanel = false;
 		equitySeries.IsHidden = (equityCurveDisplay == EquityCurveDisplayMode.Off);
 		longSeries.IsHidden = false;
-		lossMarkerSeries.IsHidden = false;
+		shortSeries.IsHidden = false;
 		longSetupSeries.IsHidden = !showTradeLines;
 		shortSetupSeries.IsHidden = !showTradeLines;
 		longStopSeries.IsHidden = !showTradeLines;
@@ -81,8 +81,8 @@ public partial class SollaRex : Indicator
 
 			var font = new OFT.Rendering.Tools.RenderFont("Arial", Math.Max(8, LabelSize - 1));
 
-			var rangeTag = isBatchOpen
-				? (isDeferring ? $" [{deferredCount}-Range]" : " [Time]")
+			var rangeTag = chartInfoDumped
+				? (isRangeChart ? $" [{rangeSize}-Range]" : " [Time]")
 				: "";
 			string posTag;
 			if (activeTrade != null)
@@ -230,12 +230,12 @@ public partial class SollaRex : Indicator
 						? $"{activeTrade.Direction} {activeTrade.Lots}L"
 						: IsLiveOrderingEnabled() ? $"{GetNetPosition()}" : "Flat";
 
-					result.Add(("State", pendingCard.ToString()));
+					result.Add(("State", haltReason.ToString()));
 					result.Add(("Pos", fcState));
 					result.Add(("PnL", $"${simNetUsd:F0}"));
 					result.Add(("Trades", $"{tradeCount} / WR {rangeWinRate:F1}%"));
 				result.Add(("FP", footprintFilterMode.ToString()));
-				result.Add(("FP Data", hasOpenPosition ? "OK" : "No/Err"));
+				result.Add(("FP Data", footprintDataOk ? "OK" : "No/Err"));
 				result.Add(("FP Status", string.IsNullOrWhiteSpace(statusMessage) ? "—" : statusMessage));
 				result.Add(("FP Markers", $"{cardHistory.Count}"));
 				result.Add(("FP Marker LB", footprintMarkerLookbackBars <= 0 ? "Full" : $"{footprintMarkerLookbackBars}"));
@@ -246,13 +246,13 @@ public partial class SollaRex : Indicator
 				string tfRaw = ChartInfo?.TimeFrame?.ToString() ?? "(null)";
 				result.Add(("TF Raw", tfRaw));
 				result.Add(("TF Type", ChartInfo?.TimeFrame?.GetType().Name ?? "(null)"));
-				string chartModeText = isBatchOpen
-					? (isDeferring
-						? $"{deferredCount}-Range  Buffer:{entryBarBuffer}"
+				string chartModeText = chartInfoDumped
+					? (isRangeChart
+						? $"{rangeSize}-Range  Buffer:{entryBarBuffer}"
 						: $"Time  Buffer:{entryBarBuffer}")
 					: "Detecting...";
 				result.Add(("Type", chartModeText));
-				result.Add(("IsRange", isDeferring ? "YES ★" : "No"));
+				result.Add(("IsRange", isRangeChart ? "YES ★" : "No"));
 				result.Add(("Run Mode", GetRunMode().ToString()));
 				result.Add(("BT Exec", GetRunMode() == StrategyRunMode.Backtest ? backtestExecutionModel.ToString() : "—"));
 				result.Add(("Pred FP", predictiveFootprintMode.ToString()));
@@ -265,10 +265,10 @@ public partial class SollaRex : Indicator
 				result.Add(("SameBar", sameBarFillPolicy.ToString()));
 				result.Add(("Execution", "Simulation Only"));
 				result.Add(("OCO Status", "n/a"));
-				result.Add(("VWAP Store", $"BarIdx {tradeRecords2.Count}"));
+				result.Add(("VWAP Store", $"BarIdx {vwapPoints.Count}"));
 				result.Add(("── Footprint ──", ""));
 				result.Add(("FP Mode", footprintFilterMode.ToString()));
-				result.Add(("FP Data", hasOpenPosition ? "OK" : "Unavailable"));
+				result.Add(("FP Data", footprintDataOk ? "OK" : "Unavailable"));
 				result.Add(("FP Status", string.IsNullOrWhiteSpace(statusMessage) ? "—" : FormatShortText(statusMessage, 32)));
 				result.Add(("FP FailOpen", footprintFailOpen ? "Yes" : "No"));
 				result.Add(("FP Marker LB", footprintMarkerLookbackBars <= 0 ? "Full" : $"{footprintMarkerLookbackBars}"));
@@ -307,22 +307,22 @@ public partial class SollaRex : Indicator
 					}
 				}
 			result.Add(("── Position ──", ""));
-				result.Add(("Runtime", pendingCard.ToString()));
-				result.Add(("Health", sessionTag));
-				if (!string.IsNullOrWhiteSpace(instrumentNote))
-					result.Add(("Health Act", instrumentNote));
-				if (lastEventTime != DateTime.MinValue)
-					result.Add(("Last Check", lastEventTime.ToLocalTime().ToString("HH:mm:ss")));
+				result.Add(("Runtime", haltReason.ToString()));
+				result.Add(("Health", healthStatus));
+				if (!string.IsNullOrWhiteSpace(healthAction))
+					result.Add(("Health Act", healthAction));
+				if (lastHealthCheckTime != DateTime.MinValue)
+					result.Add(("Last Check", lastHealthCheckTime.ToLocalTime().ToString("HH:mm:ss")));
 				result.Add(("Pending", isCardActive ? "YES" : "No"));
 				result.Add(("VirtualPos", $"{GetNetPosition()}"));
 				result.Add(("Protection", GetVirtualStopTakeProfitText()));
-				// The lock shows ON while the current UTC time is still before sessionStartTime.
-				result.Add(("Lock", DateTime.UtcNow < sessionStartTime ? "ON" : "off"));
-				result.Add(("LastEntryBar", $"{commandSequence}"));
-				if (!string.IsNullOrWhiteSpace(sessionLabel))
-					result.Add(("TradeId", sessionLabel.Length <= 24
-						? sessionLabel
-						: sessionLabel[^24..]));
+				// The lock shows ON while the current UTC time is still before entryLockUntilUtc.
+				result.Add(("Lock", DateTime.UtcNow < entryLockUntilUtc ? "ON" : "off"));
+				result.Add(("LastEntryBar", $"{lastCommandBar}"));
+				if (!string.IsNullOrWhiteSpace(activeTradeId))
+					result.Add(("TradeId", activeTradeId.Length <= 24
+						? activeTradeId
+						: activeTradeId[^24..]));
 
 				if (activeTrade != null)
 				{

@@ -58,8 +58,8 @@ namespace ATAS.Indicators
         private bool showPendingCards;
         private bool showCancelledPredictiveCards;
         private PredictivePending strategyState;
-        private int pendingOrderCount;
-        private bool isFlattening;
+        private int lastEntryBar;
+        private bool modeLogged;
         private ExitMode exitMode;
         private int reversalCandlesRequired;
         private int trailingStopTicks;
@@ -114,10 +114,10 @@ namespace ATAS.Indicators
         private bool showFootprintMarkers;
         private bool footprintFailOpen;
         private int footprintMarkerLookbackBars;
-        private bool hasOpenPosition;
-        private int pendingRetryCount;
-        private int flattenAttempts;
-        private int exitTimeoutCounter;
+        private bool footprintDataOk;
+        private int footprintErrorCount;
+        private int lastFootprintOkBar;
+        private int lastFootprintErrorBar;
         private string statusMessage;
         private readonly Dictionary<int, List<BarSignal>> signalsByBar;
         private readonly List<CardEntry> cardHistory;
@@ -185,22 +185,22 @@ namespace ATAS.Indicators
         private string lastCardTitle;
         private string lastCardBody;
         private bool isCardActive;
-        private int activeCardId;
-        private HaltReason pendingCard;
-        private string sessionLabel;
-        private DateTime sessionStartTime;
-        private DateTime sessionEndTime;
-        private DateTime lastEventTime;
-        private string sessionTag;
-        private string instrumentNote;
+        private int activeCardBar;
+        private HaltReason haltReason;
+        private string activeTradeId;
+        private DateTime entryLockUntilUtc;
+        private DateTime stateChangedUtc;
+        private DateTime lastHealthCheckTime;
+        private string healthStatus;
+        private string healthAction;
         private int reconnectCount;
         private string lastCommand;
-        private int commandSequence;
+        private int lastCommandBar;
         private readonly HashSet<int> suppressedBars;
         private readonly Queue<int> deferredBarQueue;
-        private bool isDeferring;
-        private int deferredCount;
-        private bool isBatchOpen;
+        private bool isRangeChart;
+        private int rangeSize;
+        private bool chartInfoDumped;
         private int tradeCount;
         private int winCount;
         private int lossCount;
@@ -258,26 +258,26 @@ namespace ATAS.Indicators
         private decimal dailyLoss;
         private bool isHalted;
         private bool isExpectancyValid;
-        private readonly Dictionary<int, BarCache> tradeRecords2;
-        private int tradeRecordCount;
-        private bool isTradeLogOpen;
+        private readonly Dictionary<int, BarCache> vwapPoints;
+        private int vwapSegmentId;
+        private bool barCacheBuilt;
         private bool isTradeLogDirty;
         private readonly List<TradeAnnotation> liveCards;
         private readonly object syncLock;
         private readonly List<TradeAnnotation> completedEvents;
         private int eventCounter;
-        private readonly ValueDataSeries entrySeries;
-        private readonly ValueDataSeries stopSeries;
-        private readonly ValueDataSeries targetSeries;
-        private readonly ValueDataSeries breakEvenSeries;
-        private readonly ValueDataSeries trailingSeries;
-        private readonly ValueDataSeries exitSeries;
-        private readonly ValueDataSeries cancelSeries;
-        private readonly ValueDataSeries transparentSeries;
+        private readonly ValueDataSeries vwapSeries;
+        private readonly ValueDataSeries vwapUpper1Series;
+        private readonly ValueDataSeries vwapUpper2Series;
+        private readonly ValueDataSeries vwapUpper3Series;
+        private readonly ValueDataSeries vwapLower1Series;
+        private readonly ValueDataSeries vwapLower2Series;
+        private readonly ValueDataSeries vwapLower3Series;
+        private readonly ValueDataSeries vwapStdDevSeries;
         private readonly ValueDataSeries equitySeries;
         private int seriesIndex;
         private readonly ValueDataSeries longSeries;
-        private readonly ValueDataSeries lossMarkerSeries;
+        private readonly ValueDataSeries shortSeries;
         private readonly ValueDataSeries longSetupSeries;
         private readonly ValueDataSeries shortSetupSeries;
         private readonly ValueDataSeries longStopSeries;
@@ -1059,9 +1059,9 @@ namespace ATAS.Indicators
             // hidden on reset.
             var seriesList = new[]
             {
-                entrySeries, stopSeries, targetSeries, breakEvenSeries, trailingSeries,
-                exitSeries, cancelSeries, transparentSeries, equitySeries,
-                longSeries, lossMarkerSeries, longSetupSeries, shortSetupSeries,
+                vwapSeries, vwapUpper1Series, vwapUpper2Series, vwapUpper3Series, vwapLower1Series,
+                vwapLower2Series, vwapLower3Series, vwapStdDevSeries, equitySeries,
+                longSeries, shortSeries, longSetupSeries, shortSetupSeries,
                 longStopSeries, longTargetSeries, shortStopSeries, shortTargetSeries
             };
 
@@ -1086,21 +1086,21 @@ namespace ATAS.Indicators
                 }
             }
 
-            ApplySeriesStyle(entrySeries, accent, 2);
+            ApplySeriesStyle(vwapSeries, accent, 2);
 
             var gray = Color.FromArgb(255, 128, 128, 128);
-            ApplySeriesStyle(stopSeries, gray, 1);
-            ApplySeriesStyle(targetSeries, gray, 1);
-            ApplySeriesStyle(breakEvenSeries, gray, 1);
-            ApplySeriesStyle(trailingSeries, gray, 1);
-            ApplySeriesStyle(exitSeries, gray, 1);
-            ApplySeriesStyle(cancelSeries, gray, 1);
+            ApplySeriesStyle(vwapUpper1Series, gray, 1);
+            ApplySeriesStyle(vwapUpper2Series, gray, 1);
+            ApplySeriesStyle(vwapUpper3Series, gray, 1);
+            ApplySeriesStyle(vwapLower1Series, gray, 1);
+            ApplySeriesStyle(vwapLower2Series, gray, 1);
+            ApplySeriesStyle(vwapLower3Series, gray, 1);
             // This series is drawn fully transparent, so its values take up space on the chart
             // without being seen.
-            ApplySeriesStyle(transparentSeries, Color.Transparent, 1);
+            ApplySeriesStyle(vwapStdDevSeries, Color.Transparent, 1);
             ApplySeriesStyle(equitySeries, accent, 2);
             ApplySeriesStyle(longSeries, Color.FromArgb(255, 0, 230, 118), 3);
-            ApplySeriesStyle(lossMarkerSeries, Color.FromArgb(255, 255, 23, 68), 3);
+            ApplySeriesStyle(shortSeries, Color.FromArgb(255, 255, 23, 68), 3);
             ApplySeriesStyle(longSetupSeries, Color.FromArgb(255, 64, 196, 255), tradeLineWidth);
             ApplySeriesStyle(shortSetupSeries, Color.FromArgb(255, 64, 196, 255), tradeLineWidth);
             ApplySeriesStyle(longStopSeries, Color.FromArgb(255, 255, 82, 82), tradeLineWidth);
