@@ -803,7 +803,7 @@ namespace ATAS.Indicators
         /// The sign of the result encodes the direction: positive lots for a buy, negative for a
         /// sell. Zero means flat.
         /// </summary>
-        private decimal GetNetPosition() { if (activeTrade == null) return 0m; return (decimal)((activeTrade.Direction == TradeDirection.Buy) ? activeTrade.Lots : -activeTrade.Lots); }
+        private decimal GetNetPosition() { if (activeTrade == null) return 0m; return activeTrade.Direction == TradeDirection.Buy ? activeTrade.Lots : -activeTrade.Lots; }
         private bool HasOpenPosition() { return Math.Abs(GetNetPosition()) > 0m; }
         private TradeDirection? GetPositionDirection() { decimal q = GetNetPosition(); if (q > 0) return TradeDirection.Buy; if (q < 0) return TradeDirection.Sell; return null; }
         private int GetOpenLots() => (int)Math.Abs(GetNetPosition());

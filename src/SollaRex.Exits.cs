@@ -560,7 +560,7 @@ namespace ATAS.Indicators
                 // null.
                 item.FillPnLUsd = item.Source == AnnotationSource.Live
                     ? modelTicks * 0m + actualTicks * pricePerTick * lots
-                    : (decimal?)null;
+                    : null;
                 item.SlippageUsd = item.FillPnLUsd - item.ModelPnLUsd;
                 item.CommissionUsd = item.Source == AnnotationSource.Live
                     ? CommissionForLots(lots)

@@ -854,7 +854,7 @@ namespace ATAS.Indicators
                 return false;
             }
 
-            if (haltReason != 0)
+            if (haltReason != HaltReason.None)
             {
                 blockReason = $"Runtime={haltReason}";
                 return false;
@@ -1067,7 +1067,7 @@ namespace ATAS.Indicators
                 return !kellyCanSkipTrade ? kellyContracts : 0;
             }
 
-            decimal riskPerContract = (decimal)stopTicks * pricePerTick;
+            decimal riskPerContract = stopTicks * pricePerTick;
             decimal fractionalRisk = accountValue * Math.Max(0m, kellyFraction);
             decimal capBudget = accountValue * (kellyMaxRiskPct / 100m);
             // The Kelly fraction of equity is bounded by the kellyMaxRiskPct budget. Example:
@@ -1099,7 +1099,7 @@ namespace ATAS.Indicators
                 return 0;
             }
 
-            decimal riskPerContract = (decimal)stopTicks * pricePerTick;
+            decimal riskPerContract = stopTicks * pricePerTick;
             if (riskPerContract <= 0m)
                 return configuredBase;
 

@@ -468,7 +468,7 @@ namespace ATAS.Indicators
                     }
                 }
 
-                foreach (var prop in ((object)chart).GetType().GetProperties(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance))
+                foreach (var prop in chart.GetType().GetProperties(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance))
                 {
                     if (prop.Name == "TimeFrame") continue;
                     try { object val = prop.GetValue(chart); sb.AppendLine($"  ci.{prop.Name} = '{val}'"); }
@@ -965,7 +965,7 @@ namespace ATAS.Indicators
             var tick = GetTickSize();
             // Converts the configured tick offset into price. For example, 20 ticks at a 0.25 tick
             // size is 5.0, added for longs and subtracted for shorts.
-            var offset = (decimal)predictiveEntryOffsetTicks * tick;
+            var offset = predictiveEntryOffsetTicks * tick;
             if (direction != TradeDirection.Long)
                 return price - offset;
 
@@ -988,7 +988,7 @@ namespace ATAS.Indicators
             // The stop-limit offset wins when it is positive. Otherwise the slippage allowance is
             // used, and a negative value is clamped to zero ticks.
             var bufferTicks = predictiveStopLimitOffsetTicks > 0 ? predictiveStopLimitOffsetTicks : maxPredictiveSlippageTicks;
-            var bufferPrice = (decimal)Math.Max(0, bufferTicks) * tick;
+            var bufferPrice = Math.Max(0, bufferTicks) * tick;
             if (direction != TradeDirection.Long)
                 return price - bufferPrice;
 

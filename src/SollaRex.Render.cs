@@ -474,7 +474,7 @@ public partial class SollaRex : Indicator
 				result.Add(("Total Lots", $"{totalLots}"));
 
 				if (MarginPerContract > 0)
-					result.Add(("Peak Margin", $"${(decimal)peakLots * MarginPerContract:F0}"));
+					result.Add(("Peak Margin", $"${peakLots * MarginPerContract:F0}"));
 
 				result.Add(("── Streaks ──", ""));
 				result.Add(("Max Win Str.",  $"{maxWinStreak}"));
