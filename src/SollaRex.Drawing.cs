@@ -687,7 +687,7 @@ public partial class SollaRex : Indicator
    /// Any existing window is closed first, so repeated calls never leave two windows open. A new
    /// one is opened only in Floating mode.
    /// </summary>
-   private void UpdateStatsWindow2()
+   private void ReopenStatsWindow()
    {
       if (statsWindow != null)
       {
@@ -725,7 +725,7 @@ public partial class SollaRex : Indicator
    }
 
    /// <summary>
-   /// The reference is not cleared here. The next UpdateStatsWindow2 or CloseStatsWindow closes and
+   /// The reference is not cleared here. The next ReopenStatsWindow or CloseStatsWindow closes and
    /// nulls it.
    /// </summary>
    private void TurnOffStatsWindow()

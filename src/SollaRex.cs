@@ -1123,7 +1123,7 @@ namespace ATAS.Indicators
 
             // Invoke is synchronous, so the caller waits until the window refresh has run on the
             // UI thread.
-            app.Dispatcher.Invoke(new Action(UpdateStatsWindow2));
+            app.Dispatcher.Invoke(new Action(ReopenStatsWindow));
         }
 
         private void DispatchPanelRefresh()
